@@ -1,0 +1,9 @@
+namespace CraftStudioCommon
+{
+    public enum InterpolationMode
+    {
+        Constant,
+        Linear,
+        Smooth
+    }
+}

@@ -1,0 +1,7 @@
+namespace CraftStudioCommon.ProjectData
+{
+	public interface ITextureAsset
+	{
+	    Texture Texture { get; }
+	}
+}

@@ -1,0 +1,8 @@
+namespace CraftStudioCommon
+{
+    public enum ProjectType
+    {
+        Game,
+        Movie
+    }
+}

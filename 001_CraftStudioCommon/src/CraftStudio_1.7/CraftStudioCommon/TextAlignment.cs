@@ -1,0 +1,9 @@
+namespace CraftStudioCommon
+{
+    public enum TextAlignment
+    {
+        Left,
+        Center,
+        Right
+    }
+}

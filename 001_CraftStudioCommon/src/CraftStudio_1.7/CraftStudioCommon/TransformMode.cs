@@ -1,0 +1,11 @@
+namespace CraftStudioCommon
+{
+    public enum TransformMode : byte
+    {
+        Position,
+        Orientation,
+        BlockSize,
+        PivotOffset,
+        Scale
+    }
+}

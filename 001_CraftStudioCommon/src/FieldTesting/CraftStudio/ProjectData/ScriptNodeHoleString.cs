@@ -1,0 +1,39 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Content;
+using Microsoft.Xna.Framework.Input;
+using Color = Microsoft.Xna.Framework.Color;
+using Rectangle = Microsoft.Xna.Framework.Rectangle;
+
+namespace CraftStudioCommon.ProjectData
+{
+public class ScriptNodeHoleString : ScriptNodeHolePluggable
+{
+    //////////////////////////////////////////////////////////////////////////////////////////////
+    // Members
+    //////////////////////////////////////////////////////////////////////////////////////////////
+    public string RawValue = "";
+
+    //////////////////////////////////////////////////////////////////////////////////////////////
+    // Methods
+    //////////////////////////////////////////////////////////////////////////////////////////////
+    public override string SerializeToLua( Script _script, ushort _uiScriptAPIVersion )
+    {
+        if ( NodeId == uint.MaxValue )
+            return RawValue.ToLuaString();
+        return base.SerializeToLua( _script, _uiScriptAPIVersion );
+    }
+
+    public override void Serialize( dynamic _writer )
+    {
+        _writer.Write( (uint)NodeId );
+        _writer.Write( RawValue );
+    }
+
+    public override ScriptNodeHolePluggable DuplicateRawValue()
+    {
+        return new ScriptNodeHoleString() { RawValue = RawValue };
+    }
+};
+
+} // namespace

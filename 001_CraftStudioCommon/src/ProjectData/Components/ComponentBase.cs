@@ -1,0 +1,13 @@
+using System;
+using CraftStudioCommon.Serialization.Package;
+
+namespace CraftStudioCommon.ProjectData.Components
+{
+    public class GameObjectComponentInvalidMessageException : Exception
+    {
+        public GameObjectComponentInvalidMessageException(string _strMessage)
+            : base(_strMessage)
+        {
+        }
+    }
+}
