@@ -10,8 +10,6 @@ namespace CraftStudioCommon
 		public SortedDictionary< ushort, string >   Revisions;
 		protected ushort											NextRevisionID;
 		public bool														IsTrashed;
-		private bool													mbNeedsWriteToDisk;
-		private byte[]												mHash;
 
 		#region Serialization
 		public ushort GetNextRevisionID( )
@@ -72,43 +70,6 @@ namespace CraftStudioCommon
 			{
 				_writer.Write( ( ushort )nameInRevision.Key );
 				_writer.Write( ( string )nameInRevision.Value );
-			}
-		}
-		#endregion
-
-		#region Db property accessors
-		public bool NeedsWriteToDisk
-		{
-			get
-			{
-				return this.mbNeedsWriteToDisk;
-			}
-			set
-			{
-				this.mbNeedsWriteToDisk = value;
-				if ( this.mbNeedsWriteToDisk )
-				{
-					this.IsHashUpToDate = false;
-				}
-			}
-		}
-
-		public bool IsHashUpToDate { get; private set; }
-
-		public byte[] Hash
-		{
-			get
-			{
-				if ( !this.IsHashUpToDate )
-				{
-					throw new InvalidOperationException( );
-				}
-				return this.mHash;
-			}
-			set
-			{
-				mHash = value;
-				this.IsHashUpToDate = true;
 			}
 		}
 		#endregion

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CraftStudioCommon.Serialization.Package;
 
 namespace CraftStudioCommon
 {

@@ -17,6 +17,7 @@ namespace CraftStudioCommon
             Open            
         }
 
+        public const ushort NullEntryId = ushort.MaxValue;
         public const int MaxNameLength = 100;
         public const int MaxDescriptionLength = 500;
 

@@ -4,6 +4,8 @@ namespace CraftStudioCommon.ProjectData
 {
 	public abstract class Node<T> where T : Node<T>
 	{
+		public const ushort NullNodeId = ushort.MaxValue;
+
 		public NodeTree<T> NodeTree { get; internal set; }
 
 		public ushort NodeId;

@@ -28,8 +28,8 @@ namespace CraftStudioCommon.ProjectData
 			Orientation.W = 1;
 
 			UVUnwrapMode = BlockUVUnwrapMode.Full;
-			UVQuadOffsets = new Point[BlockLayout.QuadsPerShape[BlockShape.Block]];
-			UVQuadTransforms = new BlockUVQuadTransform[BlockLayout.QuadsPerShape[BlockShape.Block]];
+			UVQuadOffsets = new Point[BlockLayout.QuadsPerShape[BlockShape.Cube]];
+			UVQuadTransforms = new BlockUVQuadTransform[BlockLayout.QuadsPerShape[BlockShape.Cube]];
 
 			Point uvBaseOffset;
 			uvBaseOffset.X = Size.Z;
@@ -42,8 +42,8 @@ namespace CraftStudioCommon.ProjectData
 			: base(_nodeTree)
 		{
 			UVUnwrapMode = BlockUVUnwrapMode.Full;
-			UVQuadOffsets = new Point[BlockLayout.QuadsPerShape[BlockShape.Block]];
-			UVQuadTransforms = new BlockUVQuadTransform[BlockLayout.QuadsPerShape[BlockShape.Block]];
+			UVQuadOffsets = new Point[BlockLayout.QuadsPerShape[BlockShape.Cube]];
+			UVQuadTransforms = new BlockUVQuadTransform[BlockLayout.QuadsPerShape[BlockShape.Cube]];
 		}
 
 		public virtual void Serialize(BinaryWriter _writer)
@@ -151,7 +151,7 @@ namespace CraftStudioCommon.ProjectData
 			{
 				UVUnwrapMode = (BlockUVUnwrapMode)_reader.ReadByte();
 
-				int quadCount = BlockLayout.QuadsPerShape[BlockShape.Block];
+				int quadCount = BlockLayout.QuadsPerShape[BlockShape.Cube];
 
 				for (int i = 0; i < quadCount; i++)
 					UVQuadOffsets[i] = _reader.ReadPoint();
@@ -190,7 +190,7 @@ namespace CraftStudioCommon.ProjectData
 			Size = _node.Size;
 			UVUnwrapMode = _node.UVUnwrapMode;
 
-			for (int i = 0; i < BlockLayout.QuadsPerShape[BlockShape.Block]; i++)
+			for (int i = 0; i < BlockLayout.QuadsPerShape[BlockShape.Cube]; i++)
 			{
 				UVQuadOffsets[i] = _node.UVQuadOffsets[i];
 				UVQuadTransforms[i] = _node.UVQuadTransforms[i];

@@ -21,8 +21,8 @@ namespace CraftStudioCommon.ProjectData
 				// This script node type is an operation on 2 holes
 				if (tempNodeType == "Add" || tempNodeType == "Subtract" || tempNodeType == "Multiply" || tempNodeType == "Divide")
 				{
-					dynamic leftValueHole = this.DeserializeHoleValue(_reader, ScriptNodeHoleType.Number, _uiFormatVersion);
-					dynamic rightValueHole = this.DeserializeHoleValue(_reader, ScriptNodeHoleType.Number, _uiFormatVersion);
+					dynamic leftValueHole = DeserializeHoleValue(_reader, ScriptNodeHoleType.Number, _uiFormatVersion);
+					dynamic rightValueHole = DeserializeHoleValue(_reader, ScriptNodeHoleType.Number, _uiFormatVersion);
 					this.NodeType = ScriptNodeType.BigFourOp;
 					switch (tempNodeType)
 					{
@@ -47,8 +47,8 @@ namespace CraftStudioCommon.ProjectData
 				// This script node type is a comparison between 2 holes
 				if (tempNodeType.StartsWith("Compare") && tempNodeType != "Compare")
 				{
-					dynamic leftValueHole = this.DeserializeHoleValue(_reader, ScriptNodeHoleType.Number, _uiFormatVersion);
-					dynamic rightValueHole = this.DeserializeHoleValue(_reader, ScriptNodeHoleType.Number, _uiFormatVersion);
+					dynamic leftValueHole = DeserializeHoleValue(_reader, ScriptNodeHoleType.Number, _uiFormatVersion);
+					dynamic rightValueHole = DeserializeHoleValue(_reader, ScriptNodeHoleType.Number, _uiFormatVersion);
 					this.NodeType = ScriptNodeType.Compare;
 					switch (tempNodeType)
 					{
@@ -79,8 +79,8 @@ namespace CraftStudioCommon.ProjectData
 				// This script node type is a boolean operation between 2 holes
 				if (tempNodeType == "BooleanAnd" || tempNodeType == "BooleanOr")
 				{
-					dynamic leftBooleanHole = this.DeserializeHoleValue(_reader, ScriptNodeHoleType.Boolean, _uiFormatVersion);
-					dynamic rightBooleanHole = this.DeserializeHoleValue(_reader, ScriptNodeHoleType.Boolean, _uiFormatVersion);
+					dynamic leftBooleanHole = DeserializeHoleValue(_reader, ScriptNodeHoleType.Boolean, _uiFormatVersion);
+					dynamic rightBooleanHole = DeserializeHoleValue(_reader, ScriptNodeHoleType.Boolean, _uiFormatVersion);
 					if (_uiFormatVersion < 8)
 					{
 						// this code looks stupid. It is done this way just to keep consistency with other script node types ("compare" for example)
@@ -120,7 +120,7 @@ namespace CraftStudioCommon.ProjectData
 
 				if (_uiFormatVersion < 10 && NodeType == ScriptNodeType.MapSetBlockAt && holeId == 5)
 				{
-					ScriptNodeHoleNumber hole = this.DeserializeHoleValue(_reader, ScriptNodeHoleType.BlockOrientation, _uiFormatVersion);
+					ScriptNodeHoleNumber hole = DeserializeHoleValue(_reader, ScriptNodeHoleType.Number, _uiFormatVersion);
 					ScriptNodeHoleMapBlockOrientation blockOrientationHole = new ScriptNodeHoleMapBlockOrientation();
 					blockOrientationHole.NodeId = hole.NodeId;
 					blockOrientationHole.RawValue = (BlockOrientation)(int)hole.RawValue;
@@ -128,7 +128,7 @@ namespace CraftStudioCommon.ProjectData
 				}
 				else
 				{
-					this.HoleValues.Add(this.DeserializeHoleValue(_reader, scriptNodeHoleType, _uiFormatVersion));
+					this.HoleValues.Add(DeserializeHoleValue(_reader, scriptNodeHoleType, _uiFormatVersion));
 				}
 				holeId++;
 			}

@@ -1,5 +1,4 @@
 using System;
-using CraftStudioCommon.Serialization.Package;
 
 namespace CraftStudioCommon.ProjectData.Components
 {

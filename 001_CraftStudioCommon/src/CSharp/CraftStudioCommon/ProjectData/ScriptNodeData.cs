@@ -26,7 +26,7 @@ namespace CraftStudioCommon.ProjectData
                 _writer.Write((bool)_holeValue ? (byte)1 : (byte)0);
                 break;
             case ScriptNodeHoleType.MapBlockOrientationValue:
-                _writer.Write((byte)(Common.GameInterface.BlockOrientation)_holeValue);
+                _writer.Write((byte)(BlockOrientation)_holeValue);
                 break;
             default:
                 throw new NotSupportedException();

@@ -7,6 +7,7 @@ namespace CraftStudioCommon.ProjectData {
 	public abstract class Asset {
 		public const float GlobalSizeMultiplier						= 1f/16f;
 		public const int MaxNodeNameLength							= 50;
+		public const ushort NullEntryId								= Project.NullEntryId;
 
 		public static Dictionary<ProjectEntryType, string> AssetTypeDirectories = new Dictionary<ProjectEntryType, string>() {
 			{ProjectEntryType.Sprite, "Sprites"},

@@ -37,7 +37,7 @@ namespace CraftStudioCommon.ProjectData.Components
 
         public override void Serialize(BinaryWriter _writer)
         {
-            _writer.Write((byte)ComponentType.ScriptedBehavior);
+            _writer.Write((byte)GameObjectComponentType.ScriptedBehavior);
             _writer.Write(ScriptId);
             _writer.Write((ushort)Script.NullEntryId);
 

@@ -32,7 +32,7 @@ namespace CraftStudioCommon.ProjectData.Components
 
         public override void Serialize(BinaryWriter _writer)
         {
-            _writer.Write((byte)ComponentType.TextRenderer);
+            _writer.Write((byte)GameObjectComponentType.TextRenderer);
             _writer.Write(FontId);
             _writer.Write(Text);
             _writer.Write((byte)Alignment);

@@ -30,7 +30,7 @@ namespace CraftStudioCommon.ProjectData.Components
 
         public override void Serialize(BinaryWriter _writer)
         {
-            _writer.Write((byte)ComponentType.Transform);
+            _writer.Write((byte)GameObjectComponentType.Transform);
             _writer.Write(Position);
             _writer.Write(Scale);
             _writer.Write(Orientation);

@@ -1,5 +1,4 @@
 using Lidgren.Network;
-using MiniFNA;
 
 namespace CraftStudioCommon.ProjectData
 {

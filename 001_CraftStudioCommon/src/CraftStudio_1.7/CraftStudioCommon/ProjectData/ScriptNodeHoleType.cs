@@ -1,6 +1,5 @@
 using System;
 using Lidgren.Network;
-using MiniFNA;
 
 namespace CraftStudioCommon.ProjectData
 {

@@ -1,0 +1,8 @@
+namespace CraftStudioMasterCommon
+{
+	public enum UserAccountType : byte
+	{
+		Free = 0,
+		RPCraftStudio = 1
+	}
+}
