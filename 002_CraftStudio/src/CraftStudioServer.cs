@@ -12,7 +12,7 @@ using System.Runtime.CompilerServices;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Collections;
 using CraftStudioCommon;
-using CraftStudioCommon.Network;
+using static CraftStudioCommon.Network;
 using CraftStudioCommon.ProjectData;
 
 namespace CraftStudioServer
@@ -100,7 +100,7 @@ namespace CraftStudioServer
                     
                     switch (member.Role)
                     {
-                        case ProjectMember.MemberRole.Pending:
+                        case ProjectMember.MemberRole.RequestPendingApproval:
                             _strDisconnectReason = "Your membership request is pending approval";
                             return false;
                             
@@ -119,7 +119,7 @@ namespace CraftStudioServer
                     // This is a new (for this project) account
                     switch (Project.MembershipPolicy)
                     {
-                        case Project.ProjectMembershipPolicy.Opened:
+                        case Project.ProjectMembershipPolicy.Open:
                             try
                             {
                                 clientMgr.Member = AddProjectMember(clientMgr.Username, clientMgr.AccountType, Project.DefaultMemberRole);
@@ -132,9 +132,9 @@ namespace CraftStudioServer
                             }
                             break;
 
-                        case Project.ProjectMembershipPolicy.NeedApproval:
+                        case Project.ProjectMembershipPolicy.MembershipRequest:
                             NetOutgoingMessage requestNotificationMsg = Server.CreateMessage();
-                            requestNotificationMsg.Write((byte) MessageType.MembershipRequestNotification);
+                            requestNotificationMsg.Write((byte) ServerMessageType.ProjectRequiresMembershipRequest);
                             _connection.SendMessage(requestNotificationMsg, NetDeliveryMethod.ReliableOrdered, 0);
                             return true;
 
@@ -173,14 +173,14 @@ namespace CraftStudioServer
             
             {
                 NetOutgoingMessage hiMsg = Server.CreateMessage(64);
-                hiMsg.Write((byte) MessageType.Hi);
+                hiMsg.Write((byte) ServerMessageType.ProjectMetadata);
                 Project.SerializeMetadata(hiMsg);
                 Server.SendMessage(hiMsg, _connection, NetDeliveryMethod.ReliableOrdered);
             }
             
             {
                 NetOutgoingMessage whiteboardMsg = Server.CreateMessage(1024);
-                whiteboardMsg.Write((byte) MessageType.Whiteboard);
+                whiteboardMsg.Write((byte) ServerMessageType.ProjectWhiteboard);
                 using (MemoryStream entryStream = new MemoryStream(1024))
                 {
                     using (BinaryWriter br = new BinaryWriter(entryStream))
@@ -202,7 +202,7 @@ namespace CraftStudioServer
             foreach (KeyValuePair<ushort, List<NetConnection>> channel in maAssetChannels)
             {
                 subscriptionMsg = Server.CreateMessage(6 + channel.Value.Count * 66);
-                subscriptionMsg.Write((byte) MessageType.RoomSubscribeBroadcast);
+                subscriptionMsg.Write((byte) ServerMessageType.RoomSubscriberList);
                 subscriptionMsg.Write((byte) MessageRoomType.Asset);
                 subscriptionMsg.Write(channel.Key);
                 subscriptionMsg.Write((ushort)channel.Value.Count);
@@ -221,7 +221,7 @@ namespace CraftStudioServer
             {
                 // Tell the client about the control set
                 NetOutgoingMessage gameControlSetMsg = Server.CreateMessage(3 + Project.GameControls.Count * 40);
-                gameControlSetMsg.Write((byte) MessageType.GameControlSet);
+                gameControlSetMsg.Write((byte) ServerMessageType.GameControlsList);
                 gameControlSetMsg.Write((ushort) Project.GameControls.Count);
                 foreach (GameControl c in Project.GameControls)
                 {
@@ -249,7 +249,7 @@ namespace CraftStudioServer
                 {
                     iMembersForMessage = Math.Min(100, Project.MembersById.Count - iMembersSerializedIn);
                     rosterMsg = Server.CreateMessage(3 + 32 * iMembersForMessage);
-                    rosterMsg.Write((byte) MessageType.MemberList);
+                    rosterMsg.Write((byte) ServerMessageType.MemberListPack);
                     rosterMsg.Write((ushort)iMembersForMessage);
                 }
 
@@ -269,7 +269,7 @@ namespace CraftStudioServer
             // This signals to the client that the member list can be loaded
             {
                 NetOutgoingMessage membersLoadedMsg = Server.CreateMessage(3);
-                membersLoadedMsg.Write((byte) MessageType.MemberListLoaded);
+                membersLoadedMsg.Write((byte) ServerMessageType.MemberListComplete);
                 membersLoadedMsg.Write(_clientMgr.Member.Id);
                 _clientMgr.Connection.SendMessage(membersLoadedMsg, NetDeliveryMethod.ReliableOrdered, 0);
             }
@@ -301,7 +301,7 @@ namespace CraftStudioServer
                     {
                         iEntriesForNextMessage = Math.Min(100, Project.EntriesById.Count - iMsgCount * 100);
                         entriesMsg = Server.CreateMessage(3 + iEntriesForNextMessage * 128);
-                        entriesMsg.Write((byte) MessageType.ProjectEntryList);
+                        entriesMsg.Write((byte) ServerMessageType.ProjectEntryListPack);
                         entriesMsg.Write((ushort)iEntriesForNextMessage);
                     }
 
@@ -332,7 +332,7 @@ namespace CraftStudioServer
 
             {
                 NetOutgoingMessage whiteboardMsg = Server.CreateMessage(1);
-                whiteboardMsg.Write((byte) MessageType.ProjectEntryListLoaded);
+                whiteboardMsg.Write((byte) ServerMessageType.ProjectEntryListComplete);
                 _connection.SendMessage(whiteboardMsg, NetDeliveryMethod.ReliableOrdered, 0);
             }
         }
@@ -354,8 +354,8 @@ namespace CraftStudioServer
                 
                 SetProjectMemberPresence(clientMgr.Member, ProjectMember.MemberPresence.Offline);
             
-                if (Project.MembershipPolicy == Project.ProjectMembershipPolicy.Opened
-                &&  clientMgr.Member.Role == ProjectMember.MemberRole.Reader)
+                if (Project.MembershipPolicy == Project.ProjectMembershipPolicy.Open
+                &&  clientMgr.Member.Role == ProjectMember.MemberRole.Spectator)
                 {
                     RemoveProjectMember(clientMgr.Member.Id);
                 }
@@ -379,7 +379,7 @@ namespace CraftStudioServer
         void SubscribeClientToRoom(ClientManager _client, MessageRoomType _room, ushort _uiChannelId)
         {
             NetOutgoingMessage subscribeMsg = Server.CreateMessage();
-            subscribeMsg.Write((byte) MessageType.RoomMemberSubscribedBroadcast);
+            subscribeMsg.Write((byte) ServerMessageType.RoomAddSubscriber);
             subscribeMsg.Write((byte) _room);
             subscribeMsg.Write(_uiChannelId);
             subscribeMsg.Write(_client.Member.Id);
@@ -434,7 +434,7 @@ namespace CraftStudioServer
         void UnsubscribeClientFromRoom(ClientManager _client, MessageRoomType _room, ushort _uiChannelId)
         {
             NetOutgoingMessage unsubscribeMsg = Server.CreateMessage();
-            unsubscribeMsg.Write((byte) MessageType.RoomMemberUnsubscribedBroadcast);
+            unsubscribeMsg.Write((byte) ServerMessageType.RoomRemoveSubscriber);
             unsubscribeMsg.Write((byte) _room);
             unsubscribeMsg.Write(_uiChannelId);
             unsubscribeMsg.Write(_client.Member.Id);
@@ -489,7 +489,7 @@ namespace CraftStudioServer
             if (mlModeratorRoomSubscribers.Remove(_clientMgr.Connection) && mlModeratorRoomSubscribers.Count > 0)
             {
                 NetOutgoingMessage moderatorUnsubscribeMsg = Server.CreateMessage(6);
-                moderatorUnsubscribeMsg.Write((byte) MessageType.RoomMemberUnsubscribedBroadcast);
+                moderatorUnsubscribeMsg.Write((byte) ServerMessageType.RoomRemoveSubscriber);
                 moderatorUnsubscribeMsg.Write((byte) MessageRoomType.Moderator);
                 moderatorUnsubscribeMsg.Write(ushort.MaxValue);
                 moderatorUnsubscribeMsg.Write(_clientMgr.Member.Id);
@@ -505,7 +505,7 @@ namespace CraftStudioServer
                     if (mlConnections.Count > 0)
                     {
                         NetOutgoingMessage assetUnsubscribeMsg = Server.CreateMessage(5);
-                        assetUnsubscribeMsg.Write((byte) MessageType.RoomMemberUnsubscribedBroadcast);
+                        assetUnsubscribeMsg.Write((byte) ServerMessageType.RoomRemoveSubscriber);
                         assetUnsubscribeMsg.Write((byte) MessageRoomType.Asset);
                         assetUnsubscribeMsg.Write(channel.Key);
                         assetUnsubscribeMsg.Write(_clientMgr.Member.Id);
@@ -535,7 +535,7 @@ namespace CraftStudioServer
 
                     // Tell the new moderator who is in the moderator room
                     NetOutgoingMessage subscriptionMsg = Server.CreateMessage(6 + mlModeratorRoomSubscribers.Count * 66);
-                    subscriptionMsg.Write((byte) MessageType.RoomSubscribeBroadcast);
+                    subscriptionMsg.Write((byte) ServerMessageType.RoomSubscriberList);
                     subscriptionMsg.Write((byte) MessageRoomType.Moderator);
                     subscriptionMsg.Write(ushort.MaxValue);
                     subscriptionMsg.Write((ushort)mlModeratorRoomSubscribers.Count);
@@ -557,7 +557,7 @@ namespace CraftStudioServer
                 if (mlModeratorRoomSubscribers.Remove(_clientMgr.Connection) && mlModeratorRoomSubscribers.Count > 0)
                 {
                     NetOutgoingMessage unsubscribeMsg = Server.CreateMessage();
-                    unsubscribeMsg.Write((byte) MessageType.RoomMemberUnsubscribedBroadcast);
+                    unsubscribeMsg.Write((byte) ServerMessageType.RoomRemoveSubscriber);
                     unsubscribeMsg.Write((byte) MessageRoomType.Moderator);
                     unsubscribeMsg.Write(ushort.MaxValue);
                     unsubscribeMsg.Write(_clientMgr.Member.Id);

@@ -1,6 +1,7 @@
 using System;
 using Lidgren.Network;
 using CraftStudioCommon;
+using static CraftStudioCommon.Network;
 
 namespace CraftStudioServer
 {
@@ -30,7 +31,7 @@ namespace CraftStudioServer
 			int iByteCount = Math.Min(_iLength, Data.Length - miPosition);
 
 			// Message header
-			_msg.Write(bFirstMessage ? (byte)ClientMessage.AssetStreamBegin : (byte)ClientMessage.AssetStreamChunk);
+			_msg.Write(bFirstMessage ? (byte)ServerMessageType.AssetDownloadStart : (byte)ServerMessageType.AssetDownloadChunk);
 			_msg.Write(TicketId);
 
 			// Asset begin additional header

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Lidgren.Network;
 using CraftStudioCommon;
+using static CraftStudioCommon.Network;
 using CraftStudioCommon.ProjectData;
 using CraftStudioCommon.Serialization;
 using CraftStudioMasterCommon;
@@ -133,7 +134,7 @@ namespace CraftStudioServer
 							if(msChunkQueue.IsChunkQueueEmpty == false)
 							{
 								NetOutgoingMessage msg = ActiveProjectManager.Server.CreateMessage(2048);
-								msg.Write((byte)ClientMessage.MapStreamChunk);
+								msg.Write((byte)ServerMessageType.MapStreamingChannelData);
 								msg.Write(uiChannelId);
 
 								int iMaxChunksPerMessage = 0;

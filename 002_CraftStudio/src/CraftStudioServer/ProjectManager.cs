@@ -1,6 +1,6 @@
 using CraftStudioCommon;
 using CraftStudioCommon.ProjectData;
-using CraftStudioCommon.Network;
+using static CraftStudioCommon.Network;
 
 using Lidgren.Network;
 
@@ -26,7 +26,7 @@ namespace CraftStudioServer
             string[] astrArgs = (astrParts.Length > 1) ? astrParts[1].Split(' ') : new string[0];
 
             NetOutgoingMessage msgResponse = Server.CreateMessage(256);
-            msgResponse.Write((byte)ServerMessageType.Chat);
+            msgResponse.Write((byte)ServerMessageType.RoomChatMessage);
             msgResponse.Write((byte)_room);
             msgResponse.Write((ushort)_uiChannelId);
             msgResponse.Write("");
@@ -38,7 +38,7 @@ namespace CraftStudioServer
             {
                 // /saveall
                 case "saveall":
-                    if (_member.Role != ProjectMember.MemberRole.Owner)
+                    if (_member.Role != ProjectMember.MemberRole.Administrator)
                         throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", _username));
 
                     Server.SaveAllProjects();
@@ -50,7 +50,7 @@ namespace CraftStudioServer
 
                 // /emptyrecyclebin
                 case "emptyrecyclebin":
-                    if (_member.Role != ProjectMember.MemberRole.Owner)
+                    if (_member.Role != ProjectMember.MemberRole.Administrator)
                         throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", _username));
 
                     int uiRecyclebinCount = Project.TrashedAssetEntries.Count;
@@ -64,7 +64,7 @@ namespace CraftStudioServer
 
                 // /purgefiles
                 case "purgefiles":
-                    if (_member.Role != ProjectMember.MemberRole.Owner)
+                    if (_member.Role != ProjectMember.MemberRole.Administrator)
                         throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", _username));
 
                     Console.WriteLine("{0} - Purging deleted asset files", DateTime.Now);
@@ -76,14 +76,14 @@ namespace CraftStudioServer
 
 
                 case "export":
-                    if (_member.Role == ProjectMember.MemberRole.Owner)
+                    if (_member.Role == ProjectMember.MemberRole.Administrator)
                     {
                         if (!CraftStudioMasterCommon.Authentication.IsAccountTypePremium(_client.AccountType))
                             throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action (must be premium)", _username));
 
                         switch (_room)
                         {
-                            case (MessageRoomType.Room):
+                            case (MessageRoomType.Asset):
 
                                 msgResponse.Write("/export: You need to specify the export format (\"minecraft\", \"texture\", \"lua\", etc.)");
                                 Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
@@ -99,7 +99,7 @@ namespace CraftStudioServer
 
                 case "curse":
                     {
-                        if (_member.Role == ProjectMember.MemberRole.Owner)
+                        if (_member.Role == ProjectMember.MemberRole.Administrator)
                         {
                             if (astrArgs.Length == 0)
                             {
@@ -155,7 +155,7 @@ namespace CraftStudioServer
                     break;
 
                 case "uncurse":
-                    if (_member.Role == ProjectMember.MemberRole.Owner)
+                    if (_member.Role == ProjectMember.MemberRole.Administrator)
                     {
                         if (astrArgs.Length == 0)
                         {
@@ -287,7 +287,7 @@ namespace CraftStudioServer
                     ProjectEntry pentry = bIsFolder ? CreateProjectFolderEntry(uiParentId, strName, type) : CreateProjectEntry(uiParentId, strName, type, data);
 
                     NetOutgoingMessage msgResponse = Server.CreateMessage();
-                    msgResponse.Write((byte)ServerMessageType.ProjectEntryId);
+                    msgResponse.Write((byte)ServerMessageType.ProjectEntryTicket);
                     msgResponse.Write(uiTicketId);
                     msgResponse.Write((ushort)pentry.Id);
 
@@ -317,7 +317,7 @@ namespace CraftStudioServer
                     }
                     DeleteProjectEntry(uiEntryId);
                     break;
-                case ClientMessageType.RenameProjectEntry:
+                case ClientMessageType.SetProjectEntryName:
                     try {
                         uiEntryId = _msg.ReadUInt16();
                         strName = _msg.ReadString();
@@ -404,13 +404,13 @@ namespace CraftStudioServer
                     ProjectAssetEntry dupEntry = DuplicateAsset(uiEntryId, strName);
 
                     msgResponse = Server.CreateMessage();
-                    msgResponse.Write((byte)ServerMessageType.ProjectEntryId);
+                    msgResponse.Write((byte)ServerMessageType.ProjectEntryTicket);
                     msgResponse.Write(uiTicketId);
                     msgResponse.Write((ushort)dupEntry.Id);
 
                     _msg.SenderConnection.SendMessage(msgResponse, NetDeliveryMethod.ReliableOrdered, 0);
                     break;
-                case ClientMessageType.UploadAssetCreation:
+                case ClientMessageType.CreateAssetForUpload:
                     try {
                         uiTicketId = _msg.ReadUInt16();
                         uiParentId = _msg.ReadUInt16();
@@ -426,13 +426,13 @@ namespace CraftStudioServer
 
                     // Send success response
                     NetOutgoingMessage msgUploadResponse = Server.CreateMessage();
-                    msgUploadResponse.Write((byte)ServerMessageType.ProjectEntryId);
+                    msgUploadResponse.Write((byte)ServerMessageType.AssetUploadStartedTicket);
                     msgUploadResponse.Write(uiTicketId);
                     msgUploadResponse.Write((ushort)pUpload.Id);
 
                     _msg.SenderConnection.SendMessage(msgUploadResponse, NetDeliveryMethod.ReliableOrdered, 0);
                     break;
-                case ClientMessageType.UploadAssetBegin:
+                case ClientMessageType.StartAssetUpload:
                     int iFullLength;
                     try {
                         uiTicketId = _msg.ReadUInt16();
@@ -445,7 +445,7 @@ namespace CraftStudioServer
                     _client.AssetUploads[uiEntryId].StartUpload(uiTicketId, iFullLength);
 
                     break;
-                case ClientMessageType.UploadAssetPart:
+                case ClientMessageType.AssetUploadChunk:
                     ushort uiUploadId;
                     byte[] abyPart;
                     try {
@@ -468,14 +468,14 @@ namespace CraftStudioServer
                         AddProjectEntry(assetUpload.AssetEntry);
 
                         msgResponse = Server.CreateMessage();
-                        msgResponse.Write((byte)ServerMessageType.ProjectEntryId);
+                        msgResponse.Write((byte)ServerMessageType.ProjectEntryTicket);
                         msgResponse.Write(assetUpload.TicketId);
                         msgResponse.Write((ushort)assetUpload.AssetEntry.Id);
 
                         _msg.SenderConnection.SendMessage(msgResponse, NetDeliveryMethod.ReliableOrdered, 0);
                     }
                     break;
-                case ClientMessageType.UploadAssetCancel:
+                case ClientMessageType.CancelAllAssetUploads:
                     _client.AssetUploads.Clear();
                     break;
                 default:
@@ -622,7 +622,7 @@ namespace CraftStudioServer
             if (mlConnections.Count > 0)
             {
                 NetOutgoingMessage msgEntry = Server.CreateMessage();
-                msgEntry.Write((byte)ServerMessageType.ProjectEntryCreate);
+                msgEntry.Write((byte)ServerMessageType.CreateProjectEntry);
                 entry.Serialize(msgEntry, false);
                 Server.SendMessage(msgEntry, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
             }
@@ -659,7 +659,7 @@ namespace CraftStudioServer
             Project.TrashedAssetEntries.Add(assetEntry);
 
             // Remove any OT editing instance associated with this asset
-            CleanUpProjectEntryForRemoval(entry, _bIsRemovingEntireProject: false);
+            CleanUpProjectEntryForRemoval(entry, _bPermanentDeletion: false);
 
             // Remove it from the previous parent
             if (entry.ParentId != ushort.MaxValue)
@@ -671,7 +671,7 @@ namespace CraftStudioServer
             if (mlConnections.Count > 0)
             {
                 NetOutgoingMessage msgTrashAsset = Server.CreateMessage();
-                msgTrashAsset.Write((byte)ServerMessageType.ProjectEntryAssetTrashed);
+                msgTrashAsset.Write((byte)ServerMessageType.TrashAsset);
                 msgTrashAsset.Write((ushort)_uiAssetEntryId);
                 Server.SendMessage(msgTrashAsset, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
             }

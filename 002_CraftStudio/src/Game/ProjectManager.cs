@@ -1,20 +1,15 @@
 using System;
 using System.Collections.Generic;
 using CraftStudioCommon;
-using CraftStudioCommon.GameData;
 using Lidgren.Network;
 using Lidgren.Network.Xna;
 using CraftStudioCommon.ProjectData;
-using CraftStudioCommon.Network;
-using CraftStudioCommon.Extensions;
+using static CraftStudioCommon.Network;
 using CraftStudioMasterCommon;
 using Ionic.Zip;
-using CraftStudioCommon.GameData.Quests;
-using MiniFNA;
 using NuclearOT;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using CraftStudioCommon.Storage;
 
 namespace CraftStudioServer {
     partial class ProjectManager {
@@ -57,7 +52,7 @@ namespace CraftStudioServer {
 
                     // Send it to each subscriber
                     NetOutgoingMessage msg = Server.CreateMessage();
-                    msg.Write((byte) ServerMessageType.CaretChanged);
+                    msg.Write((byte) ServerMessageType.UpdateAssetSubscriberCaret);
                     msg.Write(_uiAssetId);
                     msg.Write(_uiMemberId);
                     msg.Write(_caretStart);
@@ -72,7 +67,7 @@ namespace CraftStudioServer {
         private void HandleScriptMessage(ClientManager _client, ClientMessageType _msgType, NetIncomingMessage _msg) {
             // Do access control for message
             switch (_msgType) {
-                case ClientMessageType.SetScriptCaret:
+                case ClientMessageType.UpdateAssetSubscriberCaret:
                     break;
                 default:
                     if (!Authentication.IsAccountTypePremium(_client.AccountType)) {
@@ -197,7 +192,7 @@ namespace CraftStudioServer {
                     }
                     break;
 
-                case ClientMessageType.AddScriptNode:
+                case ClientMessageType.CreateScriptNode:
                     {
                         ScriptNodeData scriptNodeData = new ScriptNodeData();
 
@@ -216,7 +211,7 @@ namespace CraftStudioServer {
                         UInt32 uiAssignedScriptNodeId = CreateScriptNode(uiAssetId, ptLoc, scriptNodeData);
 
                         NetOutgoingMessage outMsg = Server.CreateMessage();
-                        outMsg.Write((byte) ServerMessageType.ConfirmAssetDocMessage);
+                        outMsg.Write((byte) ServerMessageType.ScriptNodeCreatedTicket);
                         outMsg.Write(uiMessageId);
                         outMsg.Write(uiAssetId);
                         outMsg.Write(uiAssignedScriptNodeId);
@@ -244,7 +239,7 @@ namespace CraftStudioServer {
                         UInt32 uiAssignedIdScriptStringId = DuplicateScriptNodeString(uiAssetId, ptLocOffset, uiInputScriptStringId, uiOutputScriptNodeId);
 
                         NetOutgoingMessage outMsg = Server.CreateMessage();
-                        outMsg.Write((byte) ServerMessageType.ConfirmAssetDocMessage);
+                        outMsg.Write((byte) ServerMessageType.ScriptNodeCreatedTicket);
                         outMsg.Write(uiMessageId);
                         outMsg.Write(uiAssetId);
                         outMsg.Write(uiAssignedIdScriptStringId); // script string id
@@ -355,7 +350,7 @@ namespace CraftStudioServer {
                     }
                     break;
 
-                case ClientMessageType.SetScriptNodeValue:
+                case ClientMessageType.SetScriptNodeHoleValue:
                     {
                         UInt16 uiAssetId;
                         UInt32 uiScriptValueId;
@@ -396,7 +391,7 @@ namespace CraftStudioServer {
                 if (scopedConnections.Count > 0) {
                     // Serialize the transform for sending over network
                     NetOutgoingMessage msg = Server.CreateMessage(sizeof(byte) + sizeof(ushort) + sizeof(ushort) + sizeof(int) + sizeof(int) + (newTransform.OpCount * (sizeof(int) + sizeof(byte) + sizeof(int))));
-                    msg.Write((byte) ServerMessageType.UpdateScript);
+                    msg.Write((byte) ServerMessageType.MutateScript);
                     msg.Write(_uiAssetId);
                     msg.Write(_uiMemberId);
                     newTransform.Serialize(msg);
@@ -426,7 +421,7 @@ namespace CraftStudioServer {
 
                     // Send it to each subscriber
                     NetOutgoingMessage msg = Server.CreateMessage();
-                    msg.Write((byte) ServerMessageType.CaretChanged);
+                    msg.Write((byte) ServerMessageType.UpdateAssetSubscriberCaret);
                     msg.Write(_uiAssetId);
                     msg.Write(_uiMemberId);
                     msg.Write(_caretStart);
@@ -448,7 +443,7 @@ namespace CraftStudioServer {
             if (maAssetChannels.TryGetValue(_uiAssetId, out _scopedConnections)) {
                 if (_scopedConnections.Count > 0) {
                     NetOutgoingMessage msg = Server.CreateMessage();
-                    msg.Write((byte) ServerMessageType.AddScriptProperty);
+                    msg.Write((byte) ServerMessageType.AddPropertyToScript);
                     msg.Write(_uiAssetId);
                     msg.Write(_uiMemberId);
                     msg.Write(_scriptProperty.Id);
@@ -491,7 +486,7 @@ namespace CraftStudioServer {
             if (maAssetChannels.TryGetValue(_uiAssetId, out _scopedConnections)) {
                 if (_scopedConnections.Count > 0) {
                     NetOutgoingMessage msg = Server.CreateMessage();
-                    msg.Write((byte) ServerMessageType.RemoveScriptProperty);
+                    msg.Write((byte) ServerMessageType.RemovePropertyFromScript);
                     msg.Write(_uiAssetId);
                     msg.Write(_uiMemberId);
                     msg.Write(_uiPropertyId);

@@ -1,9 +1,8 @@
 using CraftStudioCommon;
-using CraftStudioCommon.Network;
+using static CraftStudioCommon.Network;
 using CraftStudioCommon.ProjectData;
 using Lidgren.Network;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using System;
 using System.Collections.Generic;
@@ -198,8 +197,8 @@ namespace CraftStudioServer {
 				BinaryWriter bnwMember = new BinaryWriter(fswMember);
 				bnwMember.Write((byte)1);   //  File format version
 				IEnumerable<ProjectMember> colMembers = Project.MembersById.Values;
-				if (Project.MembershipPolicy == Project.ProjectMembershipPolicy.MembersOnly)
-					colMembers = Project.MembersById.Values.Where(x => x.Role != ProjectMember.MemberRole.none);
+				if (Project.MembershipPolicy == Project.ProjectMembershipPolicy.Open)
+					colMembers = Project.MembersById.Values.Where(x => x.Role != ProjectMember.MemberRole.Spectator);
 				bnwMember.Write((UInt16)colMembers.Count());
 				foreach (ProjectMember member in colMembers) member.Serialize(bnwMember, false);
 				bnwMember.Flush();
@@ -282,27 +281,27 @@ namespace CraftStudioServer {
 		void HandleProjectMetadataMessage(ClientManager _client, ClientMessageType _msgType, NetIncomingMessage _msg) {
 			if (!_client.Member.CanEditProjectMetadata) throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", _client.Member.Username));
 			switch (_msgType) {
-				case ClientMessageType.ChangeProjectType:
+				case ClientMessageType.SetProjectType:
 					ProjectType typeProject;
 					try { typeProject = (ProjectType)_msg.ReadByte(); } catch { throw new ProjectManagerException("Invalid message"); }
 					Project.Type = typeProject;
 					NetOutgoingMessage msgChangeProjectType = Server.CreateMessage();
-					msgChangeProjectType.Write((byte)ServerMessageType.ProjectTypeChanged);
+					msgChangeProjectType.Write((byte)ServerMessageType.SetProjectType);
 					msgChangeProjectType.Write((byte)typeProject);
 					Server.SendMessage(msgChangeProjectType, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
 					break;
-				case ClientMessageType.ChangeProjectName:
+				case ClientMessageType.SetProjectName:
 					string strName;
 					try { strName = _msg.ReadString(); } catch { throw new ProjectManagerException("Invalid message"); }
 					if (strName.Length > 100) throw new ProjectManagerException(string.Format("Invalid project name \"{0}\"", strName));
 					Project.Name = strName;
 					NetOutgoingMessage msgChangeProjectName = Server.CreateMessage();
-					msgChangeProjectName.Write((byte)ServerMessageType.ProjectNameChanged);
+					msgChangeProjectName.Write((byte)ServerMessageType.SetProjectName);
 					msgChangeProjectName.Write(strName);
 					Server.SendMessage(msgChangeProjectName, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
 					break;
 
-				case ClientMessageType.ChangeStartupScene:
+				case ClientMessageType.SetProjectStartupScene:
 					UInt16 uiSceneId;
 					try { uiSceneId = _msg.ReadUInt16(); } catch { throw new ProjectManagerException("Invalid message"); }
 					if (uiSceneId != 0xFFFF) {
@@ -312,7 +311,7 @@ namespace CraftStudioServer {
 					SetStartupSceneId(uiSceneId);
 					break;
 
-				case ClientMessageType.ChangeScriptAPIVersion:
+				case ClientMessageType.SetProjectScriptAPIVersion:
 					UInt16 uiScriptAPIVersion;
 					try { uiScriptAPIVersion = _msg.ReadUInt16(); } catch { throw new ProjectManagerException("Invalid message"); }
 					if (uiScriptAPIVersion > 5) {
@@ -321,27 +320,27 @@ namespace CraftStudioServer {
 					SetScriptAPIVersion(uiScriptAPIVersion);
 					break;
 
-				case ClientMessageType.ChangeMembershipPolicy:
+				case ClientMessageType.SetProjectMembershipPolicy:
 					Project.ProjectMembershipPolicy policy;
 					try { policy = (Project.ProjectMembershipPolicy)_msg.ReadByte(); } catch { throw new ProjectManagerException("Invalid message"); }
 					Project.MembershipPolicy = policy;
 					NetOutgoingMessage msgChangeMembershipPolicy = Server.CreateMessage();
-					msgChangeMembershipPolicy.Write((byte)ServerMessageType.MembershipPolicyChanged);
+					msgChangeMembershipPolicy.Write((byte)ServerMessageType.SetProjectMembershipPolicy);
 					msgChangeMembershipPolicy.Write((byte)policy);
 					Server.SendMessage(msgChangeMembershipPolicy, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
 					break;
 
-				case ClientMessageType.ChangeDefaultMemberRole:
+				case ClientMessageType.SetProjectDefaultMemberRole:
 					ProjectMember.MemberRole roleDefault;
 					try { roleDefault = (ProjectMember.MemberRole)_msg.ReadByte(); } catch { throw new ProjectManagerException("Invalid message"); }
 					switch (roleDefault) {
-						case ProjectMember.MemberRole.none:
-						case ProjectMember.MemberRole.CommonMember:
-						case ProjectMember.MemberRole.TrustedMember:
-						case ProjectMember.MemberRole.Admin:
+						case ProjectMember.MemberRole.Spectator:
+						case ProjectMember.MemberRole.Member:
+						case ProjectMember.MemberRole.Moderator:
+						case ProjectMember.MemberRole.Administrator:
 							Project.DefaultMemberRole = roleDefault;
 							NetOutgoingMessage msgChangeDefaultRole = Server.CreateMessage();
-							msgChangeDefaultRole.Write((byte)ServerMessageType.DefaultMemberRoleChanged);
+							msgChangeDefaultRole.Write((byte)ServerMessageType.SetProjectDefaultMemberRole);
 							msgChangeDefaultRole.Write((byte)roleDefault);
 							Server.SendMessage(msgChangeDefaultRole, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
 							break;
@@ -350,13 +349,13 @@ namespace CraftStudioServer {
 					}
 					break;
 
-				case ClientMessageType.ChangeProjectDescription:
+				case ClientMessageType.SetProjectDescription:
 					string strDescription;
 					try { strDescription = _msg.ReadString(); } catch { throw new ProjectManagerException("Invalid message"); }
 					if (strDescription.Length > 500) throw new ProjectManagerException(string.Format("Invalid project description \"{0}\"", strDescription));
 					Project.Description = strDescription;
 					NetOutgoingMessage msgChangeProjectDescription = Server.CreateMessage();
-					msgChangeProjectDescription.Write((byte)ServerMessageType.ProjectDescriptionChanged);
+					msgChangeProjectDescription.Write((byte)ServerMessageType.SetProjectDescription);
 					msgChangeProjectDescription.Write(strDescription);
 					Server.SendMessage(msgChangeProjectDescription, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
 					break;
@@ -367,14 +366,14 @@ namespace CraftStudioServer {
 		void SetStartupSceneId(UInt16 _uiSceneId) {
 			Project.StartupSceneId = _uiSceneId;
 			NetOutgoingMessage msgChangeStartupScene = Server.CreateMessage();
-			msgChangeStartupScene.Write((byte)ServerMessageType.StartupSceneIdChanged);
+			msgChangeStartupScene.Write((byte)ServerMessageType.SetProjectStartupScene);
 			msgChangeStartupScene.Write(_uiSceneId);
 			Server.SendMessage(msgChangeStartupScene, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
 		}
 		void SetScriptAPIVersion(UInt16 _uiScriptAPIVersion) {
 			Project.ScriptAPIVersion = _uiScriptAPIVersion;
 			NetOutgoingMessage msgChangeScriptAPIVersion = Server.CreateMessage();
-			msgChangeScriptAPIVersion.Write((byte)ServerMessageType.ScriptAPIVersionChanged);
+			msgChangeScriptAPIVersion.Write((byte)ServerMessageType.SetProjectScriptAPIVersion);
 			msgChangeScriptAPIVersion.Write(_uiScriptAPIVersion);
 			Server.SendMessage(msgChangeScriptAPIVersion, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
 		}
@@ -504,7 +503,7 @@ namespace CraftStudioServer {
 			Project.GameControls.Add(control);
 			if (mlConnections.Count > 0) {
 				NetOutgoingMessage msgAddGameControl = Server.CreateMessage();
-				msgAddGameControl.Write((byte)ServerMessageType.GameControlAdded);
+				msgAddGameControl.Write((byte)ServerMessageType.AddGameControl);
 				control.Serialize(msgAddGameControl);
 				Server.SendMessage(msgAddGameControl, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
 			}

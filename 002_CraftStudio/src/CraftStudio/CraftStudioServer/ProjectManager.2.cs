@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using CraftStudioCommon;
-using CraftStudioCommon.Events;
-using CraftStudioCommon.FileSerialization;
-using CraftStudioCommon.Helpers;
-using CraftStudioCommon.Network;
+using static CraftStudioCommon.Network;
 using CraftStudioCommon.ProjectData;
 
 using Lidgren.Network;
@@ -33,7 +30,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage loMessage=Server.CreateMessage();
 
-                loMessage.Write((byte)ServerMessageType.AssetSetScriptPropertyDefaultValue);
+                loMessage.Write((byte)ServerMessageType.SetScriptPropertyDefaultValue);
 
                 loMessage.Write(_uiAssetId);
                 loMessage.Write(_uiMemberId);
@@ -42,7 +39,7 @@ namespace CraftStudioServer
 
                 switch((ScriptProperty.ScriptPropertyType)_bScriptPropertyType)
                 {
-                    case ScriptProperty.ScriptPropertyType.Bool:
+                    case ScriptProperty.ScriptPropertyType.Boolean:
                         loMessage.Write(_bScriptPropertyDefaultBoolValue);
                         break;
 
@@ -76,7 +73,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage loMessage=Server.CreateMessage();
 
-                loMessage.Write((byte)ServerMessageType.AssetCreateScriptNode);
+                loMessage.Write((byte)ServerMessageType.CreateScriptNode);
 
                 loMessage.Write(_uiAssetId);
                 loMessage.Write(loNewNode.NodeId);
@@ -114,7 +111,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage loMessage=Server.CreateMessage(11);
 
-                loMessage.Write((byte)ServerMessageType.AssetDuplicateScriptNodeString);
+                loMessage.Write((byte)ServerMessageType.DuplicateScriptNodeString);
 
                 loMessage.Write(_uiAssetId);
                 loMessage.Write(_pPosition);
@@ -150,7 +147,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage loMessage=Server.CreateMessage(11);
 
-                loMessage.Write((byte)ServerMessageType.AssetDeleteScriptNodeString);
+                loMessage.Write((byte)ServerMessageType.DeleteScriptNodeString);
 
                 loMessage.Write(_uiAssetId);
                 loMessage.Write(_uiStartNodeId);
@@ -185,7 +182,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage loMessage=Server.CreateMessage(17);
 
-                loMessage.Write((byte)ServerMessageType.AssetSetScriptNodePosition);
+                loMessage.Write((byte)ServerMessageType.SetScriptNodePosition);
 
                 loMessage.Write(_uiAssetId);
                 loMessage.Write(_uiMemberId);
@@ -220,7 +217,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage loMessage=Server.CreateMessage(12);
 
-                loMessage.Write((byte)ServerMessageType.AssetAttachScriptNode);
+                loMessage.Write((byte)ServerMessageType.AttachScriptNode);
 
                 loMessage.Write(_uiAssetId);
                 loMessage.Write(_uiNodeId);
@@ -255,7 +252,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage loMessage=Server.CreateMessage(11);
 
-                loMessage.Write((byte)ServerMessageType.AssetDetachScriptNodeString);
+                loMessage.Write((byte)ServerMessageType.DetachScriptNodeString);
 
                 loMessage.Write(_uiAssetId);
                 loMessage.Write(_uiStartNodeId);
@@ -289,7 +286,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage loMessage=Server.CreateMessage(12);
 
-                loMessage.Write((byte)ServerMessageType.AssetAttachScriptNodePiece);
+                loMessage.Write((byte)ServerMessageType.AttachScriptNodePiece);
 
                 loMessage.Write(_uiAssetId);
                 loMessage.Write(_uiNodeId);
@@ -324,7 +321,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage loMessage=Server.CreateMessage(12);
 
-                loMessage.Write((byte)ServerMessageType.AssetDetachScriptNodePiece);
+                loMessage.Write((byte)ServerMessageType.DetachScriptNodePiece);
 
                 loMessage.Write(_uiAssetId);
                 loMessage.Write(_uiNodeId);
@@ -368,7 +365,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage loMessage=Server.CreateMessage(17);
 
-                loMessage.Write((byte)ServerMessageType.AssetSetScriptNodeValue);
+                loMessage.Write((byte)ServerMessageType.SetScriptNodeHoleValue);
 
                 loMessage.Write(_uiAssetId);
                 loMessage.Write(_uiMemberId);
@@ -387,7 +384,7 @@ namespace CraftStudioServer
         {
             switch(_msgType)
             {
-                case ClientMessageType.AssetSetSoundRawData:
+                case ClientMessageType.SetSoundRawData:
                     {
                         ushort luiAssetId;
                         byte[] lrawData;
@@ -426,7 +423,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage loMessage=Server.CreateMessage();
 
-                loMessage.Write((byte)ServerMessageType.AssetSetSoundRawData);
+                loMessage.Write((byte)ServerMessageType.SetSoundRawData);
 
                 loMessage.Write(_uiAssetId);
                 loMessage.Write((uint)_rawData.Length);
@@ -442,7 +439,7 @@ namespace CraftStudioServer
         {
             switch(_msgType)
             {
-                case ClientMessageType.AssetSetFontBaseCharacterSize:
+                case ClientMessageType.SetFontBaseCharacterSize:
                     {
                         ushort luiAssetId;
                         ushort luiWidth;
@@ -462,7 +459,7 @@ namespace CraftStudioServer
                     }
                     break;
 
-                case ClientMessageType.AssetSetFontCharacterOffset:
+                case ClientMessageType.SetFontCharacterOffset:
                     {
                         ushort luiAssetId;
                         uint luiCharacterIndex;
@@ -503,7 +500,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage loMessage=Server.CreateMessage();
 
-                loMessage.Write((byte)ServerMessageType.AssetSetFontBaseCharacterSize);
+                loMessage.Write((byte)ServerMessageType.SetFontBaseCharacterSize);
 
                 loMessage.Write(_uiAssetId);
                 loMessage.Write(_uiWidth);
@@ -532,7 +529,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage loMessage=Server.CreateMessage();
 
-                loMessage.Write((byte)ServerMessageType.AssetSetFontCharacterOffset);
+                loMessage.Write((byte)ServerMessageType.SetFontCharacterOffset);
 
                 loMessage.Write(_uiAssetId);
                 loMessage.Write(_uiCharacterIndex);

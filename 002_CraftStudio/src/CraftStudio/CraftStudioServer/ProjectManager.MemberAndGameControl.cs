@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Lidgren.Network;
 using CraftStudioCommon;
-using CraftStudioCommon.Network;
+using static CraftStudioCommon.Network;
 using CraftStudioMasterCommon;
 using Microsoft.Xna.Framework.Input;
 
@@ -23,7 +23,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msg = Server.CreateMessage();
-            msg.Write((byte)ServerMessageType.GameControlRemove);
+            msg.Write((byte)ServerMessageType.RemoveGameControl);
             msg.Write(_gameControl.Id);
             Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
         }
@@ -39,7 +39,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msg = Server.CreateMessage();
-            msg.Write((byte)ServerMessageType.GameControlReorder);
+            msg.Write((byte)ServerMessageType.ReorderGameControl);
             msg.Write(_gameControl.Id);
             msg.Write(_uiIndex);
             Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -54,7 +54,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msg = Server.CreateMessage();
-            msg.Write((byte)ServerMessageType.GameControlSetName);
+            msg.Write((byte)ServerMessageType.SetGameControlName);
             msg.Write(_gameControl.Id);
             msg.Write(_strName);
             this.Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -68,7 +68,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msg = Server.CreateMessage();
-            msg.Write((byte)ServerMessageType.GameControlSetType);
+            msg.Write((byte)ServerMessageType.SetGameControlType);
             msg.Write(_gameControl.Id);
             msg.Write((byte)_type);
             Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -82,7 +82,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msg = Server.CreateMessage();
-            msg.Write((byte)ServerMessageType.GameControlSetSource);
+            msg.Write((byte)ServerMessageType.SetGameControlSource);
             msg.Write(_gameControl.Id);
             msg.Write((byte)_source);
             Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -99,7 +99,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msg = Server.CreateMessage();
-            msg.Write((byte)ServerMessageType.GameControlSetKey);
+            msg.Write((byte)ServerMessageType.SetGameControlKey);
             msg.Write(_gameControl.Id);
             msg.Write(_bPositive);
             msg.Write((byte)_key);
@@ -117,7 +117,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msg = Server.CreateMessage();
-            msg.Write((byte)ServerMessageType.GameControlSetButtonIndex);
+            msg.Write((byte)ServerMessageType.SetGameControlButtonIndex);
             msg.Write(_gameControl.Id);
             msg.Write(_bPositive);
             msg.Write(_uiButtonIndex);
@@ -132,7 +132,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msg = Server.CreateMessage();
-            msg.Write((byte)ServerMessageType.GameControlSetJoystickIndex);
+            msg.Write((byte)ServerMessageType.SetGameControlJoystickIndex);
             msg.Write(_gameControl.Id);
             msg.Write(_uiJoystickIndex);
             Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -146,7 +146,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msg = Server.CreateMessage();
-            msg.Write((byte)ServerMessageType.GameControlSetJoystickAxisIndex);
+            msg.Write((byte)ServerMessageType.SetGameControlJoystickAxisIndex);
             msg.Write(_gameControl.Id);
             msg.Write(_uiJoystickAxisIndex);
             Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -160,7 +160,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msg = Server.CreateMessage();
-            msg.Write((byte)ServerMessageType.GameControlSetJoystickAxisDeadZone);
+            msg.Write((byte)ServerMessageType.SetGameControlJoystickAxisDeadZone);
             msg.Write(_gameControl.Id);
             msg.Write(_fDeadZone);
             Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -174,7 +174,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msg = Server.CreateMessage();
-            msg.Write((byte)ServerMessageType.GameControlSetAxisSensitivity);
+            msg.Write((byte)ServerMessageType.SetGameControlAxisSensitivity);
             msg.Write(_gameControl.Id);
             msg.Write(_fSensitivity);
             Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -188,7 +188,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msg = Server.CreateMessage();
-            msg.Write((byte)ServerMessageType.GameControlSetAxisGravity);
+            msg.Write((byte)ServerMessageType.SetGameControlAxisGravity);
             msg.Write(_gameControl.Id);
             msg.Write(_fGravity);
             Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -202,7 +202,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msg = Server.CreateMessage();
-            msg.Write((byte)ServerMessageType.GameControlSetAxisSnap);
+            msg.Write((byte)ServerMessageType.SetGameControlAxisSnap);
             msg.Write(_gameControl.Id);
             msg.Write(_bSnap);
             Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -218,7 +218,7 @@ namespace CraftStudioServer
 
             switch (_msgType)
             {
-                case ClientMessageType.ProjectMemberSetRole:
+                case ClientMessageType.SetProjectMemberRole:
                     {
                         ushort uiMemberId;
                         ProjectMember.MemberRole role;
@@ -233,25 +233,25 @@ namespace CraftStudioServer
                         }
 
                         ProjectMember member;
-                        if (Project.MembersById.TryGetValue(uiMemberId, out member) && _client.Member.Role != ProjectMember.MemberRole.Admin)
+                        if (Project.MembersById.TryGetValue(uiMemberId, out member) && _client.Member.Role != ProjectMember.MemberRole.Administrator)
                         {
-                            if (member.Role == ProjectMember.MemberRole.Admin)
+                            if (member.Role == ProjectMember.MemberRole.Administrator)
                                 throw new ProjectManagerException(string.Format("User \"{0}\" ({1}) is not allowed to change the role of \"{2}\" (Administrator)", 
                                     _client.Member.Username, _client.Member.Role, member.Username));
-                            else if (role == ProjectMember.MemberRole.Admin)
+                            else if (role == ProjectMember.MemberRole.Administrator)
                                 throw new ProjectManagerException(string.Format("User \"{0}\" ({1}) cannot make \"{2}\" ({3}) an administrator", 
                                     _client.Member.Username, _client.Member.Role, member.Username, member.Role));
                         }
 
-                        if (member != null && member.Role == ProjectMember.MemberRole.Admin && role != ProjectMember.MemberRole.Admin)
-                            if (Project.MembersById.Values.Where(x => x.Role == ProjectMember.MemberRole.Admin).Count() == 1)
+                        if (member != null && member.Role == ProjectMember.MemberRole.Administrator && role != ProjectMember.MemberRole.Administrator)
+                            if (Project.MembersById.Values.Where(x => x.Role == ProjectMember.MemberRole.Administrator).Count() == 1)
                                 throw new ProjectManagerException(string.Format("User \"{0}\" cannot be demoted as they are the last administrator", _client.Member.Username));
 
                         SetProjectMemberRole(uiMemberId, role);
                     }
                     return;
 
-                case ClientMessageType.ProjectMemberWhitelist:
+                case ClientMessageType.WhitelistProjectMember:
                     {
                         ushort uiMemberId;
                         try
@@ -268,7 +268,7 @@ namespace CraftStudioServer
 
                     return;
 
-                case ClientMessageType.ProjectMemberRemove:
+                case ClientMessageType.RemoveProjectMember:
                     {
                         ushort uiMemberId;
                         try
@@ -281,12 +281,12 @@ namespace CraftStudioServer
                         }
 
                         ProjectMember member;
-                        if (Project.MembersById.TryGetValue(uiMemberId, out member) && member.Role == ProjectMember.MemberRole.Admin)
+                        if (Project.MembersById.TryGetValue(uiMemberId, out member) && member.Role == ProjectMember.MemberRole.Administrator)
                         {
-                            if (_client.Member.Role != ProjectMember.MemberRole.Admin)
+                            if (_client.Member.Role != ProjectMember.MemberRole.Administrator)
                                 throw new ProjectManagerException(string.Format("User \"{0}\" ({1}) is not allowed to remove \"{2}\" (Administrator)", 
                                     _client.Member.Username, _client.Member.Role, member.Username));
-                            else if (Project.MembersById.Values.Where(x => x.Role == ProjectMember.MemberRole.Admin).Count() == 1)
+                            else if (Project.MembersById.Values.Where(x => x.Role == ProjectMember.MemberRole.Administrator).Count() == 1)
                                 throw new ProjectManagerException(string.Format("User \"{0}\" cannot be removed as they are the last administrator", _client.Member.Username));
                         }
 
@@ -295,7 +295,7 @@ namespace CraftStudioServer
 
                     return;
 
-                case ClientMessageType.ProjectMemberBlacklist:
+                case ClientMessageType.BlacklistProjectMember:
                     {
                         ushort uiMemberId;
                         try
@@ -308,12 +308,12 @@ namespace CraftStudioServer
                         }
 
                         ProjectMember member;
-                        if (Project.MembersById.TryGetValue(uiMemberId, out member) && member.Role == ProjectMember.MemberRole.Admin)
+                        if (Project.MembersById.TryGetValue(uiMemberId, out member) && member.Role == ProjectMember.MemberRole.Administrator)
                         {
-                            if (_client.Member.Role != ProjectMember.MemberRole.Admin)
+                            if (_client.Member.Role != ProjectMember.MemberRole.Administrator)
                                 throw new ProjectManagerException(string.Format("User \"{0}\" ({1}) is not allowed to blacklist \"{2}\" (Administrator)", 
                                     _client.Member.Username, _client.Member.Role, member.Username));
-                            else if (Project.MembersById.Values.Where(x => x.Role == ProjectMember.MemberRole.Admin).Count() == 1)
+                            else if (Project.MembersById.Values.Where(x => x.Role == ProjectMember.MemberRole.Administrator).Count() == 1)
                                 throw new ProjectManagerException(string.Format("User \"{0}\" cannot be blacklisted as they are the last administrator", _client.Member.Username));
                         }
 
@@ -338,7 +338,7 @@ namespace CraftStudioServer
                 throw new ProjectManagerException("Maximum member count has been reached. Can't add new project member to project.");
             }
 
-            ProjectMember member = new ProjectMember(uiMemberId, _strUsername, _accountType, _role, ProjectMember.MemberPresence.NotConnected);
+            ProjectMember member = new ProjectMember(uiMemberId, _strUsername, _accountType, _role, ProjectMember.MemberPresence.Offline);
 
             // Update local cache
             this.Project.MembersById[member.Id] = member;
@@ -349,7 +349,7 @@ namespace CraftStudioServer
                 return member;
 
             NetOutgoingMessage msgNew = Server.CreateMessage();
-            msgNew.Write((byte)ServerMessageType.ProjectMemberAdd);
+            msgNew.Write((byte)ServerMessageType.AddMember);
             member.Serialize(msgNew, false);
             Server.SendMessage(msgNew, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
 
@@ -372,7 +372,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msgNew = Server.CreateMessage();
-            msgNew.Write((byte)ServerMessageType.ProjectMemberRemove);
+            msgNew.Write((byte)ServerMessageType.RemoveMember);
             msgNew.Write(_uiMemberId);
             Server.SendMessage(msgNew, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
         }
@@ -386,7 +386,7 @@ namespace CraftStudioServer
                 client.Connection.Disconnect("You have been removed from this project");
                 maClientsByMemberId.Remove(_uiMemberId);
                 mlClients.Remove(client);
-                SetProjectMemberPresence(client.Member, ProjectMember.MemberPresence.NotConnected);
+                SetProjectMemberPresence(client.Member, ProjectMember.MemberPresence.Offline);
                 client.Member = null;
             }
         }
@@ -396,7 +396,7 @@ namespace CraftStudioServer
             if (Project.MembersByName.ContainsKey(_strUsername))
                 return null;
 
-            return AddProjectMember(_strUsername, _accountType, ProjectMember.MemberRole.Inactive);
+            return AddProjectMember(_strUsername, _accountType, ProjectMember.MemberRole.RequestPendingApproval);
         }
 
         private void SetProjectMemberPresence(ProjectMember _member, ProjectMember.MemberPresence _presence)
@@ -408,7 +408,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msgNew = Server.CreateMessage();
-            msgNew.Write((byte)ServerMessageType.ProjectMemberSetPresence);
+            msgNew.Write((byte)ServerMessageType.SetMemberPresence);
             msgNew.Write(_member.Id);
             msgNew.Write((byte)_member.Presence);
             Server.SendMessage(msgNew, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -423,7 +423,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msgNew = Server.CreateMessage();
-            msgNew.Write((byte)ServerMessageType.ProjectMemberSetAccountType);
+            msgNew.Write((byte)ServerMessageType.SetMemberAccountType);
             msgNew.Write(_member.Id);
             msgNew.Write((byte)_member.AccountType);
             Server.SendMessage(msgNew, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -451,7 +451,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msgNew = Server.CreateMessage();
-            msgNew.Write((byte)ServerMessageType.ProjectMemberSetRole);
+            msgNew.Write((byte)ServerMessageType.SetMemberRole);
             msgNew.Write(member.Id);
             msgNew.Write((byte)member.Role);
             Server.SendMessage(msgNew, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -465,7 +465,7 @@ namespace CraftStudioServer
 
             switch (member.Role)
             {
-                case ProjectMember.MemberRole.Inactive:
+                case ProjectMember.MemberRole.RequestPendingApproval:
                 case ProjectMember.MemberRole.Blacklisted:
                     member.Role = Project.DefaultMemberRole;
 
@@ -474,7 +474,7 @@ namespace CraftStudioServer
                         return;
 
                     NetOutgoingMessage msgNew = Server.CreateMessage();
-                    msgNew.Write((byte)ServerMessageType.ProjectMemberSetRole);
+                    msgNew.Write((byte)ServerMessageType.SetMemberRole);
                     msgNew.Write(member.Id);
                     msgNew.Write((byte)member.Role);
                     Server.SendMessage(msgNew, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -501,7 +501,7 @@ namespace CraftStudioServer
                 return;
 
             NetOutgoingMessage msgNew = Server.CreateMessage();
-            msgNew.Write((byte)ServerMessageType.ProjectMemberSetRole);
+            msgNew.Write((byte)ServerMessageType.SetMemberRole);
             msgNew.Write(member.Id);
             msgNew.Write((byte)member.Role);
             Server.SendMessage(msgNew, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -534,14 +534,14 @@ namespace CraftStudioServer
                 List<NetConnection> lConnections;
                 switch (room)
                 {
-                    case MessageRoomType.Server:
+                    case MessageRoomType.Global:
                         lConnections = mlConnections;
                         break;
-                    case MessageRoomType.AssetChannel:
+                    case MessageRoomType.Asset:
                         maAssetChannels.TryGetValue(uiId, out lConnections);
                         break;
-                    case MessageRoomType.ModChat:
-                        if (_client.Member.Role != ProjectMember.MemberRole.Moderator && _client.Member.Role != ProjectMember.MemberRole.Admin)
+                    case MessageRoomType.Moderator:
+                        if (_client.Member.Role != ProjectMember.MemberRole.Moderator && _client.Member.Role != ProjectMember.MemberRole.Administrator)
                             throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", _client.Member.Username));
                         lConnections = mlModeratorRoomSubscribers;
                         break;

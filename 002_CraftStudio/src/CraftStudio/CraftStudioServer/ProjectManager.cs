@@ -106,7 +106,7 @@ namespace CraftStudioServer
 
         private void SetNodeName(ushort _uiAssetId, ushort _uiNodeId, string _strNewName)
         {
-            ProjectManager.EnsureValidAssetNodeName(_strNewName);
+            EnsureValidAssetNodeName(_strNewName);
             Model model;
             Scene scene;
             if (this.TryGetAsset<Model>(_uiAssetId, out model))
@@ -421,7 +421,7 @@ namespace CraftStudioServer
                 throw new ProjectManagerException("No such document: " + _uiAssetId);
             }
             OTInstance oTInstance = this.mOTInstances[_uiAssetId];
-            DocTransform state = ProjectManager.ApplyDocumentMutation(document, oTInstance, _uiMemberId, _transform);
+            DocTransform state = ApplyDocumentMutation(document, oTInstance, _uiMemberId, _transform);
             List<NetConnection> list2;
             if (this.maAssetChannels.TryGetValue(_uiAssetId, out list2) && list2.Count > 0)
             {
@@ -437,7 +437,7 @@ namespace CraftStudioServer
 
         private void MutateWhiteboard(ushort _uiMemberId, DocTransform _transform)
         {
-            DocTransform docTransform = ProjectManager.ApplyDocumentMutation(this.mWhiteboard, this.mWhiteboardInstance, _uiMemberId, _transform);
+            DocTransform docTransform = ApplyDocumentMutation(this.mWhiteboard, this.mWhiteboardInstance, _uiMemberId, _transform);
             if (this.mlConnections.Count > 0)
             {
                 NetOutgoingMessage netOutgoingMessage = this.Server.CreateMessage();

@@ -1,14 +1,10 @@
 using CraftStudioCommon;
-using CraftStudioCommon.Interfaces;
-using CraftStudioCommon.OT;
+using static CraftStudioCommon.Network;
 using CraftStudioCommon.ProjectData;
-using CraftStudioCommon.ServerClient;
-using CraftStudioCommon.Tiles;
 using Ionic.Zip;
 using Lidgren.Network;
 using Lidgren.Network.Xna;
 using Microsoft.Xna.Framework;
-using NuclearOT.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
@@ -68,7 +64,7 @@ namespace CraftStudioServer
             if (mlConnections.Count > 0)
             {
                 NetOutgoingMessage msg = Server.CreateMessage();
-                msg.Write((byte)NetMessageType.DeleteProjectEntry);
+                msg.Write((byte)ServerMessageType.DeleteProjectEntry);
                 msg.Write(_uiEntryId);
                 Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
             }
@@ -93,7 +89,7 @@ namespace CraftStudioServer
                             if (maAssetChannels.TryGetValue(model.Id, out clients) && clients.Count > 0)
                             {
                                 NetOutgoingMessage msg = Server.CreateMessage();
-                                msg.Write((byte)NetMessageType.RemoveModelAnimationReference);
+                                msg.Write((byte)ServerMessageType.RemoveAnimationFromModel);
                                 msg.Write(model.Id);
                                 msg.Write(assetEntry.Id);
                                 Server.SendMessage(msg, clients, NetDeliveryMethod.ReliableOrdered, 0);
@@ -126,7 +122,7 @@ namespace CraftStudioServer
             if (mlConnections.Count > 0)
             {
                 NetOutgoingMessage msg = Server.CreateMessage();
-                msg.Write((byte)NetMessageType.SetProjectEntryName);
+                msg.Write((byte)ServerMessageType.SetProjectEntryName);
                 msg.Write(entry.Id);
                 msg.Write(entry.Name);
                 Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -190,7 +186,7 @@ namespace CraftStudioServer
             if (mlConnections.Count > 0)
             {
                 NetOutgoingMessage msg = Server.CreateMessage();
-                msg.Write((byte)NetMessageType.SetProjectEntryParentFolder);
+                msg.Write((byte)ServerMessageType.SetProjectEntryParent);
                 msg.Write(_uiEntryId);
                 msg.Write(_uiParentFolderId);
                 msg.Write(_uiInsertIndex);
@@ -206,7 +202,7 @@ namespace CraftStudioServer
             if (mlConnections.Count > 0)
             {
                 NetOutgoingMessage msg = Server.CreateMessage();
-                msg.Write((byte)NetMessageType.SetProjectEntryLock);
+                msg.Write((byte)ServerMessageType.SetProjectEntryLock);
                 msg.Write(_uiEntryId);
                 msg.Write(_bIsLocked);
                 Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -257,7 +253,7 @@ namespace CraftStudioServer
                 {
                     // Notify everyone of parent folder change
                     NetOutgoingMessage msg = Server.CreateMessage();
-                    msg.Write((byte)NetMessageType.SetProjectEntryParentFolder);
+                    msg.Write((byte)ServerMessageType.SetProjectEntryParent);
                     msg.Write(entry.Id);
                     msg.Write(entry.ParentId);
                     msg.Write((ushort)Project.RootEntriesByType[entry.Type].Count);
@@ -273,7 +269,7 @@ namespace CraftStudioServer
             if (mlConnections.Count > 0)
             {
                 NetOutgoingMessage msg = Server.CreateMessage();
-                msg.Write((byte)NetMessageType.UntrashAsset);
+                msg.Write((byte)ServerMessageType.UntrashAsset);
                 msg.Write(_uiAssetId);
                 Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
             }
@@ -382,7 +378,7 @@ namespace CraftStudioServer
             if (mlConnections.Count > 0)
             {
                 NetOutgoingMessage msg = Server.CreateMessage();
-                msg.Write((byte)NetMessageType.NewProjectEntry);
+                msg.Write((byte)ServerMessageType.CreateProjectEntry);
                 newAssetEntry.Serialize(msg, false);
                 Server.SendMessage(msg, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
             }
@@ -434,7 +430,7 @@ namespace CraftStudioServer
             if (mlConnections.Count > 0)
             {
                 NetOutgoingMessage msg = Server.CreateMessage();
-                msg.Write((byte)NetMessageType.CreateAssetRevision);
+                msg.Write((byte)ServerMessageType.CreateAssetRevision);
                 msg.Write(_uiAssetId);
                 msg.Write(uiRevisionId);
                 msg.Write(_strRevisionName);
@@ -479,7 +475,7 @@ namespace CraftStudioServer
             if (maAssetChannels.TryGetValue(_uiAssetId, out clients) && clients.Count > 0)
             {
                 NetOutgoingMessage msg = Server.CreateMessage();
-                msg.Write((byte)NetMessageType.RevertAssetRevision);
+                msg.Write((byte)ServerMessageType.RestoreAssetRevision);
                 msg.Write(_uiAssetId);
                 msg.Write(_uiRevisionId);
                 Server.SendMessage(msg, clients, NetDeliveryMethod.ReliableOrdered, 0);
@@ -523,7 +519,7 @@ namespace CraftStudioServer
             {
                 // Send this change to all clients associated with given model
                 NetOutgoingMessage msg = Server.CreateMessage();
-                msg.Write((byte)NetMessageType.CreateNode);
+                msg.Write((byte)ServerMessageType.CreateNode);
                 msg.Write(_uiAssetId);                   // Model asset id to create node on
                 msg.Write(_uiParentNodeId);            // parent node id
                 msg.Write(_strNodeName);                 // node name
@@ -561,7 +557,7 @@ namespace CraftStudioServer
             {
                 // Send this change to all clients associated with given model
                 NetOutgoingMessage msg = Server.CreateMessage();
-                msg.Write((byte)NetMessageType.DuplicateModelNode);
+                msg.Write((byte)ServerMessageType.DuplicateModelNode);
                 msg.Write(_uiAssetId);                   // Model asset id to duplicate node on
                 msg.Write(uiNewNodeId);                 // duplicate node id
                 msg.Write(_uiNodeToDuplicateId);       // node to duplicate id
@@ -606,7 +602,7 @@ namespace CraftStudioServer
             {
                 // Send this change to all clients associated with given scene
                 NetOutgoingMessage msg = Server.CreateMessage();
-                msg.Write((byte)NetMessageType.DuplicateSceneNode);
+                msg.Write((byte)ServerMessageType.DuplicateSceneNode);
                 msg.Write(_uiAssetId);                   // Scene asset id to duplicate node on
                 msg.Write(uiNewNodeId);                 // duplicate node id
                 msg.Write(_uiNodeToDuplicateId);       // node to duplicate id

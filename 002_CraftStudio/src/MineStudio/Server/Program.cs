@@ -7,7 +7,7 @@ using System.Net;
 using System.Reflection;
 using System.Diagnostics;
 using System.Drawing;
-using NDesk.Options;
+using Mono.Options;
 
 namespace CraftStudioServer
 {

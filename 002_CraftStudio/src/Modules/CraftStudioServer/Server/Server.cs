@@ -7,7 +7,7 @@ using System.Reflection;
 using System.Text;
 using CraftStudioCommon;
 using Lidgren.Network;
-using CraftStudioCommon.Network;
+using static CraftStudioCommon.Network;
 using CraftStudioMasterCommon;
 using Ionic.Zip;
 
@@ -313,7 +313,7 @@ namespace CraftStudioServer
 
 								// Tell the client his server admin status
 								NetOutgoingMessage msgAuth = CreateMessage();
-								msgAuth.Write((byte)ServerMessageType.AuthenticationResult);
+								msgAuth.Write((byte)ServerMessageType.AuthenticationSuccessful);
 								msgAuth.Write((byte)(bIsServerAdmin ? 1 : 0));
 								message.SenderConnection.SendMessage(msgAuth, NetDeliveryMethod.ReliableOrdered, 0);
 							}
@@ -347,7 +347,7 @@ namespace CraftStudioServer
 								// Process the message as a server message
 								switch (clientMessageType)
 								{
-									case ClientMessageType.ProjectListRequest:
+									case ClientMessageType.QueryProjectList:
 										if (clientManager.ActiveProjectManager != null)
 										{
 											Console.WriteLine(DateTime.Now + " - Client " + clientManager.Connection.RemoteEndPoint.Address +
@@ -359,10 +359,10 @@ namespace CraftStudioServer
 											SendProjectList(message.SenderConnection, clientManager.Username);
 										}
 										break;
-									case ClientMessageType.TemplateListRequest:
+									case ClientMessageType.GetTemplateList:
 										SendTemplateList(message.SenderConnection);
 										break;
-									case ClientMessageType.ProjectCreationRequest:
+									case ClientMessageType.CreateProject:
 										if (!clientManager.IsServerAdministrator)
 										{
 											Console.WriteLine(DateTime.Now + " - User " + clientManager.Username + " has tried to create a project but isn't a server administrator");
@@ -398,14 +398,14 @@ namespace CraftStudioServer
 											{
 												// Send the response to the client so it can actually create a GUID
 												NetOutgoingMessage msgResult = CreateMessage();
-												msgResult.Write((byte)ServerMessageType.ProjectCreationResult);
+												msgResult.Write((byte)ServerMessageType.ProjectCreatedTicket);
 												msgResult.Write(clientSideId);
 												msgResult.Write(guid.ToByteArray());
 												message.SenderConnection.SendMessage(msgResult, NetDeliveryMethod.ReliableOrdered, 0);
 											}
 										}
 										break;
-									case ClientMessageType.ProjectDeletionRequest:
+									case ClientMessageType.DeleteProject:
 										if (!clientManager.IsServerAdministrator)
 										{
 											Console.WriteLine(DateTime.Now + " - User " + clientManager.Username + " has tried to delete a project but isn't a server administrator");
@@ -424,7 +424,7 @@ namespace CraftStudioServer
 											DeleteProject(projectGuid);
 										}
 										break;
-									case ClientMessageType.ProjectLoadRequest:
+									case ClientMessageType.LoadProjects:
 										if (!clientManager.IsServerAdministrator)
 										{
 											Console.WriteLine(DateTime.Now + " - User " + clientManager.Username + " has tried to scan for new projects to loa dbut isn't a server administrator");
@@ -434,7 +434,7 @@ namespace CraftStudioServer
 											LoadProjects();
 										}
 										break;
-									case ClientMessageType.ProjectConnectionRequest:
+									case ClientMessageType.OpenProject:
 										if (clientManager.ActiveProjectManager != null)
 										{
 											Console.WriteLine(DateTime.Now + " - Client " + clientManager.Connection.RemoteEndPoint.Address +
@@ -468,7 +468,7 @@ namespace CraftStudioServer
 											}
 										}
 										break;
-									case ClientMessageType.ProjectMembershipRequest:
+									case ClientMessageType.RequestProjectMembership:
 										if (clientManager.ActiveProjectManager != null)
 										{
 											Console.WriteLine(DateTime.Now + " - Client " + clientManager.Connection.RemoteEndPoint.Address +
@@ -496,7 +496,7 @@ namespace CraftStudioServer
 
 												// Send the result to the client
 												NetOutgoingMessage msgResult = CreateMessage();
-												msgResult.Write((byte)ServerMessageType.ProjectMembershipResult);
+												msgResult.Write((byte)ServerMessageType.ProjectMembershipRequestAdded);
 												msgResult.Write(clientSideId);
 												msgResult.Write(projectGuid.ToByteArray());
 												message.SenderConnection.SendMessage(msgResult, NetDeliveryMethod.ReliableOrdered, 0);
@@ -536,10 +536,10 @@ namespace CraftStudioServer
 							{
 								switch (serverManagerMessageType)
 								{
-									case CraftStudioCommon.Network.ServerManagerMessageType.Shutdown:
+									case CraftStudioCommon.Network.ServerManagerMessageType.StopServer:
 										Shutdown("Server shutting down");
 										break;
-									case CraftStudioCommon.Network.ServerManagerMessageType.SaveProjects:
+									case CraftStudioCommon.Network.ServerManagerMessageType.SaveAllProjects:
 										SaveAllProjects();
 										break;
 								}
@@ -652,7 +652,7 @@ namespace CraftStudioServer
 			}
 
 			NetOutgoingMessage message = mMasterClient.CreateMessage(1024);
-			message.Write((byte)ClientMessageType.AdvertisingRequest);
+			message.Write((byte)MasterClientMessageType.AdvertisingRequest);
 
 			// Send server information
 			message.Write(MasterProtocolVersion);
@@ -746,7 +746,7 @@ namespace CraftStudioServer
 			if (mlProjectListConnections.Count > 0)
 			{
 				NetOutgoingMessage projectListMessage = CreateMessage();
-				projectListMessage.Write((byte)ServerMessageType.ProjectListProjectAdditionOrUpdate);
+				projectListMessage.Write((byte)ServerMessageType.CreateProject);
 				projectListMessage.Write(project.GUID.ToByteArray());
 				projectListMessage.Write((byte)project.Type);
 				projectListMessage.Write(project.Name);
@@ -794,7 +794,7 @@ namespace CraftStudioServer
 			if (mlProjectListConnections.Count > 0)
 			{
 				NetOutgoingMessage projectListMessage = CreateMessage();
-				projectListMessage.Write((byte)ServerMessageType.ProjectListProjectDeletion);
+				projectListMessage.Write((byte)ServerMessageType.DeleteProject);
 				projectListMessage.Write(_guid.ToByteArray());
 
 				SendMessage(projectListMessage, mlProjectListConnections, NetDeliveryMethod.ReliableOrdered, 0);
@@ -807,16 +807,16 @@ namespace CraftStudioServer
 			ProjectMember projectMember;
 			foreach (ProjectManager projectManager in ProjectManagers.Values)
 			{
-				if (projectManager.Project.MembershipPolicy != Project.ProjectMembershipPolicy.RestrictedAccess ||
+				if (projectManager.Project.MembershipPolicy != Project.ProjectMembershipPolicy.Closed ||
 				   (projectManager.Project.MembersByName.TryGetValue(_strUsername, out projectMember) &&
-					projectMember.Role != ProjectMember.MemberRole.Banned && projectMember.Role != ProjectMember.MemberRole.Pending))
+					projectMember.Role != ProjectMember.MemberRole.Blacklisted && projectMember.Role != ProjectMember.MemberRole.RequestPendingApproval))
 				{
 					lProjects.Add(projectManager.Project);
 				}
 			}
 
 			NetOutgoingMessage message = CreateMessage(2 + 149 * lProjects.Count); // The size may increase; this is just the initial allocation although already practically exact
-			message.Write((byte)ServerMessageType.ProjectListAddProjects);
+			message.Write((byte)ServerMessageType.ProjectList);
 			message.Write((byte)lProjects.Count);
 			foreach (Project project in lProjects)
 			{
@@ -834,7 +834,7 @@ namespace CraftStudioServer
 		private void SendTemplateList(NetConnection _connection)
 		{
 			NetOutgoingMessage message = CreateMessage(1 + 64 * mlTemplateNames.Count); // The size may increase; this is just the initial allocation although already practically exact
-			message.Write((byte)ServerMessageType.TemplateListAvailableTemplates);
+			message.Write((byte)ServerMessageType.TemplateList);
 			message.Write((byte)mlTemplateNames.Count);
 			foreach (string strTemplateName in mlTemplateNames)
 			{
