@@ -13,6 +13,11 @@ namespace Lidgren.Network.Xna
 			_message.Write(_vector.Z);
 		}
 
+		public static Vector3 ReadVector3(this NetBuffer _message)
+		{
+			return new Vector3(_message.ReadSingle(), _message.ReadSingle(), _message.ReadSingle());
+		}
+
 		public static void Write(this NetBuffer _message, Point _point)
 		{
 			_message.Write(_point.X);

@@ -60,6 +60,8 @@ namespace CraftStudio.Tests
             {
                 if (value is Guid) msg.Write(((Guid)value).ToByteArray());
                 else if (value is Vector3) { Vector3 v = (Vector3)value; msg.Write(v.X); msg.Write(v.Y); msg.Write(v.Z); }
+                else if (value is Quaternion) CraftStudioCommon.Serialization.XNAExtensions.Write(msg, (Quaternion)value);
+                else if (value is Point) { msg.Write(((Point)value).X); msg.Write(((Point)value).Y); }
                 else msg.Write((dynamic)value);
             }
             mClient.SendMessage(msg, NetDeliveryMethod.ReliableOrdered);

@@ -367,6 +367,25 @@ namespace CraftStudioServer {
                     }
                     break;
 
+                case ClientMessageType.UpdateAssetSubscriberCaret:
+                    {
+                        UInt16 uiAssetId;
+                        int iStateIndex;
+                        int iCaretStart;
+                        int iCaretEnd;
+                        try {
+                            uiAssetId = _msg.ReadUInt16();
+                            iStateIndex = _msg.ReadInt32();
+                            iCaretStart = _msg.ReadInt32();
+                            iCaretEnd = _msg.ReadInt32();
+                        } catch {
+                            throw new ProjectManagerException("Invalid message");
+                        }
+
+                        UpdateAssetSubscriberCaret(uiAssetId, _client.Member.Id, iStateIndex, iCaretStart, iCaretEnd);
+                    }
+                    break;
+
                 default:
                     throw new ProjectManagerException("HandleScriptMessage: Invalid message routing");
             }

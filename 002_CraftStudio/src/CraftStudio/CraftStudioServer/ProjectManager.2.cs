@@ -482,7 +482,7 @@ namespace CraftStudioServer
                     break;
 
                 default:
-                    throw new ProjectManagerException("HandleSoundMessage: Invalid message routing");
+                    throw new ProjectManagerException("HandleFontMessage: Invalid message routing");
             }
         }
 

@@ -4,7 +4,7 @@ namespace CraftStudioCommon.ProjectData
 {
 	public partial class ScriptNodeData
 	{
-		public static Dictionary<ScriptNodeType, ScriptNodeTypeInfo> sNodeTypeInfos;
+		public static Dictionary<ScriptNodeType, ScriptNodeTypeInfo> sNodeTypeInfos = CreateNodeTypeInfos();
 
 		public ScriptNodeType NodeType { get; private set; }
 
