@@ -65,10 +65,11 @@ namespace CraftStudio.Tests
             return uiId;
         }
 
-        static void Subscribe(TestClient _client, ushort _uiAssetId)
+        void Subscribe(TestClient _client, ushort _uiAssetId)
         {
             _client.Send(ClientMessageType.SubscribeToRoom, (byte)MessageRoomType.Asset, _uiAssetId);
-            _client.Expect(ServerMessageType.RoomAddSubscriber);
+            ushort uiMemberId = Project.MembersByName[_client.Username].Id;
+            _client.Wait(m => m.MessageType == NetIncomingMessageType.Data && m.ReadByte() == (byte)ServerMessageType.RoomAddSubscriber && m.ReadBytes(3) != null && m.ReadUInt16() == uiMemberId);
         }
 
         static object[] Concat(object[] _a, object[] _b)
@@ -252,16 +253,18 @@ namespace CraftStudio.Tests
 
             ushort uiDoc = OpenAsset(mAlice, "Notes", ProjectEntryType.Document);
             Subscribe(bob, uiDoc);
+            // Both edit the first state; the server applies alice's first and rebases bob's over it
             mAlice.Send(ClientMessageType.MutateDocument, Concat(new object[] { uiDoc }, Transform(0, 0, 3, "ab")));
-            bob.Send(ClientMessageType.MutateDocument, Concat(new object[] { uiDoc }, Transform(0, uiBobId, 3, "XY")));
             bob.Expect(ServerMessageType.MutateDocument);
+            bob.Send(ClientMessageType.MutateDocument, Concat(new object[] { uiDoc }, Transform(0, uiBobId, 3, "XY")));
             bob.Expect(ServerMessageType.MutateDocument);
             Assert.Equal("\0p\u0001abXY", AssetOf<Document>(uiDoc).Content);
 
-            bob.Send(ClientMessageType.UpdateAssetSubscriberCaret, uiDoc, 1, 4, 4, 0, 0);
+            // bob's caret at the end of the state after alice's edit moves over his own insert
+            bob.Send(ClientMessageType.UpdateAssetSubscriberCaret, uiDoc, 1, 5, 5, 0, 0);
             NetIncomingMessage caret = mAlice.Expect(ServerMessageType.UpdateAssetSubscriberCaret);
             caret.ReadBytes(4);
-            Assert.Equal(6, caret.ReadInt32());
+            Assert.Equal(7, caret.ReadInt32());
 
             Restart();
             Assert.Equal("\0p\u0001abXY", AssetOf<Document>(uiDoc).Content);
@@ -360,6 +363,93 @@ namespace CraftStudio.Tests
 
             Restart();
             Assert.Equal(12, AssetOf<Font>(uiFont).BaseCharacterHeight);
+        }
+        [Fact]
+        public void ModelBlockIsResizedAndItsTextureIsPainted()
+        {
+            OpenProject();
+            ushort uiModel = OpenAsset(mAlice, "Crate", ProjectEntryType.Model);
+            mAlice.Send(ClientMessageType.CreateNode, (ushort)4, uiModel, ushort.MaxValue, "Box", Vector3.Zero);
+            mAlice.Expect(ServerMessageType.NodeCreatedTicket);
+            mAlice.Send(ClientMessageType.SetModelBlockSize, uiModel, (ushort)0, new IntVector3(8, 4, 2));
+            NetIncomingMessage msg = mAlice.Expect(ServerMessageType.SetModelBlockSize);
+            msg.ReadBytes(4);
+            Assert.Equal(8, msg.ReadInt32());
+            mAlice.Send(ClientMessageType.SetTexelRect, uiModel, (ushort)2, (ushort)3, (ushort)2, (ushort)2, System.Drawing.Color.Blue.ToArgb());
+            mAlice.Expect(ServerMessageType.SetTexelRect);
+
+            Restart();
+            Model model = AssetOf<Model>(uiModel);
+            Assert.Equal(new IntVector3(8, 4, 2), model.NodeTree.NodesById[0].Size);
+            Assert.Equal(new Point(16 + 8 + 2, 16), model.NodeTree.NodesById[0].UVQuadOffsets[1]);
+            Assert.Equal(System.Drawing.Color.Blue.ToArgb(), model.Texture.Image.GetPixel(3, 4).ToArgb());
+            Assert.Equal(System.Drawing.Color.White.ToArgb(), model.Texture.Image.GetPixel(4, 4).ToArgb());
+        }
+
+        [Fact]
+        public void TextureSizeThatIsNotAPowerOfTwoIsRefused()
+        {
+            OpenProject();
+            ushort uiTileSet = OpenAsset(mAlice, "Ground", ProjectEntryType.TileSet, (ushort)16);
+            mAlice.Send(ClientMessageType.SetTextureSize, uiTileSet, (ushort)100, (ushort)128);
+            mAlice.ExpectNone(ServerMessageType.SetTextureSize);
+            Assert.Equal(256, AssetOf<TileSet>(uiTileSet).Texture.Image.Width);
+        }
+
+        [Fact]
+        public void AnimationKeyFrameIsSetThenMoved()
+        {
+            OpenProject();
+            ushort uiAnimation = OpenAsset(mAlice, "Walk", ProjectEntryType.ModelAnimation);
+            mAlice.Send(ClientMessageType.SetModelAnimationNodeKeyFrame, uiAnimation, "Leg", (ushort)5, (byte)TransformMode.Position, new Vector3(0, 1, 0));
+            mAlice.Expect(ServerMessageType.SetModelAnimationNodeKeyFrame);
+            mAlice.Send(ClientMessageType.MoveModelAnimationNodeKeyFrame, uiAnimation, "Leg", (byte)TransformMode.Position, (ushort)5, (ushort)12);
+            mAlice.Expect(ServerMessageType.MoveModelAnimationNodeKeyFrame);
+
+            Restart();
+            ModelNodeAnimation leg = AssetOf<ModelAnimation>(uiAnimation).NodeAnimationByNodeNames["Leg"];
+            Assert.False(leg.PositionKeyFrames.ContainsKey(5));
+            Assert.Equal(new Vector3(0, 1, 0), leg.PositionKeyFrames[12].Delta);
+        }
+
+        [Fact]
+        public void TileSetTileSizeAndBlockTypeShapeAreSet()
+        {
+            OpenProject();
+            ushort uiTileSet = OpenAsset(mAlice, "Ground", ProjectEntryType.TileSet, (ushort)16);
+            mAlice.Send(ClientMessageType.SetTileSetTileSize, uiTileSet, (ushort)32);
+            mAlice.Expect(ServerMessageType.SetTileSetTileSize);
+            mAlice.Send(ClientMessageType.SetBlockTypeShape, uiTileSet, (byte)1, (byte)BlockShape.Stairs);
+            mAlice.Expect(ServerMessageType.SetBlockTypeShape);
+
+            Restart();
+            TileSet tileSet = AssetOf<TileSet>(uiTileSet);
+            Assert.Equal(32, tileSet.TileSize);
+            Assert.Equal(BlockShape.Stairs, tileSet.BlockTypes[1].Shape);
+            Assert.Equal(10, tileSet.BlockTypes[1].UVQuadOffsets.Length);
+        }
+
+        [Fact]
+        public void MapBlocksArePlacedAndStreamedInTheirChunk()
+        {
+            OpenProject();
+            ushort uiTileSet = CreateEntry("Ground", ProjectEntryType.TileSet, false, ushort.MaxValue, (ushort)16);
+            ushort uiMap = OpenAsset(mAlice, "World", ProjectEntryType.Map, ushort.MaxValue);
+            mAlice.Send(ClientMessageType.SetMapTileSetId, uiMap, uiTileSet);
+            mAlice.Expect(ServerMessageType.SetMapTileSetId);
+            mAlice.Send(ClientMessageType.SetMapBlockCuboidAt, uiMap, new IntVector3(40, 2, 2), new IntVector3(41, 2, 2), (byte)7, (byte)BlockOrientation.East);
+            mAlice.Expect(ServerMessageType.SetMapBlockCuboidAt);
+
+            Restart();
+            Join(mAlice = LoggedIn("alice"));
+            mAlice.Send(ClientMessageType.CreateMapStreamingChannel, (ushort)3, uiMap, ushort.MaxValue, new IntVector3(1, 0, 0), new IntVector3(0, 0, 0));
+            NetIncomingMessage msg = mAlice.Expect(ServerMessageType.MapStreamingChannelData);
+            Assert.Equal(3, msg.ReadUInt16());
+            Assert.Equal(new IntVector3(1, 0, 0), new IntVector3(msg.ReadInt32(), msg.ReadInt32(), msg.ReadInt32()));
+            MapChunk chunk = new MapChunk(false);
+            chunk.SetupFromCompressedData(msg.ReadBytes((int)msg.ReadUInt32()), MapChunks.CurrentChunkFormatVersion);
+            Assert.Equal(7, chunk.GetBlockIDAt(new IntVector3(9, 2, 2)));
+            Assert.Equal(uiTileSet, AssetOf<Map>(uiMap).TileSetId);
         }
     }
 }

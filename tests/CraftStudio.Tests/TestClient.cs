@@ -27,7 +27,7 @@ namespace CraftStudio.Tests
             mClient.Start();
         }
 
-        public NetConnectionStatus Status { get { return mClient.ConnectionStatus; } }
+        public string Username { get; private set; }
 
         // Returns the status the connection ends in, and the server's hail response or its reason for denying
         public NetIncomingMessage Connect(out NetConnectionStatus _status, ushort _uiProtocolVersion = 62)
@@ -45,6 +45,7 @@ namespace CraftStudio.Tests
         {
             NetConnectionStatus status;
             Connect(out status);
+            Username = _strUsername;
             NetOutgoingMessage msg = mClient.CreateMessage();
             msg.Write(_strUsername);
             msg.Write((byte)_accountType);
@@ -62,6 +63,7 @@ namespace CraftStudio.Tests
                 else if (value is Vector3) { Vector3 v = (Vector3)value; msg.Write(v.X); msg.Write(v.Y); msg.Write(v.Z); }
                 else if (value is Quaternion) CraftStudioCommon.Serialization.XNAExtensions.Write(msg, (Quaternion)value);
                 else if (value is Point) { msg.Write(((Point)value).X); msg.Write(((Point)value).Y); }
+                else if (value is CraftStudioCommon.IntVector3) CraftStudioCommon.Serialization.XNAExtensions.Write(msg, (CraftStudioCommon.IntVector3)value);
                 else msg.Write((dynamic)value);
             }
             mClient.SendMessage(msg, NetDeliveryMethod.ReliableOrdered);

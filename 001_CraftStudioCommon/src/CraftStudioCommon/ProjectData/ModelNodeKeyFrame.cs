@@ -5,13 +5,27 @@ using CraftStudioCommon.Serialization;
 namespace CraftStudioCommon.ProjectData
 {
     /// <summary>
-    /// A key frame of a model node animation: the change it brings to the node at its frame
+    /// A key frame of a model node animation: the change it brings to the node at its frame, and how it is reached
     /// </summary>
     public abstract class ModelNodeKeyFrame
     {
-        public abstract void Serialize(BinaryWriter _writer);
+        public InterpolationMode InterpolationMode = InterpolationMode.Linear;
 
-        public abstract void Deserialize(BinaryReader _reader, ushort _uiFormatVersion);
+        public void Serialize(BinaryWriter _writer)
+        {
+            SerializeDelta(_writer);
+            _writer.Write((byte)InterpolationMode);
+        }
+
+        public void Deserialize(BinaryReader _reader, ushort _uiFormatVersion)
+        {
+            DeserializeDelta(_reader);
+            InterpolationMode = (InterpolationMode)_reader.ReadByte();
+        }
+
+        protected abstract void SerializeDelta(BinaryWriter _writer);
+
+        protected abstract void DeserializeDelta(BinaryReader _reader);
     }
 
     public class ModelNodePositionKeyFrame : ModelNodeKeyFrame
@@ -27,12 +41,12 @@ namespace CraftStudioCommon.ProjectData
             Delta = _vDelta;
         }
 
-        public override void Serialize(BinaryWriter _writer)
+        protected override void SerializeDelta(BinaryWriter _writer)
         {
             _writer.Write(Delta);
         }
 
-        public override void Deserialize(BinaryReader _reader, ushort _uiFormatVersion)
+        protected override void DeserializeDelta(BinaryReader _reader)
         {
             Delta = _reader.ReadVector3();
         }
@@ -42,12 +56,12 @@ namespace CraftStudioCommon.ProjectData
     {
         public Quaternion Delta = Quaternion.Identity;
 
-        public override void Serialize(BinaryWriter _writer)
+        protected override void SerializeDelta(BinaryWriter _writer)
         {
             _writer.Write(Delta);
         }
 
-        public override void Deserialize(BinaryReader _reader, ushort _uiFormatVersion)
+        protected override void DeserializeDelta(BinaryReader _reader)
         {
             Delta = _reader.ReadQuaternion();
         }
@@ -66,12 +80,12 @@ namespace CraftStudioCommon.ProjectData
             Delta = _vDelta;
         }
 
-        public override void Serialize(BinaryWriter _writer)
+        protected override void SerializeDelta(BinaryWriter _writer)
         {
             _writer.Write(Delta);
         }
 
-        public override void Deserialize(BinaryReader _reader, ushort _uiFormatVersion)
+        protected override void DeserializeDelta(BinaryReader _reader)
         {
             Delta = _reader.ReadIntVector3();
         }
@@ -90,12 +104,12 @@ namespace CraftStudioCommon.ProjectData
             Delta = _vDelta;
         }
 
-        public override void Serialize(BinaryWriter _writer)
+        protected override void SerializeDelta(BinaryWriter _writer)
         {
             _writer.Write(Delta);
         }
 
-        public override void Deserialize(BinaryReader _reader, ushort _uiFormatVersion)
+        protected override void DeserializeDelta(BinaryReader _reader)
         {
             Delta = _reader.ReadVector3();
         }
@@ -114,12 +128,12 @@ namespace CraftStudioCommon.ProjectData
             Delta = _vDelta;
         }
 
-        public override void Serialize(BinaryWriter _writer)
+        protected override void SerializeDelta(BinaryWriter _writer)
         {
             _writer.Write(Delta);
         }
 
-        public override void Deserialize(BinaryReader _reader, ushort _uiFormatVersion)
+        protected override void DeserializeDelta(BinaryReader _reader)
         {
             Delta = _reader.ReadVector3();
         }

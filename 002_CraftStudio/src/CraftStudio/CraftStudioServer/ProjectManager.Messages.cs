@@ -104,6 +104,10 @@ namespace CraftStudioServer
                         HandleAssetDownloadMessage(_client, _msgType, _msg);
                         break;
 
+                    case ClientMessageType.UpdateAssetSubscriberCamera:
+                        HandleAssetSubscriberCameraMessage(_client, _msg);
+                        break;
+
                     case ClientMessageType.CreateNode:
                     case ClientMessageType.SetNodeName:
                     case ClientMessageType.SetNodeParent:
@@ -114,6 +118,38 @@ namespace CraftStudioServer
                     case ClientMessageType.DuplicateModelNode:
                     case ClientMessageType.DuplicateSceneNode:
                         HandleNodeMessage(_client, _msgType, _msg);
+                        break;
+
+                    case ClientMessageType.SetModelNodePivotOffset:
+                    case ClientMessageType.SetModelBlockSize:
+                    case ClientMessageType.SetModelBlockUVUnwrapMode:
+                    case ClientMessageType.SetModelBlockUVQuadOffset:
+                    case ClientMessageType.SetModelBlockUVQuadTransform:
+                    case ClientMessageType.AddAnimationToModel:
+                    case ClientMessageType.RemoveAnimationFromModel:
+                    case ClientMessageType.SetTextureSize:
+                    case ClientMessageType.SetTexelRect:
+                    case ClientMessageType.SetTexelDataRect:
+                    case ClientMessageType.SetModelAnimationDuration:
+                    case ClientMessageType.SetModelAnimationHoldLastKeyframe:
+                    case ClientMessageType.SetModelAnimationNodeKeyFrame:
+                    case ClientMessageType.SetModelAnimationNodeKeyFrameInterpolationMode:
+                    case ClientMessageType.RemoveModelAnimationNodeKeyFrame:
+                    case ClientMessageType.MoveModelAnimationNodeKeyFrame:
+                    case ClientMessageType.SetTileSetTileSize:
+                    case ClientMessageType.SetBlockTypeShape:
+                    case ClientMessageType.SetBlockTypeUVUnwrapMode:
+                    case ClientMessageType.SetBlockTypeUVQuadOffset:
+                    case ClientMessageType.SetBlockTypeUVQuadTransform:
+                    case ClientMessageType.SetMapTileSetId:
+                    case ClientMessageType.SetMapBlockCuboidAt:
+                        HandleAssetEditMessage(_client, _msgType, _msg);
+                        break;
+
+                    case ClientMessageType.CreateMapStreamingChannel:
+                    case ClientMessageType.UpdateMapStreamingChannel:
+                    case ClientMessageType.CancelMapStreamingChannel:
+                        HandleMapStreamingMessage(_client, _msgType, _msg);
                         break;
 
                     case ClientMessageType.CreateGameObjectComponent:
