@@ -149,6 +149,12 @@ namespace Lidgren.Network
 		public float ReadSingle() { return BitConverter.ToSingle(ReadBytes(4), 0); }
 		public double ReadDouble() { return BitConverter.ToDouble(ReadBytes(8), 0); }
 
+		public IPEndPoint ReadIPEndPoint()
+		{
+			byte[] address = ReadBytes(ReadByte());
+			return new IPEndPoint(new IPAddress(address), ReadUInt16());
+		}
+
 		public string ReadString()
 		{
 			int iLength = 0;

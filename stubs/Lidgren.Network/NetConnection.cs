@@ -27,8 +27,11 @@ namespace Lidgren.Network
 		{
 			mPeer = mRequest.Accept();
 			mPeer.Tag = this;
-			// The client reads the hail response as the first message of the connection
-			mPeer.Send(_localHail.ToArray(), 0, DeliveryMethod.ReliableOrdered);
+			// The client reads the hail response as the first message of the connection, after a byte that keeps it from being empty
+			NetOutgoingMessage hail = Peer.CreateMessage();
+			hail.Write((byte)0);
+			hail.Write(_localHail.ToArray());
+			mPeer.Send(hail.ToArray(), 0, DeliveryMethod.ReliableOrdered);
 		}
 
 		public void Deny() { Deny(string.Empty); }

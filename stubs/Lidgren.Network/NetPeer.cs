@@ -163,7 +163,7 @@ namespace Lidgren.Network
 			{
 				// The first message a client receives is the server's hail response
 				connection.Status = NetConnectionStatus.Connected;
-				EnqueueStatus(connection, data);
+				EnqueueStatus(connection, data[1..]);
 				return;
 			}
 			Enqueue(NetIncomingMessageType.Data, connection, data);

@@ -45,12 +45,19 @@ namespace CraftStudio.Tests
         {
             NetConnectionStatus status;
             Connect(out status);
+            SendLogin(_strUsername, _accountType, null);
+            return Expect(ServerMessageType.AuthenticationSuccessful).ReadByte() != 0;
+        }
+
+        // The first message of a connection: who the user is, and the key from the master server when the server checks it
+        public void SendLogin(string _strUsername, UserAccountType _accountType, string _strKey)
+        {
             Username = _strUsername;
             NetOutgoingMessage msg = mClient.CreateMessage();
             msg.Write(_strUsername);
             msg.Write((byte)_accountType);
+            if (_strKey != null) msg.Write(_strKey);
             mClient.SendMessage(msg, NetDeliveryMethod.ReliableOrdered);
-            return Expect(ServerMessageType.AuthenticationSuccessful).ReadByte() != 0;
         }
 
         public void Send(ClientMessageType _type, params object[] _values)
@@ -124,9 +131,9 @@ namespace CraftStudio.Tests
             foreach (string strPath in Directory.GetFiles(Path.Combine(strRoot, "Templates"), "*.zip")) File.Delete(strPath);
         }
 
-        internal Server StartServer(string _strManagerKey = null)
+        internal Server StartServer(string _strManagerKey = null, string _strMasterHost = null)
         {
-            Server = new Server(IPAddress.Loopback, 0, new System.Collections.Generic.List<string> { "alice" }, false, 4, _strManagerKey);
+            Server = new Server(IPAddress.Loopback, 0, new System.Collections.Generic.List<string> { "alice" }, _strMasterHost != null, 4, _strManagerKey, _strMasterHost);
             Server.Start();
             return Server;
         }

@@ -40,13 +40,15 @@ namespace CraftStudioServer
             bool bEnableClientAuth = true;
             int iStreamingMaxUnackedMessages = 4;
             int iPort = 4232;
+            string strMasterHost = "master-server.example";
 
             OptionSet opt = new OptionSet()
                 .Add("manager-key=", v => strManagerKey = v)
                 .Add("admins=", v => lAdministrators = v.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList())
                 .Add("disable-auth", v => bEnableClientAuth = (v == null))
                 .Add("streaming-queue=", v => iStreamingMaxUnackedMessages = int.Parse(v))
-                .Add("p|port=", v => iPort = int.Parse(v));
+                .Add("p|port=", v => iPort = int.Parse(v))
+                .Add("master=", v => strMasterHost = v);
 
             // Get additional arguments for interface
             List<string> extra = opt.Parse(args);
@@ -77,7 +79,8 @@ namespace CraftStudioServer
                     lAdministrators,
                     bEnableClientAuth,
                     iStreamingMaxUnackedMessages,
-                    strManagerKey);
+                    strManagerKey,
+                    strMasterHost);
             }
             catch (Exception e)
             {

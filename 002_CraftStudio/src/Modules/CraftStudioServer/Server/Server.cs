@@ -59,6 +59,11 @@ namespace CraftStudioServer
 		/// </summary>
 		private readonly string mstrManagerKey;
 
+		/// <summary>
+		/// The host of the master server, which vouches for clients and lists servers
+		/// </summary>
+		private readonly string mstrMasterHost;
+
 		public Server
 		(
 			IPAddress _bindAddress,
@@ -66,7 +71,8 @@ namespace CraftStudioServer
 			List<string> _lAdmins,
 			bool _bEnableClientAuth,
 			int _iStreamingMaxUnackedMessages,
-			string _strManagerKey
+			string _strManagerKey,
+			string _strMasterHost
 		) : base(new NetPeerConfiguration("CraftStudio"))
 		{
 			RootPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -116,6 +122,7 @@ namespace CraftStudioServer
 			}
 
 			mstrManagerKey = _strManagerKey;
+			mstrMasterHost = _strMasterHost;
 
 			// Load project templates
 			Directory.SetCurrentDirectory(RootPath);
@@ -172,9 +179,9 @@ namespace CraftStudioServer
 					WebClient client = new WebClient();
 					client.Encoding = Encoding.UTF8;
 					client.Proxy = null;
-					mstrPublicIPAddress = client.DownloadString("http://master-server.example/ip");
+					mstrPublicIPAddress = client.DownloadString("http://" + mstrMasterHost + "/ip");
 					Console.WriteLine(mstrPublicIPAddress);
-					mMasterServerEndPoint = new IPEndPoint(NetUtility.Resolve("master-server.example"), 4231);
+					mMasterServerEndPoint = new IPEndPoint(NetUtility.Resolve(mstrMasterHost), 4231);
 				}
 				catch
 				{
