@@ -28,18 +28,12 @@ namespace CraftStudioCommon.ProjectData
         protected abstract void DeserializeDelta(BinaryReader _reader);
     }
 
-    public class ModelNodePositionKeyFrame : ModelNodeKeyFrame
+    /// <summary>
+    /// A key frame whose change is a vector
+    /// </summary>
+    public abstract class ModelNodeVector3KeyFrame : ModelNodeKeyFrame
     {
         public Vector3 Delta;
-
-        public ModelNodePositionKeyFrame()
-        {
-        }
-
-        public ModelNodePositionKeyFrame(Vector3 _vDelta)
-        {
-            Delta = _vDelta;
-        }
 
         protected override void SerializeDelta(BinaryWriter _writer)
         {
@@ -49,6 +43,18 @@ namespace CraftStudioCommon.ProjectData
         protected override void DeserializeDelta(BinaryReader _reader)
         {
             Delta = _reader.ReadVector3();
+        }
+    }
+
+    public class ModelNodePositionKeyFrame : ModelNodeVector3KeyFrame
+    {
+        public ModelNodePositionKeyFrame()
+        {
+        }
+
+        public ModelNodePositionKeyFrame(Vector3 _vDelta)
+        {
+            Delta = _vDelta;
         }
     }
 
@@ -91,10 +97,8 @@ namespace CraftStudioCommon.ProjectData
         }
     }
 
-    public class ModelNodePivotOffsetKeyFrame : ModelNodeKeyFrame
+    public class ModelNodePivotOffsetKeyFrame : ModelNodeVector3KeyFrame
     {
-        public Vector3 Delta;
-
         public ModelNodePivotOffsetKeyFrame()
         {
         }
@@ -103,22 +107,10 @@ namespace CraftStudioCommon.ProjectData
         {
             Delta = _vDelta;
         }
-
-        protected override void SerializeDelta(BinaryWriter _writer)
-        {
-            _writer.Write(Delta);
-        }
-
-        protected override void DeserializeDelta(BinaryReader _reader)
-        {
-            Delta = _reader.ReadVector3();
-        }
     }
 
-    public class ModelNodeScaleKeyFrame : ModelNodeKeyFrame
+    public class ModelNodeScaleKeyFrame : ModelNodeVector3KeyFrame
     {
-        public Vector3 Delta;
-
         public ModelNodeScaleKeyFrame()
         {
         }
@@ -126,16 +118,6 @@ namespace CraftStudioCommon.ProjectData
         public ModelNodeScaleKeyFrame(Vector3 _vDelta)
         {
             Delta = _vDelta;
-        }
-
-        protected override void SerializeDelta(BinaryWriter _writer)
-        {
-            _writer.Write(Delta);
-        }
-
-        protected override void DeserializeDelta(BinaryReader _reader)
-        {
-            Delta = _reader.ReadVector3();
         }
     }
 }
