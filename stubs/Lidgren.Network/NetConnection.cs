@@ -1,5 +1,4 @@
 // Replaces Lidgren.Network, which no package registry serves: a connection to a remote peer, over a LiteNetLib peer.
-using System;
 using System.Net;
 using LiteNetLib;
 

@@ -1,7 +1,6 @@
 // Replaces Lidgren.Network, which no package registry serves: peers, polled on the caller's thread.
 // The transport is LiteNetLib's (reliable ordered UDP, connection requests, disconnect data, unconnected messages);
 // connection requests, status changes, data and unconnected data all come out of ReadMessage.
-using System;
 using System.Collections.Generic;
 using System.Net;
 using LiteNetLib;

@@ -9,21 +9,20 @@ namespace Lidgren.Network
 {
 	public enum NetDeliveryMethod : byte
 	{
-		ReliableOrdered = 67
+		ReliableOrdered
 	}
 
 	public enum NetIncomingMessageType
 	{
-		Error = 0,
-		StatusChanged = 1 << 0,
-		UnconnectedData = 1 << 1,
-		ConnectionApproval = 1 << 2,
-		Data = 1 << 3,
-		DiscoveryRequest = 1 << 5,
-		VerboseDebugMessage = 1 << 8,
-		DebugMessage = 1 << 9,
-		WarningMessage = 1 << 10,
-		ErrorMessage = 1 << 11
+		StatusChanged,
+		UnconnectedData,
+		ConnectionApproval,
+		Data,
+		DiscoveryRequest,
+		VerboseDebugMessage,
+		DebugMessage,
+		WarningMessage,
+		ErrorMessage
 	}
 
 	public enum NetConnectionStatus : byte

@@ -3,7 +3,6 @@
 // user the authentication key for a server (GET /key?server=ID&user=NAME). It vouches for free accounts only.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Text;
 using CraftStudioMasterCommon;

@@ -69,7 +69,13 @@ namespace CraftStudio.Tests
         {
             _client.Send(ClientMessageType.SubscribeToRoom, (byte)MessageRoomType.Asset, _uiAssetId);
             ushort uiMemberId = Project.MembersByName[_client.Username].Id;
-            _client.Wait(m => m.MessageType == NetIncomingMessageType.Data && m.ReadByte() == (byte)ServerMessageType.RoomAddSubscriber && m.ReadBytes(3) != null && m.ReadUInt16() == uiMemberId);
+            NetIncomingMessage msg;
+            do
+            {
+                msg = _client.Expect(ServerMessageType.RoomAddSubscriber);
+                msg.ReadBytes(3);
+            }
+            while (msg.ReadUInt16() != uiMemberId);
         }
 
         static object[] Concat(object[] _a, object[] _b)

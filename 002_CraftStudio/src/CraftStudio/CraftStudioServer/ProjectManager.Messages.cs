@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using CraftStudioCommon;
 using CraftStudioCommon.ProjectData;
 using CraftStudioCommon.ProjectData.Components;
 using CraftStudioCommon.Serialization;
