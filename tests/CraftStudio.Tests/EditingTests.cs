@@ -140,6 +140,12 @@ namespace CraftStudio.Tests
             NetIncomingMessage msg = mAlice.Expect(ServerMessageType.AddGameControl);
             Assert.Equal(3, msg.ReadUInt16());
             Assert.Equal("Jump", msg.ReadString());
+
+            // A reorder is saved in the list's order
+            mAlice.Send(ClientMessageType.ReorderGameControl, (ushort)3, (ushort)0);
+            mAlice.Expect(ServerMessageType.ReorderGameControl);
+            Restart();
+            Assert.Equal("Jump", Project.GameControls[0].Name);
         }
 
         [Fact]

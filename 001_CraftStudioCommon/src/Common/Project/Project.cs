@@ -271,9 +271,9 @@ namespace CraftStudioCommon
             _writer.Write(muiNextControlId);
             _writer.Write((ushort)GameControlsById.Count);
 
-            foreach(KeyValuePair<ushort, GameControl> pair in GameControlsById)
+            foreach(GameControl control in GameControls)
             {
-                pair.Value.Serialize(_writer);
+                control.Serialize(_writer);
             }
         }
 

@@ -7,6 +7,7 @@ using System.Net;
 using System.Reflection;
 using System.Diagnostics;
 using System.Drawing;
+using System.Runtime.CompilerServices;
 using Mono.Options;
 
 namespace CraftStudioServer
@@ -166,6 +167,7 @@ namespace CraftStudioServer
             DoExit();            
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void DoExit()
         {
             if (!HasExited)
