@@ -44,8 +44,13 @@ namespace CraftStudio.Tests
             Model model = new Model(3, true);
             model.NodeTree.AddNode(new ModelNode(model.NodeTree, model.NodeTree.GenerateNextNodeId(), ushort.MaxValue, "Body") { Position = new Vector3(1, 2, 3) });
             model.Texture.SetPixel(1, 1, System.Drawing.Color.Red);
+            // A deleted node takes its children with it
+            model.NodeTree.AddNode(new ModelNode(model.NodeTree, model.NodeTree.GenerateNextNodeId(), ushort.MaxValue, "Arm"));
+            model.NodeTree.AddNode(new ModelNode(model.NodeTree, model.NodeTree.GenerateNextNodeId(), 1, "Hand"));
+            model.NodeTree.DeleteNode(1);
 
             Model loaded = RoundTrip(model, ProjectEntryType.Model);
+            Assert.Single(loaded.NodeTree.NodesById);
             Assert.Equal(new Vector3(1, 2, 3), loaded.NodeTree.NodesById[0].Position);
             Assert.Equal(System.Drawing.Color.Red.ToArgb(), loaded.Texture.Image.GetPixel(1, 1).ToArgb());
         }

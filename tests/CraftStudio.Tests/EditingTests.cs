@@ -176,6 +176,7 @@ namespace CraftStudio.Tests
             OpenProject();
             ushort uiFolder = CreateEntry("Props", ProjectEntryType.Document, true);
             ushort uiNotes = CreateEntry("Notes", ProjectEntryType.Document);
+            ushort uiSprite = CreateEntry("Hero", ProjectEntryType.Sprite);
             mAlice.Send(ClientMessageType.SetProjectEntryName, uiNotes, "Story");
             mAlice.Expect(ServerMessageType.SetProjectEntryName);
             mAlice.Send(ClientMessageType.SetProjectEntryParent, uiNotes, uiFolder, (ushort)0);
@@ -200,6 +201,7 @@ namespace CraftStudio.Tests
             Assert.True(folder.Children[0].IsLocked);
             Assert.False(Project.EntriesById.ContainsKey(uiCopy));
             Assert.Empty(Project.TrashedAssetEntries);
+            AssetOf<Sprite>(uiSprite);
         }
 
         [Fact]

@@ -580,6 +580,10 @@ namespace CraftStudioServer
                 case ProjectEntryType.Font:
                     Assets[uiFreeId] = new Font(uiFreeId, true);
                     break;
+
+                case ProjectEntryType.Sprite:
+                    Assets[uiFreeId] = new Sprite(uiFreeId);
+                    break;
             }
 
             // Create the actual ProjectEntry now

@@ -129,6 +129,7 @@ namespace CraftStudioServer {
 					case ProjectEntryType.Document: asset = new Document(_entry.Id, true); break;
 					case ProjectEntryType.Sound: asset = new Sound(_entry.Id, true); break;
 					case ProjectEntryType.Font: asset = new Font(_entry.Id, true); break;
+					case ProjectEntryType.Sprite: asset = new Sprite(_entry.Id); break;
 					default: throw new NotSupportedException();
 				}
 				_entry.NeedsWriteToDisk = true;

@@ -211,6 +211,7 @@ namespace CraftStudioCommon.ProjectData
                 RootNodes.Remove(nodeToMove);
             }
 
+            Walk(nodeToMove.Children, child => NodesById.Remove(child.NodeId));
             NodesById.Remove(nodeToMove.NodeId);
             nodeToMove.NodeTree = null;
         }

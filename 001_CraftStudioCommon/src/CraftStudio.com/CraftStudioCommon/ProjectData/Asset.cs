@@ -122,6 +122,9 @@ namespace CraftStudioCommon.ProjectData {
 				case ProjectEntryType.Font:
 					return Font.Deserialize(_uiId, _reader);
 
+				case ProjectEntryType.Sprite:
+					return Sprite.Deserialize(_uiId, _reader);
+
 				default:
 					throw(new NotSupportedException());
 			}
