@@ -81,6 +81,11 @@ namespace CraftStudio.Tests
             Assert.Equal(7, loaded.TileSetId);
             Assert.Equal(9, loaded.GetBlockIDAt(new IntVector3(33, 1, -1)));
             Assert.Equal(BlockOrientation.West, loaded.GetBlockOrientationAt(new IntVector3(30, 0, 0)));
+
+            // Fewer chunks saved over the file leave none of the old bytes
+            loaded.SetupEmptyChunks();
+            loaded.SaveChunksToFile(Path.Combine(mstrDirectory, "Mapchunks"));
+            Assert.Equal(6, new FileInfo(Path.Combine(mstrDirectory, "Mapchunks")).Length);
         }
 
         [Fact]
@@ -109,6 +114,20 @@ namespace CraftStudio.Tests
             Assert.True(loaded.NodeTree.NodesById[0].TryGetComponentById(1, out component));
             Assert.Equal(3, ((ModelRenderer)component).ModelId);
             Assert.True(loaded.NodeTree.NodesById[0].TryGetComponentById(2, out component) && component is Physics);
+
+            // A node saved in format 3 has no next component id: a new component takes the id after its own
+            MemoryStream stream = new MemoryStream();
+            BinaryWriter writer = new BinaryWriter(stream);
+            writer.Write((byte)ProjectEntryType.Scene);
+            foreach (ushort uiValue in new ushort[] { 3, 1, 1, 0, ushort.MaxValue }) writer.Write(uiValue);
+            writer.Write("Old");
+            writer.Write((byte)1);
+            writer.Write((ushort)0);
+            writer.Write((byte)GameObjectComponentType.Transform);
+            for (int i = 0; i < 9; i++) writer.Write(0f);
+            SceneNode oldNode = ((Scene)Asset.Deserialize(7, stream.ToArray())).NodeTree.NodesById[0];
+            Assert.Equal(1, oldNode.AddComponent(GameObjectComponentType.Camera).ComponentId);
+            Assert.True(oldNode.TryGetComponentById(0, out component) && component is Transform);
         }
 
         [Fact]

@@ -96,7 +96,7 @@ namespace CraftStudioCommon.ProjectData
 
 		public void SaveChunksToFile(string _strFilepath)
 		{
-			using (FileStream stream = File.OpenWrite(_strFilepath))
+			using (FileStream stream = File.Create(_strFilepath))
 			using (BinaryWriter writer = new BinaryWriter(stream))
 			{
 				Chunks.Serialize(writer);

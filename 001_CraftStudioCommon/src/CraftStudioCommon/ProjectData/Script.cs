@@ -488,13 +488,13 @@ namespace CraftStudioCommon.ProjectData
             }
 
             ScriptNode upNode = NodesById[node.UpNodeId];
-            ScriptNodeHolePluggable nodeHolePluggable = (ScriptNodeHolePluggable)upNode.Data.HoleValues[node.UpNodeHoleIndex];
             if (node.UpNodeHoleIndex == Byte.MaxValue ||
                 !ScriptNodeData.HoleTypeAcceptsNodePiece(ScriptNodeData.sNodeTypeInfos[upNode.Data.NodeType].HoleTypes[node.UpNodeHoleIndex]) ||
-                nodeHolePluggable.NodeId != node.NodeId)
+                ((ScriptNodeHolePluggable)upNode.Data.HoleValues[node.UpNodeHoleIndex]).NodeId != node.NodeId)
             {
                 throw new InvalidOperationException(String.Format("Node {0} isn't parented to hole index {1} in upnode {2}", _uiNodeId, node.UpNodeHoleIndex, node.UpNodeId));
             }
+            ScriptNodeHolePluggable nodeHolePluggable = (ScriptNodeHolePluggable)upNode.Data.HoleValues[node.UpNodeHoleIndex];
 
             nodeHolePluggable.NodeId = UInt32.MaxValue;
             node.UpNodeHoleIndex = Byte.MaxValue;

@@ -25,6 +25,7 @@ namespace CraftStudioCommon.ProjectData
         private Byte[] mRawData;
         private Boolean mbIsDirty;
         private Bitmap mImage;
+        private MemoryStream mImageStream;
 
         public Byte[] RawData
         {
@@ -103,7 +104,9 @@ namespace CraftStudioCommon.ProjectData
                 Bitmap bitmap = System.Drawing.Image.FromStream(stream) as Bitmap;
                 bitmap.SetResolution(96, 96);
                 graphics.DrawImage(bitmap, _uiX, _uiY);
+                bitmap.Dispose();
             }
+            graphics.Dispose();
             mbIsDirty = true;
         }
 
@@ -140,7 +143,9 @@ namespace CraftStudioCommon.ProjectData
                     graphics.FillRectangle(whiteBrush, new Rectangle(0, mImage.Height, newBitmap.Width, newBitmap.Height - mImage.Height));
                 }
 
+                whiteBrush.Dispose();
                 mImage.Dispose();
+                if (mImageStream != null) mImageStream.Dispose();
             }
 
             graphics.Dispose();
@@ -154,7 +159,7 @@ namespace CraftStudioCommon.ProjectData
             MemoryStream stream = new MemoryStream(mRawData);
             mImage = System.Drawing.Image.FromStream(stream) as Bitmap;
             mImage.SetResolution(96, 96);
-            stream.Dispose();
+            mImageStream = stream;
         }
 
         private void SaveImageToData()

@@ -101,6 +101,10 @@ namespace CraftStudioCommon.ProjectData
 					{
 						c.ComponentId = (ushort)i;
 					}
+					if (_uiFormatVersion < 4 && c.ComponentId >= node.muiNextComponentId)
+					{
+						node.muiNextComponentId = (ushort)(c.ComponentId + 1);
+					}
 					node.maComponentsById[c.ComponentId] = c;
 
 					if (c is Transform)
