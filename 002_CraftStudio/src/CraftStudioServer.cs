@@ -486,7 +486,7 @@ namespace CraftStudioServer
 
         void ClearClientSubscriptions(ClientManager _clientMgr)
         {
-            if (mlModeratorRoomSubscribers.Remove(_clientMgr.Connection) && mlModeratorRoomSubscribers.Count > 0)
+            if (mlModeratorRoomSubscribers.Remove(_clientMgr.Connection) && mlModeratorConnections.Count > 0)
             {
                 NetOutgoingMessage moderatorUnsubscribeMsg = Server.CreateMessage(6);
                 moderatorUnsubscribeMsg.Write((byte) ServerMessageType.RoomRemoveSubscriber);
@@ -554,7 +554,7 @@ namespace CraftStudioServer
             {
                 mlModeratorConnections.Remove(_clientMgr.Connection);
 
-                if (mlModeratorRoomSubscribers.Remove(_clientMgr.Connection) && mlModeratorRoomSubscribers.Count > 0)
+                if (mlModeratorRoomSubscribers.Remove(_clientMgr.Connection) && mlModeratorConnections.Count > 0)
                 {
                     NetOutgoingMessage unsubscribeMsg = Server.CreateMessage();
                     unsubscribeMsg.Write((byte) ServerMessageType.RoomRemoveSubscriber);

@@ -177,6 +177,7 @@ namespace CraftStudio.Tests
             ushort uiFolder = CreateEntry("Props", ProjectEntryType.Document, true);
             ushort uiNotes = CreateEntry("Notes", ProjectEntryType.Document);
             ushort uiSprite = CreateEntry("Hero", ProjectEntryType.Sprite);
+            mAlice.Send(ClientMessageType.SetProjectEntryName, (ushort)999, "Ghost");
             mAlice.Send(ClientMessageType.SetProjectEntryName, uiNotes, "Story");
             mAlice.Expect(ServerMessageType.SetProjectEntryName);
             mAlice.Send(ClientMessageType.SetProjectEntryParent, uiNotes, uiFolder, (ushort)0);

@@ -157,6 +157,23 @@ namespace CraftStudio.Tests
         }
 
         [Fact]
+        public void RescanLoadsNewProjectsAndSkipsUnreadableOnes()
+        {
+            StartServer();
+            TestClient alice = LoggedIn("alice");
+            Project project = new Project(Guid.NewGuid(), true) { Name = "Found" };
+            string strPath = Path.Combine(Server.RootPath, "Projects", project.GUID.ToString());
+            Directory.CreateDirectory(strPath);
+            using (FileStream stream = File.Create(Path.Combine(strPath, "Project.dat"))) project.Serialize(new BinaryWriter(stream));
+            Directory.CreateDirectory(Path.Combine(Server.RootPath, "Projects", Guid.NewGuid().ToString()));
+
+            alice.Send(ClientMessageType.LoadProjects);
+            alice.Send(ClientMessageType.QueryProjectList);
+            alice.Expect(ServerMessageType.ProjectList);
+            Assert.Equal("Found", Assert.Single(Server.ProjectManagers.Values).Project.Name);
+        }
+
+        [Fact]
         public void ManagerStopIsObeyedOnlyWithTheRightKey()
         {
             string strKey = new string('k', 32);

@@ -328,7 +328,7 @@ namespace CraftStudioServer
                     if(Project.EntriesById.TryGetValue(uiEntryId, out pentry) && pentry.IsLocked && !_client.Member.CanManageLockedAssets) {
                         throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", _client.Member.Username));
                     }
-                    string strOldName = pentry.Name;
+                    string strOldName = GetUpdatableEntry(uiEntryId).Name;
                     SetProjectEntryName(uiEntryId, strName);
                     Console.WriteLine("{0} - {1} ({2}) in project {3} has renamed an entry from \"{4}\" ({5}) to \"{6}\"", DateTime.Now, _client.Username, _client.Connection.RemoteEndPoint.Address, Project.GUID, strOldName, uiEntryId, pentry.Name);
                     break;

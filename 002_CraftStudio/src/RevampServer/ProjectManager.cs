@@ -65,6 +65,7 @@ namespace CraftStudioServer {
 				Console.WriteLine("End of stream while reading project file");
 				Console.WriteLine(exc.Message);
 				Console.WriteLine(exc.StackTrace);
+				throw;
 			}
 			//  Load assets
 			Directory.CreateDirectory("Assets");
@@ -270,6 +271,7 @@ namespace CraftStudioServer {
 						case ProjectEntryType.Document: asset = new Document(_uiAssetId, true); break;
 						case ProjectEntryType.Sound: asset = new Sound(_uiAssetId, true); break;
 						case ProjectEntryType.Font: asset = new Font(_uiAssetId, true); break;
+						case ProjectEntryType.Sprite: asset = new Sprite(_uiAssetId); break;
 						default: throw new NotSupportedException();
 					}
 				}

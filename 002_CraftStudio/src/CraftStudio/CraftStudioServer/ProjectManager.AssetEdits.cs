@@ -358,7 +358,11 @@ namespace CraftStudioServer
             msgCamera.Write(uiAssetId);
             msgCamera.Write(_client.Member.Id);
             msgCamera.Write(camera);
-            Server.SendMessage(msgCamera, lSubscribers.Where(connection => connection != _client.Connection).ToList(), NetDeliveryMethod.ReliableOrdered, 0);
+            List<NetConnection> lOtherSubscribers = lSubscribers.Where(connection => connection != _client.Connection).ToList();
+            if (lOtherSubscribers.Count > 0)
+            {
+                Server.SendMessage(msgCamera, lOtherSubscribers, NetDeliveryMethod.ReliableOrdered, 0);
+            }
         }
 
         T GetAsset<T>(ushort _uiAssetId) where T : class

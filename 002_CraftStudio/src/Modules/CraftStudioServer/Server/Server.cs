@@ -126,6 +126,7 @@ namespace CraftStudioServer
 
 			// Load project templates
 			Directory.SetCurrentDirectory(RootPath);
+			Directory.CreateDirectory("Templates");
 			foreach (string path in Directory.EnumerateFiles("Templates").ToList())
 			{
 				if (path.EndsWith(".zip"))
@@ -362,7 +363,7 @@ namespace CraftStudioServer
 										}
 										else
 										{
-											mlProjectListConnections.Add(message.SenderConnection);
+											if (!mlProjectListConnections.Contains(message.SenderConnection)) mlProjectListConnections.Add(message.SenderConnection);
 											SendProjectList(message.SenderConnection, clientManager.Username);
 										}
 										break;
@@ -780,8 +781,15 @@ namespace CraftStudioServer
 					string directoryName = Path.GetFileName(directory);
 					if (Guid.TryParseExact(directoryName, "D", out guid) && !ProjectManagers.ContainsKey(guid))
 					{
-						ProjectManagers[guid] = new ProjectManager(this, guid);
-						Console.WriteLine(DateTime.Now + " - Loading project \"" + guid + "\"");
+						try
+						{
+							ProjectManagers[guid] = new ProjectManager(this, guid);
+							Console.WriteLine(DateTime.Now + " - Loading project \"" + guid + "\"");
+						}
+						catch (Exception exception)
+						{
+							Console.WriteLine(DateTime.Now + " - Could not load project " + guid + ". Reason: " + exception.Message);
+						}
 					}
 				}
 			}
