@@ -145,7 +145,10 @@ namespace CraftStudioCommon.ProjectData
 
                 whiteBrush.Dispose();
                 mImage.Dispose();
-                if (mImageStream != null) mImageStream.Dispose();
+                if (mImageStream != null)
+                {
+                    mImageStream.Dispose();
+                }
             }
 
             graphics.Dispose();
