@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using CraftStudioCommon;
+using static CraftStudioCommon.Network;
 using CraftStudioCommon.ProjectData;
 using CraftStudioCommon.ProjectData.Components;
 using Lidgren.Network;
@@ -23,15 +24,15 @@ namespace CraftStudioServer
             if (this.TryGetAsset<Model>(_uiAssetId, out model))
             {
                 ModelNode modelNode = this.GetModelNode(_uiAssetId, _uiNodeId);
-                if (_uiParentNodeId != 65535)
+                if (_uiParentNodeId != ModelNode.NullNodeId)
                 {
-                    ModelNode modelNode2 = this.GetModelNode(_uiAssetId, _uiParentNodeId);
-                    _uiInsertIndex = Math.Min(_uiInsertIndex, (ushort)modelNode2.Children.Count);
-                    ModelNode modelNode3 = modelNode2;
-                    while (modelNode3.ParentNodeId != 65535)
+                    ModelNode parentNode = this.GetModelNode(_uiAssetId, _uiParentNodeId);
+                    _uiInsertIndex = Math.Min(_uiInsertIndex, (ushort)parentNode.Children.Count);
+                    ModelNode ancestorNode = parentNode;
+                    while (ancestorNode.ParentNodeId != ModelNode.NullNodeId)
                     {
-                        modelNode3 = model.NodeTree.NodesById[modelNode3.ParentNodeId];
-                        if (modelNode3.NodeId == _uiNodeId)
+                        ancestorNode = model.NodeTree.NodesById[ancestorNode.ParentNodeId];
+                        if (ancestorNode.NodeId == _uiNodeId)
                         {
                             throw new ProjectManagerException(string.Format("Cannot make node {0} a child of its descendants", _uiNodeId));
                         }
@@ -41,29 +42,29 @@ namespace CraftStudioServer
                 {
                     _uiInsertIndex = Math.Min(_uiInsertIndex, (ushort)model.NodeTree.RootNodes.Count);
                 }
-                Matrix xform = MonoHelpers.MatrixIdentity;
+                Matrix globalMatrix = MonoHelpers.MatrixIdentity;
                 if (!_bKeepLocalTransform)
                 {
-                    xform = modelNode.ComputeGlobalAnchorMatrix();
+                    globalMatrix = modelNode.ComputeGlobalAnchorMatrix();
                 }
                 model.NodeTree.SetNodeParent(_uiNodeId, _uiParentNodeId, _uiInsertIndex);
                 if (!_bKeepLocalTransform)
                 {
-                    modelNode.SetupFromGlobalAnchorMatrix(xform);
+                    modelNode.SetupFromGlobalAnchorMatrix(globalMatrix);
                 }
             }
             else if (this.TryGetAsset<Scene>(_uiAssetId, out scene))
             {
                 SceneNode sceneNode = this.GetSceneNode(_uiAssetId, _uiNodeId);
-                if (_uiParentNodeId != 65535)
+                if (_uiParentNodeId != SceneNode.NullNodeId)
                 {
-                    SceneNode sceneNode2 = this.GetSceneNode(_uiAssetId, _uiParentNodeId);
-                    _uiInsertIndex = Math.Min(_uiInsertIndex, (ushort)sceneNode2.Children.Count);
-                    SceneNode sceneNode3 = sceneNode2;
-                    while (sceneNode3.ParentNodeId != 65535)
+                    SceneNode parentNode = this.GetSceneNode(_uiAssetId, _uiParentNodeId);
+                    _uiInsertIndex = Math.Min(_uiInsertIndex, (ushort)parentNode.Children.Count);
+                    SceneNode ancestorNode = parentNode;
+                    while (ancestorNode.ParentNodeId != SceneNode.NullNodeId)
                     {
-                        sceneNode3 = scene.NodeTree.NodesById[sceneNode3.ParentNodeId];
-                        if (sceneNode3.NodeId == _uiNodeId)
+                        ancestorNode = scene.NodeTree.NodesById[ancestorNode.ParentNodeId];
+                        if (ancestorNode.NodeId == _uiNodeId)
                         {
                             throw new ProjectManagerException(string.Format("Cannot make node {0} a child of its descendants", _uiNodeId));
                         }
@@ -73,33 +74,32 @@ namespace CraftStudioServer
                 {
                     _uiInsertIndex = Math.Min(_uiInsertIndex, (ushort)scene.NodeTree.RootNodes.Count);
                 }
-                Matrix xform2 = MonoHelpers.MatrixIdentity;
+                Matrix globalMatrix = MonoHelpers.MatrixIdentity;
                 if (!_bKeepLocalTransform)
                 {
-                    xform2 = sceneNode.ComputeGlobalMatrix();
+                    globalMatrix = sceneNode.ComputeGlobalMatrix();
                 }
                 scene.NodeTree.SetNodeParent(_uiNodeId, _uiParentNodeId, _uiInsertIndex);
                 if (!_bKeepLocalTransform)
                 {
-                    sceneNode.SetupFromGlobalMatrix(xform2);
+                    sceneNode.SetupFromGlobalMatrix(globalMatrix);
                 }
             }
             else
             {
-                ProjectManagerException exception = new ProjectManagerException("No such model or scene: " + _uiAssetId);
-                throw exception;
+                throw new ProjectManagerException("No such model or scene: " + _uiAssetId);
             }
-            List<NetConnection> list2;
-            if (this.maAssetChannels.TryGetValue(_uiAssetId, out list2) && list2.Count > 0)
+            List<NetConnection> subscribers;
+            if (this.maAssetChannels.TryGetValue(_uiAssetId, out subscribers) && subscribers.Count > 0)
             {
-                NetOutgoingMessage netOutgoingMessage = this.Server.CreateMessage();
-                netOutgoingMessage.Write((byte)64);
-                netOutgoingMessage.Write(_uiAssetId);
-                netOutgoingMessage.Write(_uiNodeId);
-                netOutgoingMessage.Write(_uiParentNodeId);
-                netOutgoingMessage.Write(_uiInsertIndex);
-                netOutgoingMessage.Write(_bKeepLocalTransform);
-                this.Server.SendMessage(netOutgoingMessage, list2, NetDeliveryMethod.ReliableOrdered, 0);
+                NetOutgoingMessage msg = this.Server.CreateMessage();
+                msg.Write((byte)ServerMessageType.SetNodeParent);
+                msg.Write(_uiAssetId);
+                msg.Write(_uiNodeId);
+                msg.Write(_uiParentNodeId);
+                msg.Write(_uiInsertIndex);
+                msg.Write(_bKeepLocalTransform);
+                this.Server.SendMessage(msg, subscribers, NetDeliveryMethod.ReliableOrdered, 0);
             }
             this.Project.EntriesById[_uiAssetId].NeedsWriteToDisk = true;
         }
@@ -127,18 +127,17 @@ namespace CraftStudioServer
             }
             else
             {
-                ProjectManagerException exception = new ProjectManagerException("No such model or scene: " + _uiAssetId);
-                throw exception;
+                throw new ProjectManagerException("No such model or scene: " + _uiAssetId);
             }
-            List<NetConnection> list2;
-            if (this.maAssetChannels.TryGetValue(_uiAssetId, out list2) && list2.Count > 0)
+            List<NetConnection> subscribers;
+            if (this.maAssetChannels.TryGetValue(_uiAssetId, out subscribers) && subscribers.Count > 0)
             {
-                NetOutgoingMessage netOutgoingMessage = this.Server.CreateMessage();
-                netOutgoingMessage.Write((byte)63);
-                netOutgoingMessage.Write(_uiAssetId);
-                netOutgoingMessage.Write(_uiNodeId);
-                netOutgoingMessage.Write(_strNewName);
-                this.Server.SendMessage(netOutgoingMessage, list2, NetDeliveryMethod.ReliableOrdered, 0);
+                NetOutgoingMessage msg = this.Server.CreateMessage();
+                msg.Write((byte)ServerMessageType.SetNodeName);
+                msg.Write(_uiAssetId);
+                msg.Write(_uiNodeId);
+                msg.Write(_strNewName);
+                this.Server.SendMessage(msg, subscribers, NetDeliveryMethod.ReliableOrdered, 0);
             }
             this.Project.EntriesById[_uiAssetId].NeedsWriteToDisk = true;
         }
@@ -165,17 +164,16 @@ namespace CraftStudioServer
             }
             else
             {
-                ProjectManagerException exception = new ProjectManagerException("No such model or scene: " + _uiAssetId);
-                throw exception;
+                throw new ProjectManagerException("No such model or scene: " + _uiAssetId);
             }
-            List<NetConnection> list2;
-            if (this.maAssetChannels.TryGetValue(_uiAssetId, out list2) && list2.Count > 0)
+            List<NetConnection> subscribers;
+            if (this.maAssetChannels.TryGetValue(_uiAssetId, out subscribers) && subscribers.Count > 0)
             {
-                NetOutgoingMessage netOutgoingMessage = this.Server.CreateMessage(5);
-                netOutgoingMessage.Write((byte)65);
-                netOutgoingMessage.Write(_uiAssetId);
-                netOutgoingMessage.Write(_uiNodeId);
-                this.Server.SendMessage(netOutgoingMessage, list2, NetDeliveryMethod.ReliableOrdered, 0);
+                NetOutgoingMessage msg = this.Server.CreateMessage(5);
+                msg.Write((byte)ServerMessageType.DeleteNode);
+                msg.Write(_uiAssetId);
+                msg.Write(_uiNodeId);
+                this.Server.SendMessage(msg, subscribers, NetDeliveryMethod.ReliableOrdered, 0);
             }
             this.Project.EntriesById[_uiAssetId].NeedsWriteToDisk = true;
         }
@@ -204,19 +202,18 @@ namespace CraftStudioServer
             }
             else
             {
-                ProjectManagerException exception = new ProjectManagerException("No such model or scene: " + _uiAssetId);
-                throw exception;
+                throw new ProjectManagerException("No such model or scene: " + _uiAssetId);
             }
-            List<NetConnection> list2;
-            if (this.maAssetChannels.TryGetValue(_uiAssetId, out list2) && list2.Count > 0)
+            List<NetConnection> subscribers;
+            if (this.maAssetChannels.TryGetValue(_uiAssetId, out subscribers) && subscribers.Count > 0)
             {
-                NetOutgoingMessage netOutgoingMessage = this.Server.CreateMessage(19);
-                netOutgoingMessage.Write((byte)66);
-                netOutgoingMessage.Write(_uiAssetId);
-                netOutgoingMessage.Write(_uiMemberId);
-                netOutgoingMessage.Write(_uiNodeId);
-                netOutgoingMessage.Write(_vPosition);
-                this.Server.SendMessage(netOutgoingMessage, list2, NetDeliveryMethod.ReliableOrdered, 0);
+                NetOutgoingMessage msg = this.Server.CreateMessage(19);
+                msg.Write((byte)ServerMessageType.SetNodePosition);
+                msg.Write(_uiAssetId);
+                msg.Write(_uiMemberId);
+                msg.Write(_uiNodeId);
+                msg.Write(_vPosition);
+                this.Server.SendMessage(msg, subscribers, NetDeliveryMethod.ReliableOrdered, 0);
             }
             this.Project.EntriesById[_uiAssetId].NeedsWriteToDisk = true;
         }
@@ -245,19 +242,18 @@ namespace CraftStudioServer
             }
             else
             {
-                ProjectManagerException exception = new ProjectManagerException("No such model or scene: " + _uiAssetId);
-                throw exception;
+                throw new ProjectManagerException("No such model or scene: " + _uiAssetId);
             }
-            List<NetConnection> list2;
-            if (this.maAssetChannels.TryGetValue(_uiAssetId, out list2) && list2.Count > 0)
+            List<NetConnection> subscribers;
+            if (this.maAssetChannels.TryGetValue(_uiAssetId, out subscribers) && subscribers.Count > 0)
             {
-                NetOutgoingMessage netOutgoingMessage = this.Server.CreateMessage(17);
-                netOutgoingMessage.Write((byte)68);
-                netOutgoingMessage.Write(_uiAssetId);
-                netOutgoingMessage.Write(_uiMemberId);
-                netOutgoingMessage.Write(_uiNodeId);
-                CraftStudioCommon.Serialization.XNAExtensions.Write(netOutgoingMessage, _qOrientation);
-                this.Server.SendMessage(netOutgoingMessage, list2, NetDeliveryMethod.ReliableOrdered, 0);
+                NetOutgoingMessage msg = this.Server.CreateMessage(17);
+                msg.Write((byte)ServerMessageType.SetNodeOrientation);
+                msg.Write(_uiAssetId);
+                msg.Write(_uiMemberId);
+                msg.Write(_uiNodeId);
+                CraftStudioCommon.Serialization.XNAExtensions.Write(msg, _qOrientation);
+                this.Server.SendMessage(msg, subscribers, NetDeliveryMethod.ReliableOrdered, 0);
             }
             this.Project.EntriesById[_uiAssetId].NeedsWriteToDisk = true;
         }
@@ -286,19 +282,18 @@ namespace CraftStudioServer
             }
             else
             {
-                ProjectManagerException exception = new ProjectManagerException("No such model or scene: " + _uiAssetId);
-                throw exception;
+                throw new ProjectManagerException("No such model or scene: " + _uiAssetId);
             }
-            List<NetConnection> list2;
-            if (this.maAssetChannels.TryGetValue(_uiAssetId, out list2) && list2.Count > 0)
+            List<NetConnection> subscribers;
+            if (this.maAssetChannels.TryGetValue(_uiAssetId, out subscribers) && subscribers.Count > 0)
             {
-                NetOutgoingMessage netOutgoingMessage = this.Server.CreateMessage(17);
-                netOutgoingMessage.Write((byte)67);
-                netOutgoingMessage.Write(_uiAssetId);
-                netOutgoingMessage.Write(_uiMemberId);
-                netOutgoingMessage.Write(_uiNodeId);
-                netOutgoingMessage.Write(_vScale);
-                this.Server.SendMessage(netOutgoingMessage, list2, NetDeliveryMethod.ReliableOrdered, 0);
+                NetOutgoingMessage msg = this.Server.CreateMessage(17);
+                msg.Write((byte)ServerMessageType.SetNodeScale);
+                msg.Write(_uiAssetId);
+                msg.Write(_uiMemberId);
+                msg.Write(_uiNodeId);
+                msg.Write(_vScale);
+                this.Server.SendMessage(msg, subscribers, NetDeliveryMethod.ReliableOrdered, 0);
             }
             this.Project.EntriesById[_uiAssetId].NeedsWriteToDisk = true;
         }
@@ -308,8 +303,7 @@ namespace CraftStudioServer
             Model model;
             if (!this.TryGetAsset<Model>(_uiAssetId, out model))
             {
-                ProjectManagerException exception = new ProjectManagerException("No such model: " + _uiAssetId);
-                throw exception;
+                throw new ProjectManagerException("No such model: " + _uiAssetId);
             }
             ModelNode modelNode;
             if (!model.NodeTree.NodesById.TryGetValue(_uiNodeId, out modelNode))
@@ -324,8 +318,7 @@ namespace CraftStudioServer
             Scene scene;
             if (!this.TryGetAsset<Scene>(_uiAssetId, out scene))
             {
-                ProjectManagerException exception = new ProjectManagerException("No such scene: " + _uiAssetId);
-                throw exception;
+                throw new ProjectManagerException("No such scene: " + _uiAssetId);
             }
             SceneNode sceneNode;
             if (!scene.NodeTree.NodesById.TryGetValue(_uiNodeId, out sceneNode))
@@ -346,15 +339,15 @@ namespace CraftStudioServer
             {
                 throw new ProjectManagerException(string.Format("Unsupported component type: {0}", _type));
             }
-            List<NetConnection> list2;
-            if (this.maAssetChannels.TryGetValue(_uiAssetId, out list2) && list2.Count > 0)
+            List<NetConnection> subscribers;
+            if (this.maAssetChannels.TryGetValue(_uiAssetId, out subscribers) && subscribers.Count > 0)
             {
-                NetOutgoingMessage netOutgoingMessage = this.Server.CreateMessage();
-                netOutgoingMessage.Write((byte)94);
-                netOutgoingMessage.Write(_uiAssetId);
-                netOutgoingMessage.Write(_uiNodeId);
-                netOutgoingMessage.Write((byte)_type);
-                this.Server.SendMessage(netOutgoingMessage, list2, NetDeliveryMethod.ReliableOrdered, 0);
+                NetOutgoingMessage msg = this.Server.CreateMessage();
+                msg.Write((byte)ServerMessageType.AddGameObjectComponent);
+                msg.Write(_uiAssetId);
+                msg.Write(_uiNodeId);
+                msg.Write((byte)_type);
+                this.Server.SendMessage(msg, subscribers, NetDeliveryMethod.ReliableOrdered, 0);
             }
             this.Project.EntriesById[_uiAssetId].NeedsWriteToDisk = true;
         }
@@ -364,15 +357,15 @@ namespace CraftStudioServer
             SceneNode sceneNode = this.GetSceneNode(_uiAssetId, _uiNodeId);
             if (sceneNode.DeleteComponent(_uiComponentId))
             {
-                List<NetConnection> list2;
-                if (this.maAssetChannels.TryGetValue(_uiAssetId, out list2) && list2.Count > 0)
+                List<NetConnection> subscribers;
+                if (this.maAssetChannels.TryGetValue(_uiAssetId, out subscribers) && subscribers.Count > 0)
                 {
-                    NetOutgoingMessage netOutgoingMessage = this.Server.CreateMessage();
-                    netOutgoingMessage.Write((byte)95);
-                    netOutgoingMessage.Write(_uiAssetId);
-                    netOutgoingMessage.Write(_uiNodeId);
-                    netOutgoingMessage.Write(_uiComponentId);
-                    this.Server.SendMessage(netOutgoingMessage, list2, NetDeliveryMethod.ReliableOrdered, 0);
+                    NetOutgoingMessage msg = this.Server.CreateMessage();
+                    msg.Write((byte)ServerMessageType.DeleteGameObjectComponent);
+                    msg.Write(_uiAssetId);
+                    msg.Write(_uiNodeId);
+                    msg.Write(_uiComponentId);
+                    this.Server.SendMessage(msg, subscribers, NetDeliveryMethod.ReliableOrdered, 0);
                 }
                 this.Project.EntriesById[_uiAssetId].NeedsWriteToDisk = true;
             }
@@ -384,7 +377,7 @@ namespace CraftStudioServer
             Component component;
             if (sceneNode.TryGetComponentById(_uiComponentId, out component))
             {
-                long position = (long)_msg.Position;
+                long position = _msg.Position;
                 try
                 {
                     component.ApplyMessage(_msg);
@@ -394,20 +387,20 @@ namespace CraftStudioServer
                     throw new ProjectManagerException("ApplyGameObjectComponentMessage: " + ex.Message);
                 }
                 _msg.Position = position;
-                List<NetConnection> list2;
-                if (this.maAssetChannels.TryGetValue(_uiAssetId, out list2) && list2.Count > 0)
+                List<NetConnection> subscribers;
+                if (this.maAssetChannels.TryGetValue(_uiAssetId, out subscribers) && subscribers.Count > 0)
                 {
-                    NetOutgoingMessage netOutgoingMessage = this.Server.CreateMessage();
-                    netOutgoingMessage.Write((byte)96);
-                    netOutgoingMessage.Write(_uiAssetId);
-                    netOutgoingMessage.Write(_uiNodeId);
-                    netOutgoingMessage.Write(_uiComponentId);
-                    netOutgoingMessage.Write(_uiMemberId);
-                    int numberOfBits = (int)(_msg.LengthBits - _msg.Position);
-                    byte[] array = new byte[_msg.LengthBytes];
-                    _msg.ReadBits(array, 0, numberOfBits);
-                    netOutgoingMessage.Write(array, 0, array.Length);
-                    this.Server.SendMessage(netOutgoingMessage, list2, NetDeliveryMethod.ReliableOrdered, 0);
+                    NetOutgoingMessage msg = this.Server.CreateMessage();
+                    msg.Write((byte)ServerMessageType.GameObjectComponentMessage);
+                    msg.Write(_uiAssetId);
+                    msg.Write(_uiNodeId);
+                    msg.Write(_uiComponentId);
+                    msg.Write(_uiMemberId);
+                    int iBitCount = (int)(_msg.LengthBits - _msg.Position);
+                    byte[] data = new byte[_msg.LengthBytes];
+                    _msg.ReadBits(data, 0, iBitCount);
+                    msg.Write(data, 0, data.Length);
+                    this.Server.SendMessage(msg, subscribers, NetDeliveryMethod.ReliableOrdered, 0);
                 }
                 this.Project.EntriesById[_uiAssetId].NeedsWriteToDisk = true;
             }
@@ -420,17 +413,17 @@ namespace CraftStudioServer
             {
                 throw new ProjectManagerException("No such document: " + _uiAssetId);
             }
-            OTInstance oTInstance = this.mOTInstances[_uiAssetId];
-            DocTransform state = ApplyDocumentMutation(document, oTInstance, _uiMemberId, _transform);
-            List<NetConnection> list2;
-            if (this.maAssetChannels.TryGetValue(_uiAssetId, out list2) && list2.Count > 0)
+            OTInstance docInstance = this.mOTInstances[_uiAssetId];
+            DocTransform state = ApplyDocumentMutation(document, docInstance, _uiMemberId, _transform);
+            List<NetConnection> subscribers;
+            if (this.maAssetChannels.TryGetValue(_uiAssetId, out subscribers) && subscribers.Count > 0)
             {
-                NetOutgoingMessage netOutgoingMessage = this.Server.CreateMessage();
-                netOutgoingMessage.Write((byte)97);
-                netOutgoingMessage.Write(_uiAssetId);
-                netOutgoingMessage.Write(_uiMemberId);
-                state.Serialize(netOutgoingMessage);
-                this.Server.SendMessage(netOutgoingMessage, list2, NetDeliveryMethod.ReliableOrdered, 0);
+                NetOutgoingMessage msg = this.Server.CreateMessage();
+                msg.Write((byte)ServerMessageType.MutateDocument);
+                msg.Write(_uiAssetId);
+                msg.Write(_uiMemberId);
+                state.Serialize(msg);
+                this.Server.SendMessage(msg, subscribers, NetDeliveryMethod.ReliableOrdered, 0);
             }
             this.Project.EntriesById[_uiAssetId].NeedsWriteToDisk = true;
         }
@@ -440,11 +433,11 @@ namespace CraftStudioServer
             DocTransform docTransform = ApplyDocumentMutation(this.mWhiteboard, this.mWhiteboardInstance, _uiMemberId, _transform);
             if (this.mlConnections.Count > 0)
             {
-                NetOutgoingMessage netOutgoingMessage = this.Server.CreateMessage();
-                netOutgoingMessage.Write((byte)39);
-                netOutgoingMessage.Write(_uiMemberId);
-                docTransform.Serialize(netOutgoingMessage);
-                this.Server.SendMessage(netOutgoingMessage, this.mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
+                NetOutgoingMessage msg = this.Server.CreateMessage();
+                msg.Write((byte)ServerMessageType.MutateWhiteboard);
+                msg.Write(_uiMemberId);
+                docTransform.Serialize(msg);
+                this.Server.SendMessage(msg, this.mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
             }
         }
     }
