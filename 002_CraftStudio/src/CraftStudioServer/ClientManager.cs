@@ -39,7 +39,7 @@ namespace CraftStudioServer
 		}
 
 		/// <summary>
-		/// Seet up a chunk queue for streaming a map revision to a client.
+		/// Set up a chunk queue for streaming a map revision to a client.
 		/// </summary>
 		MapStream CreateMapStreamingChannel(ushort _uiChannelId, ushort _uiMapId, ushort _uiRevisionId)
 		{
@@ -66,7 +66,7 @@ namespace CraftStudioServer
 		}
 
 		/// <summary>
-		/// Seet up a chunk queue for streaming a map revision to a client, starting with the chunks closest to the specified chunk position.
+		/// Set up a chunk queue for streaming a map revision to a client, starting with the chunks closest to the specified chunk position.
 		/// </summary>
 		public void CreateMapStreamingChannel(ushort _uiChannelId, ushort _uiMapId, ushort _uiRevisionId, IntVector3 _cubeCenterChunk, IntVector3 _cubeChunkDistance)
 		{
@@ -77,7 +77,7 @@ namespace CraftStudioServer
 		}
 
 		/// <summary>
-		/// Seet up a chunk queue for streaming a map revision to a client.
+		/// Set up a chunk queue for streaming a map revision to a client.
 		/// </summary>
 		public void CreateFullMapStreamingChannel(ushort _uiChannelId, ushort _uiMapId, ushort _uiRevisionId)
 		{
@@ -116,13 +116,13 @@ namespace CraftStudioServer
 			if(AssetDownloads.Count == 0 && mlMapStreamingChannels.Count == 0)
 				return;
 
-			int iQueuedMessages, iQueuedBytes;
-			Connection.GetSendQueueInfo(NetDeliveryMethod.ReliableOrdered, 1, out iQueuedMessages, out iQueuedBytes);
+			int iWindowSize, iFreeWindowSlots;
+			Connection.GetSendQueueInfo(NetDeliveryMethod.ReliableOrdered, ProjectManager.StreamingChannelIndex, out iWindowSize, out iFreeWindowSlots);
 
-			if(iQueuedBytes > 0)
+			if(iFreeWindowSlots > 0)
 			{
 				// Unlimited
-				if(MaxUnackedMessages == 0 || Connection.GetReliableMessagesAwaitingAckCount(1) < MaxUnackedMessages)
+				if(MaxUnackedMessages == 0 || Connection.GetReliableMessagesAwaitingAckCount(ProjectManager.StreamingChannelIndex) < MaxUnackedMessages)
 				{
 					if(mlMapStreamingChannels.Count > 0)
 					{
@@ -137,7 +137,7 @@ namespace CraftStudioServer
 								msg.Write((byte)ServerMessageType.MapStreamingChannelData);
 								msg.Write(uiChannelId);
 
-								int iMaxChunksPerMessage = 0;
+								int iChunksInMessage = 0;
 
 								do
 								{
@@ -163,11 +163,11 @@ namespace CraftStudioServer
 										msg.Write(msChunkQueue.ChunkQueueSize);
 									}
 
-									++iMaxChunksPerMessage;
+									++iChunksInMessage;
 								}
-								while(!msChunkQueue.IsChunkQueueEmpty && iMaxChunksPerMessage < 64);
+								while(!msChunkQueue.IsChunkQueueEmpty && iChunksInMessage < 64);
 
-								Connection.SendMessage(msg, NetDeliveryMethod.ReliableOrdered, 1);
+								Connection.SendMessage(msg, NetDeliveryMethod.ReliableOrdered, ProjectManager.StreamingChannelIndex);
 							}
 
 							// We're done streaming when the chunk queue is empty.
@@ -202,7 +202,7 @@ namespace CraftStudioServer
 							AssetDownloads.RemoveAt(0);
 
 						// Only use the reliable channel for streaming, so that we can pace the load properly.
-						Connection.SendMessage(msg, NetDeliveryMethod.ReliableOrdered, 1);
+						Connection.SendMessage(msg, NetDeliveryMethod.ReliableOrdered, ProjectManager.StreamingChannelIndex);
 					}
 				}
 			}

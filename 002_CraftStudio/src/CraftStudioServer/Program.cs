@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 using Mono.Options;
+using CraftStudioCommon;
 
 namespace CraftStudioServer
 {
@@ -40,7 +41,7 @@ namespace CraftStudioServer
             List<string> lAdministrators = new List<string>();
             bool bEnableClientAuth = true;
             int iStreamingMaxUnackedMessages = 4;
-            int iPort = 4232;
+            int iPort = Network.Port;
             string strMasterHost = "master-server.example";
 
             OptionSet opt = new OptionSet()

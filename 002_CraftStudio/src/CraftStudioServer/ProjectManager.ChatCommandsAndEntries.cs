@@ -28,83 +28,83 @@ namespace CraftStudioServer
             NetOutgoingMessage msgResponse = Server.CreateMessage(256);
             msgResponse.Write((byte)ServerMessageType.RoomChatMessage);
             msgResponse.Write((byte)_room);
-            msgResponse.Write((ushort)_uiChannelId);
+            msgResponse.Write(_uiChannelId);
             msgResponse.Write("");
 
-            var _member = _client.Member;
-            var _username = _member.Username;
+            var sender = _client.Member;
+            var strSenderName = sender.Username;
 
             switch (strCommand)
             {
                 // /saveall
                 case "saveall":
-                    if (_member.Role != ProjectMember.MemberRole.Administrator)
-                        throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", _username));
+                    if (sender.Role != ProjectMember.MemberRole.Administrator)
+                        throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", strSenderName));
 
                     Server.SaveAllProjects();
                     msgResponse.Write("/saveall: All projects have been written to disk");
-                    Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
+                    Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
 
                     break;
 
 
                 // /emptyrecyclebin
                 case "emptyrecyclebin":
-                    if (_member.Role != ProjectMember.MemberRole.Administrator)
-                        throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", _username));
+                    if (sender.Role != ProjectMember.MemberRole.Administrator)
+                        throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", strSenderName));
 
                     int uiRecyclebinCount = Project.TrashedAssetEntries.Count;
                     Console.WriteLine("{0} - Emptying recycle bin", DateTime.Now);
                     EmptyRecycleBin();
                     msgResponse.Write(string.Format("/emptyrecyclebin: {0} trashed assets have been deleted", uiRecyclebinCount));
-                    Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
+                    Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
 
                     break;
 
 
                 // /purgefiles
                 case "purgefiles":
-                    if (_member.Role != ProjectMember.MemberRole.Administrator)
-                        throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", _username));
+                    if (sender.Role != ProjectMember.MemberRole.Administrator)
+                        throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", strSenderName));
 
                     Console.WriteLine("{0} - Purging deleted asset files", DateTime.Now);
-                    int uiFilePurgeCount = PurgeDeleteAssetFiles();
+                    int uiFilePurgeCount = PurgeDeletedAssetFiles();
                     msgResponse.Write(String.Format("/purgefiles: {0} folders from deleted assets have been purged", uiFilePurgeCount));
-                    Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
+                    Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
 
                     break;
 
 
                 case "export":
-                    if (_member.Role == ProjectMember.MemberRole.Administrator)
+                    if (sender.Role == ProjectMember.MemberRole.Administrator)
                     {
                         if (!CraftStudioMasterCommon.Authentication.IsAccountTypePremium(_client.AccountType))
-                            throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action (must be premium)", _username));
+                            throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action (must be premium)", strSenderName));
 
                         switch (_room)
                         {
                             case (MessageRoomType.Asset):
 
                                 msgResponse.Write("/export: You need to specify the export format (\"minecraft\", \"texture\", \"lua\", etc.)");
-                                Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
+                                Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
 
                                 break;
                         }
 
 
                     }
-                    else throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", _username));
+                    else throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", strSenderName));
 
                     break;
 
                 case "curse":
                     {
-                        if (_member.Role == ProjectMember.MemberRole.Administrator)
+                        if (sender.Role == ProjectMember.MemberRole.Administrator)
                         {
                             if (astrArgs.Length == 0)
                             {
                                 msgResponse.Write("/curse: Try harder, maybe?");
-                                Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
+                                Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
                                 break;
                             }
 
@@ -113,7 +113,7 @@ namespace CraftStudioServer
                             if (!Project.MembersByName.TryGetValue(strMemberName, out member))
                             {
                                 msgResponse.Write(string.Format("/curse: No such member: \"{0}\".", strMemberName));
-                                Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
+                                Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
                                 break;
                             }
 
@@ -123,7 +123,7 @@ namespace CraftStudioServer
                                 if (!Enum.TryParse<MemberCurseType>(astrArgs[1], true, out curse))
                                 {
                                     msgResponse.Write(string.Format("/curse: Unknown spell: \"{0}\".", astrArgs[1]));
-                                    Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
+                                    Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
                                     break;
                                 }
                             }
@@ -138,29 +138,29 @@ namespace CraftStudioServer
 
                             // Apply the curse
                             MemberCurseType existingCurses = MemberCurseType.None;
-                            maCursesByMemberName.TryGetValue(member.Id, out existingCurses);
+                            maCursesByMemberId.TryGetValue(member.Id, out existingCurses);
                             existingCurses |= curse;
 
-                            msgResponse.Write(string.Format("{0} has been cursed with {1} by {2}.", strMemberName, curse, _username));
-                            Server.SendMessage(msgResponse, mlConnections, NetDeliveryMethod.ReliableOrdered, 2);
+                            msgResponse.Write(string.Format("{0} has been cursed with {1} by {2}.", strMemberName, curse, strSenderName));
+                            Server.SendMessage(msgResponse, mlConnections, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
 
-                            maCursesByMemberName[member.Id] = existingCurses;
+                            maCursesByMemberId[member.Id] = existingCurses;
                         }
                         else
                         {
                             msgResponse.Write("/curse: No such command... ;)");
-                            Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
+                            Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
                         }
                     }
                     break;
 
                 case "uncurse":
-                    if (_member.Role == ProjectMember.MemberRole.Administrator)
+                    if (sender.Role == ProjectMember.MemberRole.Administrator)
                     {
                         if (astrArgs.Length == 0)
                         {
                             msgResponse.Write("/uncurse: Try harder, maybe?");
-                            Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
+                            Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
                             break;
                         }
 
@@ -169,7 +169,7 @@ namespace CraftStudioServer
                         if (!Project.MembersByName.TryGetValue(strMemberName, out member))
                         {
                             msgResponse.Write(string.Format("/uncurse: No such member: \"{0}\".", strMemberName));
-                            Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
+                            Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
                             break;
                         }
 
@@ -179,13 +179,13 @@ namespace CraftStudioServer
                             if (!Enum.TryParse(astrArgs[1], true, out curse))
                             {
                                 msgResponse.Write(string.Format("/uncurse: Unknown spell: \"{0}\".", astrArgs[1]));
-                                Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
+                                Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
                                 break;
                             }
                             else
                             {
-                                msgResponse.Write(string.Format("{0} has been cured of {1} by {2}.", strMemberName, curse, _username));
-                                Server.SendMessage(msgResponse, mlConnections, NetDeliveryMethod.ReliableOrdered, 2);
+                                msgResponse.Write(string.Format("{0} has been cured of {1} by {2}.", strMemberName, curse, strSenderName));
+                                Server.SendMessage(msgResponse, mlConnections, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
                             }
                         }
                         else
@@ -199,12 +199,12 @@ namespace CraftStudioServer
                             if (_client.Member.Username == strMemberName)
                             {
                                 msgResponse.Write(string.Format("{0} has fully cured himself.", strMemberName));
-                                Server.SendMessage(msgResponse, mlConnections, NetDeliveryMethod.ReliableOrdered, 2);
+                                Server.SendMessage(msgResponse, mlConnections, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
                             }
                             else
                             {
-                                msgResponse.Write(string.Format("{0} has been fully cured by {1}.", strMemberName, _username));
-                                Server.SendMessage(msgResponse, mlConnections, NetDeliveryMethod.ReliableOrdered, 2);
+                                msgResponse.Write(string.Format("{0} has been fully cured by {1}.", strMemberName, strSenderName));
+                                Server.SendMessage(msgResponse, mlConnections, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
                             }
 
 
@@ -214,15 +214,15 @@ namespace CraftStudioServer
 
                         // Uncurse the curse(s) !
                         MemberCurseType existingCurses = MemberCurseType.None;
-                        maCursesByMemberName.TryGetValue(member.Id, out existingCurses);
+                        maCursesByMemberId.TryGetValue(member.Id, out existingCurses);
                         existingCurses &= ~curse;
-                        maCursesByMemberName[member.Id] = existingCurses;
+                        maCursesByMemberId[member.Id] = existingCurses;
 
                     }
                     else
                     {
                         msgResponse.Write("/uncurse: No such command... ;)");
-                        Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
+                        Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
                     }
 
                     break;
@@ -230,7 +230,7 @@ namespace CraftStudioServer
 
                 default:
                     msgResponse.Write(string.Format("/{0}: No such command", strCommand));
-                    Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, 2);
+                    Server.SendMessage(msgResponse, _client.Connection, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
                     break;
             }
 
@@ -289,7 +289,7 @@ namespace CraftStudioServer
                     NetOutgoingMessage msgResponse = Server.CreateMessage();
                     msgResponse.Write((byte)ServerMessageType.ProjectEntryTicket);
                     msgResponse.Write(uiTicketId);
-                    msgResponse.Write((ushort)pentry.Id);
+                    msgResponse.Write(pentry.Id);
 
 					_msg.SenderConnection.SendMessage(msgResponse, NetDeliveryMethod.ReliableOrdered, 0);
                 
@@ -334,10 +334,11 @@ namespace CraftStudioServer
                     break;
                 case ClientMessageType.SetProjectEntryParent:
                     ushort uiNewParentId;
+                    ushort uiInsertIndex;
                     try {
                         uiEntryId = _msg.ReadUInt16();
                         uiNewParentId = _msg.ReadUInt16();
-                        uiParentId = _msg.ReadUInt16();
+                        uiInsertIndex = _msg.ReadUInt16();
                     }
                     catch {
                         throw new ProjectManagerException("Invalid message");
@@ -345,7 +346,7 @@ namespace CraftStudioServer
                     if (Project.EntriesById.TryGetValue(uiEntryId, out pentry) && pentry.IsLocked && !_client.Member.CanManageLockedAssets) {
                         throw new ProjectManagerException(string.Format("User \"{0}\" is not allowed to perform this action", _client.Member.Username));
                     }
-                    SetProjectEntryParent(uiEntryId, uiNewParentId, uiParentId);
+                    SetProjectEntryParent(uiEntryId, uiNewParentId, uiInsertIndex);
                     break;
                 case ClientMessageType.SetProjectEntryLock:
                     if (!_client.Member.CanManageLockedAssets) {
@@ -406,7 +407,7 @@ namespace CraftStudioServer
                     msgResponse = Server.CreateMessage();
                     msgResponse.Write((byte)ServerMessageType.ProjectEntryTicket);
                     msgResponse.Write(uiTicketId);
-                    msgResponse.Write((ushort)dupEntry.Id);
+                    msgResponse.Write(dupEntry.Id);
 
                     _msg.SenderConnection.SendMessage(msgResponse, NetDeliveryMethod.ReliableOrdered, 0);
                     break;
@@ -428,7 +429,7 @@ namespace CraftStudioServer
                     NetOutgoingMessage msgUploadResponse = Server.CreateMessage();
                     msgUploadResponse.Write((byte)ServerMessageType.AssetUploadStartedTicket);
                     msgUploadResponse.Write(uiTicketId);
-                    msgUploadResponse.Write((ushort)pUpload.Id);
+                    msgUploadResponse.Write(pUpload.Id);
 
                     _msg.SenderConnection.SendMessage(msgUploadResponse, NetDeliveryMethod.ReliableOrdered, 0);
                     break;
@@ -470,7 +471,7 @@ namespace CraftStudioServer
                         msgResponse = Server.CreateMessage();
                         msgResponse.Write((byte)ServerMessageType.ProjectEntryTicket);
                         msgResponse.Write(assetUpload.TicketId);
-                        msgResponse.Write((ushort)assetUpload.AssetEntry.Id);
+                        msgResponse.Write(assetUpload.AssetEntry.Id);
 
                         _msg.SenderConnection.SendMessage(msgResponse, NetDeliveryMethod.ReliableOrdered, 0);
                     }
@@ -546,8 +547,8 @@ namespace CraftStudioServer
 
                 case ProjectEntryType.TileSet:
                     {
-                        ushort uiModelAssetId = (ushort)_data;
-                        Assets[uiFreeId] = new TileSet(uiFreeId, true, uiModelAssetId);
+                        ushort uiTileSize = (ushort)_data;
+                        Assets[uiFreeId] = new TileSet(uiFreeId, true, uiTileSize);
                     }
                     break;
 
@@ -676,7 +677,7 @@ namespace CraftStudioServer
             {
                 NetOutgoingMessage msgTrashAsset = Server.CreateMessage();
                 msgTrashAsset.Write((byte)ServerMessageType.TrashAsset);
-                msgTrashAsset.Write((ushort)_uiAssetEntryId);
+                msgTrashAsset.Write(_uiAssetEntryId);
                 Server.SendMessage(msgTrashAsset, mlConnections, NetDeliveryMethod.ReliableOrdered, 0);
             }
         }

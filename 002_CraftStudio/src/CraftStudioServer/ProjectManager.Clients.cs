@@ -137,9 +137,9 @@ namespace CraftStudioServer
                 whiteboardMsg.Write((byte) ServerMessageType.ProjectWhiteboard);
                 using (MemoryStream entryStream = new MemoryStream(1024))
                 {
-                    using (BinaryWriter br = new BinaryWriter(entryStream))
+                    using (BinaryWriter writer = new BinaryWriter(entryStream))
                     {
-                        mWhiteboard.Serialize(br);
+                        mWhiteboard.Serialize(writer);
                         whiteboardMsg.Write(entryStream.ToArray());
                     }
                 }
@@ -285,9 +285,9 @@ namespace CraftStudioServer
             }
 
             {
-                NetOutgoingMessage whiteboardMsg = Server.CreateMessage(1);
-                whiteboardMsg.Write((byte) ServerMessageType.ProjectEntryListComplete);
-                _connection.SendMessage(whiteboardMsg, NetDeliveryMethod.ReliableOrdered, 0);
+                NetOutgoingMessage entryListCompleteMsg = Server.CreateMessage(1);
+                entryListCompleteMsg.Write((byte) ServerMessageType.ProjectEntryListComplete);
+                _connection.SendMessage(entryListCompleteMsg, NetDeliveryMethod.ReliableOrdered, 0);
             }
         }
 
@@ -530,7 +530,7 @@ namespace CraftStudioServer
         }
 
         // Deletes asset directories that don't belong to any project entry, returns how many were deleted
-        int PurgeDeleteAssetFiles()
+        int PurgeDeletedAssetFiles()
         {
             SetupProjectDirectory();
 
@@ -574,7 +574,7 @@ namespace CraftStudioServer
 
         void EnsureValidAssetNodeName(string _strNodeName)
         {
-            if (_strNodeName.Length == 0 || _strNodeName.Length > 50)
+            if (_strNodeName.Length == 0 || _strNodeName.Length > Asset.MaxNodeNameLength)
             {
                 throw new ProjectManagerException(string.Format("\"{0}\" is not a valid node name", _strNodeName));
             }
@@ -616,7 +616,7 @@ namespace CraftStudioServer
 
         void EnsureValidGameControlName(string _strName)
         {
-            if (_strName.Contains(' ') || _strName.Length > 50)
+            if (_strName.Contains(' ') || _strName.Length > GameControl.MaxNameLength)
             {
                 throw new ProjectManagerException(string.Format("\"{0}\" is not a valid game control name", _strName));
             }

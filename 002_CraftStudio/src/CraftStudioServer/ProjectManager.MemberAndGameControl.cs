@@ -550,7 +550,7 @@ namespace CraftStudioServer
                 }
                 
                 MemberCurseType curses;
-                if (maCursesByMemberName.TryGetValue(_client.Member.Id, out curses))
+                if (maCursesByMemberId.TryGetValue(_client.Member.Id, out curses))
                 {
                     if (curses.HasFlag(MemberCurseType.Conciseness))
                     {
@@ -619,7 +619,7 @@ namespace CraftStudioServer
                     msgNew.Write(uiId);
                     msgNew.Write(_client.Username);
                     msgNew.Write(strMessage);
-                    Server.SendMessage(msgNew, lConnections, NetDeliveryMethod.ReliableOrdered, 2);
+                    Server.SendMessage(msgNew, lConnections, NetDeliveryMethod.ReliableOrdered, ChatChannelIndex);
                 }
             }
         }

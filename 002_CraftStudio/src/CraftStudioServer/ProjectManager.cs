@@ -26,7 +26,7 @@ namespace CraftStudioServer {
 		List<NetConnection> mlModeratorRoomSubscribers;
 		List<ClientManager> mlClients;
 		Dictionary<UInt16, ClientManager> maClientsByMemberId;
-		Dictionary<UInt16, MemberCurseType> maCursesByMemberName;
+		Dictionary<UInt16, MemberCurseType> maCursesByMemberId;
 		#endregion
 		#region Properties
 		public Server Server { get; private set; }
@@ -45,7 +45,7 @@ namespace CraftStudioServer {
 			mlModeratorRoomSubscribers = new List<NetConnection>();
 			mlClients = new List<ClientManager>();
 			maClientsByMemberId = new Dictionary<UInt16, ClientManager>();
-			maCursesByMemberName = new Dictionary<UInt16, MemberCurseType>();
+			maCursesByMemberId = new Dictionary<UInt16, MemberCurseType>();
 			Assets = new Dictionary<UInt16, Asset>();
 			maAssetChannels = new Dictionary<UInt16, List<NetConnection>>();
 			mOTInstances = new Dictionary<UInt16, OTInstance>();
@@ -86,14 +86,14 @@ namespace CraftStudioServer {
 			}
 			//  Load project whiteboard
 			if (File.Exists("Whiteboard.dat"))
-				mWhiteboard = (Document)Asset.LoadFromFile(0xFFFF, ProjectEntryType.Document, "Whiteboard.dat", true);
+				mWhiteboard = (Document)Asset.LoadFromFile(Asset.NullEntryId, ProjectEntryType.Document, "Whiteboard.dat", true);
 			else
 				CreateDefaultWhiteboard();
 			mWhiteboardInstance = new OTInstance();
 			Console.WriteLine("{0}: {1} assets, {2} members loaded", Project.Name, iLoadedAssetCount, Project.MembersById.Count);
 		}
 		void CreateDefaultWhiteboard() {
-			mWhiteboard = new Document(0xFFFF, true);
+			mWhiteboard = new Document(Asset.NullEntryId, true);
 			mWhiteboard.Content = "\0" + (char)112 + (char)1 + "Welcome!";
 		}
 		void OpenProjectFile(Guid _projectGuid) {
@@ -123,8 +123,8 @@ namespace CraftStudioServer {
 				switch(_entry.Type) {
 					case ProjectEntryType.Model: asset = new Model(_entry.Id, true); break;
 					case ProjectEntryType.ModelAnimation: asset = new ModelAnimation(_entry.Id); break;
-					case ProjectEntryType.Map: asset = new Map(_entry.Id, true, 0xFFFF); break;
-					case ProjectEntryType.TileSet: asset = new TileSet(_entry.Id, true, 16); break;
+					case ProjectEntryType.Map: asset = new Map(_entry.Id, true, Asset.NullEntryId); break;
+					case ProjectEntryType.TileSet: asset = new TileSet(_entry.Id, true, TileSet.DefaultTileSize); break;
 					case ProjectEntryType.Scene: asset = new Scene(_entry.Id); break;
 					case ProjectEntryType.Script: asset = new Script(_entry.Id, true, true); break;
 					case ProjectEntryType.Document: asset = new Document(_entry.Id, true); break;
@@ -197,7 +197,7 @@ namespace CraftStudioServer {
 			//  Save project members
 			using (FileStream fswMember = File.OpenWrite("Members.dat")) {
 				BinaryWriter bnwMember = new BinaryWriter(fswMember);
-				bnwMember.Write((byte)1);   //  File format version
+				bnwMember.Write(ProjectMember.CurrentFormatVersion);   //  File format version
 				IEnumerable<ProjectMember> colMembers = Project.MembersById.Values;
 				if (Project.MembershipPolicy == Project.ProjectMembershipPolicy.Open)
 					colMembers = Project.MembersById.Values.Where(x => x.Role != ProjectMember.MemberRole.Spectator);
@@ -264,8 +264,8 @@ namespace CraftStudioServer {
 					switch (typeAsset) {
 						case ProjectEntryType.Model: asset = new Model(_uiAssetId, true); break;
 						case ProjectEntryType.ModelAnimation: asset = new ModelAnimation(_uiAssetId); break;
-						case ProjectEntryType.Map: asset = new Map(_uiAssetId, true, 0xFFFF); break;
-						case ProjectEntryType.TileSet: asset = new TileSet(_uiAssetId, true, 16); break;
+						case ProjectEntryType.Map: asset = new Map(_uiAssetId, true, Asset.NullEntryId); break;
+						case ProjectEntryType.TileSet: asset = new TileSet(_uiAssetId, true, TileSet.DefaultTileSize); break;
 						case ProjectEntryType.Scene: asset = new Scene(_uiAssetId); break;
 						case ProjectEntryType.Script: asset = new Script(_uiAssetId, true, true); break;
 						case ProjectEntryType.Document: asset = new Document(_uiAssetId, true); break;
@@ -296,7 +296,7 @@ namespace CraftStudioServer {
 				case ClientMessageType.SetProjectName:
 					string strName;
 					try { strName = _msg.ReadString(); } catch { throw new ProjectManagerException("Invalid message"); }
-					if (strName.Length > 100) throw new ProjectManagerException(string.Format("Invalid project name \"{0}\"", strName));
+					if (strName.Length > Project.MaxNameLength) throw new ProjectManagerException(string.Format("Invalid project name \"{0}\"", strName));
 					Project.Name = strName;
 					NetOutgoingMessage msgChangeProjectName = Server.CreateMessage();
 					msgChangeProjectName.Write((byte)ServerMessageType.SetProjectName);
@@ -307,7 +307,7 @@ namespace CraftStudioServer {
 				case ClientMessageType.SetProjectStartupScene:
 					UInt16 uiSceneId;
 					try { uiSceneId = _msg.ReadUInt16(); } catch { throw new ProjectManagerException("Invalid message"); }
-					if (uiSceneId != 0xFFFF) {
+					if (uiSceneId != Project.NullEntryId) {
 						ProjectAssetEntry entryScene = GetUpdatableAssetEntry(uiSceneId, false);
 						if (entryScene.Type != ProjectEntryType.Scene) throw new ProjectManagerException(string.Format("The specified asset entry {0} is not a scene", uiSceneId));
 					}
@@ -317,7 +317,7 @@ namespace CraftStudioServer {
 				case ClientMessageType.SetProjectScriptAPIVersion:
 					UInt16 uiScriptAPIVersion;
 					try { uiScriptAPIVersion = _msg.ReadUInt16(); } catch { throw new ProjectManagerException("Invalid message"); }
-					if (uiScriptAPIVersion > 5) {
+					if (uiScriptAPIVersion > Project.CurrentScriptAPIVersion) {
 						throw new ProjectManagerException(string.Format("The specified Script API version ({0}) is not valid", uiScriptAPIVersion));
 					}
 					SetScriptAPIVersion(uiScriptAPIVersion);
@@ -355,7 +355,7 @@ namespace CraftStudioServer {
 				case ClientMessageType.SetProjectDescription:
 					string strDescription;
 					try { strDescription = _msg.ReadString(); } catch { throw new ProjectManagerException("Invalid message"); }
-					if (strDescription.Length > 500) throw new ProjectManagerException(string.Format("Invalid project description \"{0}\"", strDescription));
+					if (strDescription.Length > Project.MaxDescriptionLength) throw new ProjectManagerException(string.Format("Invalid project description \"{0}\"", strDescription));
 					Project.Description = strDescription;
 					NetOutgoingMessage msgChangeProjectDescription = Server.CreateMessage();
 					msgChangeProjectDescription.Write((byte)ServerMessageType.SetProjectDescription);

@@ -18,7 +18,6 @@ namespace CraftStudioServer
 		public const int AdvertisingInterval = 50; // Seconds
 		public const int AutoSaveInterval = 600; // Seconds
 
-		private const ushort ProtocolVersion = 62;
 		private const ushort MasterProtocolVersion = 2;
 
 		public readonly string RootPath;
@@ -46,8 +45,8 @@ namespace CraftStudioServer
 		private string mstrPublicIPAddress;
 		private readonly string mstrServerInstanceUniqueId;
 		private readonly string mstrServerSalt;
-		private DateTime mNextAdvertistingTime = DateTime.Now;
-		private DateTime mNextSavingTime = DateTime.Now.AddMinutes(10.0);
+		private DateTime mNextAdvertisingTime = DateTime.Now;
+		private DateTime mNextSavingTime = DateTime.Now.AddSeconds(AutoSaveInterval);
 		private bool mbHasMasterClientConnected;
 		private NetClient mMasterClient;
 		private IPEndPoint mMasterServerEndPoint;
@@ -73,7 +72,7 @@ namespace CraftStudioServer
 			int _iStreamingMaxUnackedMessages,
 			string _strManagerKey,
 			string _strMasterHost
-		) : base(new NetPeerConfiguration("CraftStudio"))
+		) : base(new NetPeerConfiguration(AppIdentifier))
 		{
 			RootPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 			Administrators = _lAdmins;
@@ -529,11 +528,11 @@ namespace CraftStudioServer
 						{
 							#region Manager message
 							string strKey;
-							CraftStudioCommon.Network.ServerManagerMessageType serverManagerMessageType;
+							ServerManagerMessageType serverManagerMessageType;
 							try
 							{
 								strKey = message.ReadString();
-								serverManagerMessageType = (CraftStudioCommon.Network.ServerManagerMessageType)message.ReadByte();
+								serverManagerMessageType = (ServerManagerMessageType)message.ReadByte();
 							}
 							catch
 							{
@@ -544,10 +543,10 @@ namespace CraftStudioServer
 							{
 								switch (serverManagerMessageType)
 								{
-									case CraftStudioCommon.Network.ServerManagerMessageType.StopServer:
+									case ServerManagerMessageType.StopServer:
 										Shutdown("Server shutting down");
 										break;
-									case CraftStudioCommon.Network.ServerManagerMessageType.SaveAllProjects:
+									case ServerManagerMessageType.SaveAllProjects:
 										SaveAllProjects();
 										break;
 								}
@@ -587,7 +586,7 @@ namespace CraftStudioServer
 				mbHasMasterClientConnected = true;
 				Advertise();
 			}
-			else if (mNextAdvertistingTime <= DateTime.Now)
+			else if (mNextAdvertisingTime <= DateTime.Now)
 			{
 				switch (mMasterClient.ConnectionStatus)
 				{
@@ -608,7 +607,7 @@ namespace CraftStudioServer
 		private void SetupMasterClient()
 		{
 			mbHasMasterClientConnected = false;
-			mNextAdvertistingTime = DateTime.Now.AddSeconds(10.0);
+			mNextAdvertisingTime = DateTime.Now.AddSeconds(10.0);
 
 			// Shut down the old client, if any
 			if (mMasterClient != null)
@@ -643,7 +642,7 @@ namespace CraftStudioServer
 
 		private void Advertise()
 		{
-			mNextAdvertistingTime = DateTime.Now.AddSeconds(AdvertisingInterval);
+			mNextAdvertisingTime = DateTime.Now.AddSeconds(AdvertisingInterval);
 
 			IPAddress localAddress = IPAddress.None;
 			IPAddress mask;
@@ -709,8 +708,8 @@ namespace CraftStudioServer
 			string _strProjectAdminName
 		)
 		{
-			if (String.IsNullOrWhiteSpace(_strName) || _strName.Length > 100) return null;
-			if (_strDescription.Length > 500) return null;
+			if (String.IsNullOrWhiteSpace(_strName) || _strName.Length > Project.MaxNameLength) return null;
+			if (_strDescription.Length > Project.MaxDescriptionLength) return null;
 
 			ProjectManager projectManager = null;
 			if (_strProjectTemplate.Length > 0)
@@ -724,7 +723,7 @@ namespace CraftStudioServer
 				string strTemplatePath = Path.Combine(RootPath, "Templates", _strProjectTemplate + ".zip");
 				if (File.Exists(strTemplatePath))
 				{
-					using (var zip = new ZipFile(Path.Combine(RootPath, "Templates", _strProjectTemplate + ".zip")))
+					using (var zip = new ZipFile(strTemplatePath))
 					{
 						zip.ExtractAll(strPath);
 					}
