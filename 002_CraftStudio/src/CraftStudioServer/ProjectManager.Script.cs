@@ -236,13 +236,13 @@ namespace CraftStudioServer {
                             throw new ProjectManagerException("Invalid message");
                         }
 
-                        UInt32 uiAssignedIdScriptStringId = DuplicateScriptNodeString(uiAssetId, ptLocOffset, uiInputScriptStringId, uiOutputScriptNodeId);
+                        UInt32 uiAssignedScriptStringId = DuplicateScriptNodeString(uiAssetId, ptLocOffset, uiInputScriptStringId, uiOutputScriptNodeId);
 
                         NetOutgoingMessage outMsg = Server.CreateMessage();
                         outMsg.Write((byte) ServerMessageType.ScriptNodeCreatedTicket);
                         outMsg.Write(uiMessageId);
                         outMsg.Write(uiAssetId);
-                        outMsg.Write(uiAssignedIdScriptStringId); // script string id
+                        outMsg.Write(uiAssignedScriptStringId); // script string id
                         _msg.SenderConnection.SendMessage(outMsg, NetDeliveryMethod.ReliableOrdered, 0);
                     }
                     break;
@@ -285,18 +285,18 @@ namespace CraftStudioServer {
                     {
                         UInt16 uiAssetId;
                         UInt32 uiScriptNodeId;
-                        UInt32 uiScriptPinId;
-                        bool bIsOutput;
+                        UInt32 uiUpNodeId;
+                        bool bAsChild;
                         try {
                             uiAssetId = _msg.ReadUInt16();
                             uiScriptNodeId = _msg.ReadUInt32();
-                            uiScriptPinId = _msg.ReadUInt32();
-                            bIsOutput = _msg.ReadByte() != 0;
+                            uiUpNodeId = _msg.ReadUInt32();
+                            bAsChild = _msg.ReadByte() != 0;
                         } catch {
                             throw new ProjectManagerException("Invalid message");
                         }
 
-                        AttachScriptNode(uiAssetId, uiScriptNodeId, uiScriptPinId, bIsOutput);
+                        AttachScriptNode(uiAssetId, uiScriptNodeId, uiUpNodeId, bAsChild);
                     }
                     break;
 
@@ -320,18 +320,18 @@ namespace CraftStudioServer {
                     {
                         UInt16 uiAssetId;
                         UInt32 uiScriptPieceId;
-                        UInt32 uiScriptPinId;
-                        byte bScriptPieceInsertFlags;
+                        UInt32 uiUpNodeId;
+                        byte uiHoleIndex;
                         try {
                             uiAssetId = _msg.ReadUInt16();
                             uiScriptPieceId = _msg.ReadUInt32();
-                            uiScriptPinId = _msg.ReadUInt32();
-                            bScriptPieceInsertFlags = _msg.ReadByte();
+                            uiUpNodeId = _msg.ReadUInt32();
+                            uiHoleIndex = _msg.ReadByte();
                         } catch {
                             throw new ProjectManagerException("Invalid message");
                         }
 
-                        AttachScriptNodePiece(uiAssetId, uiScriptPieceId, uiScriptPinId, bScriptPieceInsertFlags);
+                        AttachScriptNodePiece(uiAssetId, uiScriptPieceId, uiUpNodeId, uiHoleIndex);
                     }
                     break;
 
@@ -353,17 +353,17 @@ namespace CraftStudioServer {
                 case ClientMessageType.SetScriptNodeHoleValue:
                     {
                         UInt16 uiAssetId;
-                        UInt32 uiScriptValueId;
-                        byte bScriptValueType;
+                        UInt32 uiScriptNodeId;
+                        byte uiHoleIndex;
                         try {
                             uiAssetId = _msg.ReadUInt16();
-                            uiScriptValueId = _msg.ReadUInt32();
-                            bScriptValueType = _msg.ReadByte();
+                            uiScriptNodeId = _msg.ReadUInt32();
+                            uiHoleIndex = _msg.ReadByte();
                         } catch {
                             throw new ProjectManagerException("Invalid message");
                         }
 
-                        SetScriptNodeValue(uiAssetId, _client.Member.Id, uiScriptValueId, bScriptValueType, _msg);
+                        SetScriptNodeHoleValue(uiAssetId, _client.Member.Id, uiScriptNodeId, uiHoleIndex, _msg);
                     }
                     break;
 

@@ -332,7 +332,7 @@ namespace CraftStudioServer
             (Project.EntriesById[_uiAssetId]).NeedsWriteToDisk=true;
         }
 
-        void SetScriptNodeValue(ushort _uiAssetId,ushort _uiMemberId,uint _uiNodeId,byte _uiHoleIndex,dynamic _reader)
+        void SetScriptNodeHoleValue(ushort _uiAssetId,ushort _uiMemberId,uint _uiNodeId,byte _uiHoleIndex,dynamic _reader)
         {
             Script script;
             if(!TryGetAsset(_uiAssetId,out script))
@@ -346,7 +346,7 @@ namespace CraftStudioServer
             try
             {
                 loNode=script.NodesById[_uiNodeId];
-                loHoleType=ScriptNodeData.sNodeTypeInfos[loNode.Data.NodeType].HoleTypes[(int)_uiHoleIndex];
+                loHoleType=ScriptNodeData.sNodeTypeInfos[loNode.Data.NodeType].HoleTypes[_uiHoleIndex];
                 loHoleValue=ScriptNodeData.DeserializeHoleValue(_reader,loHoleType);
             }
             catch
