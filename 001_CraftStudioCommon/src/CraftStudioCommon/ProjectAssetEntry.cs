@@ -64,12 +64,12 @@ namespace CraftStudioCommon
 			// Trashed flag
 			_writer.Write( ( byte ) ( IsTrashed ? 1 : 0 ) );
 			// Revisions
-			_writer.Write( ( ushort )this.NextRevisionID );
+			_writer.Write( this.NextRevisionID );
 			_writer.Write( ( ushort ) this.Revisions.Count );
 			foreach( KeyValuePair< ushort, string > nameInRevision in this.Revisions )
 			{
-				_writer.Write( ( ushort )nameInRevision.Key );
-				_writer.Write( ( string )nameInRevision.Value );
+				_writer.Write( nameInRevision.Key );
+				_writer.Write( nameInRevision.Value );
 			}
 		}
 		#endregion

@@ -131,7 +131,7 @@ namespace CraftStudioCommon.ProjectData
             UInt32 uiStartIndex = 0;
             foreach (CharacterRange characterRange in CharacterRanges)
             {
-                if ((Int64)_uiIndex < (Int64)uiStartIndex + characterRange.CharacterInfos.Length)
+                if (_uiIndex < uiStartIndex + characterRange.CharacterInfos.Length)
                 {
                     return characterRange.CharacterInfos[_uiIndex - uiStartIndex];
                 }

@@ -12,7 +12,7 @@ namespace CraftStudioCommon.ProjectData
 
     public void Serialize(BinaryWriter _writer)
     {
-      _writer.Write((ushort)CurrentChunkFormatVersion);
+      _writer.Write(CurrentChunkFormatVersion);
       _writer.Write((UInt32)Count);
 
       foreach (KeyValuePair<IntVector3, MapChunk> kvPair in this)

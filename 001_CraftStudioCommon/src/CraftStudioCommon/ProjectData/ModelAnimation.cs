@@ -231,7 +231,7 @@ namespace CraftStudioCommon.ProjectData
 
             _writer.Write(CurrentFormatVersion);
 
-            _writer.Write((ushort)Duration);
+            _writer.Write(Duration);
             _writer.Write((byte)(HoldLastKeyframe ? 1 : 0));
             _writer.Write((ushort)NodeAnimationByNodeNames.Count);
             foreach (var keyPair in NodeAnimationByNodeNames)

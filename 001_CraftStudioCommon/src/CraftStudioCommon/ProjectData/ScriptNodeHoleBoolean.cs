@@ -27,7 +27,7 @@ public class ScriptNodeHoleBoolean : ScriptNodeHolePluggable
 
     public override void Serialize( dynamic _writer )
     {
-        _writer.Write( (uint)NodeId );
+        _writer.Write( NodeId );
         _writer.Write( (byte)( RawValue == true ? 1 : 0 ) );
     }
 

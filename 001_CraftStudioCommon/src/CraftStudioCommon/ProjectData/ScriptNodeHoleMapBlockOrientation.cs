@@ -19,7 +19,7 @@ public class ScriptNodeHoleMapBlockOrientation : ScriptNodeHolePluggable
 
     public override void Serialize( dynamic _writer )
     {
-        _writer.Write( (uint)NodeId );
+        _writer.Write( NodeId );
         _writer.Write( (byte)RawValue );
     }
 

@@ -27,8 +27,8 @@ public class ScriptNodeHoleNumber : ScriptNodeHolePluggable
 
     public override void Serialize( dynamic _writer )
     {
-        _writer.Write( (uint)NodeId );
-        _writer.Write( (double)RawValue );
+        _writer.Write( NodeId );
+        _writer.Write( RawValue );
     }
 
     public override ScriptNodeHolePluggable DuplicateRawValue()

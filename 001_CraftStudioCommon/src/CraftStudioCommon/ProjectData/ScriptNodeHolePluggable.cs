@@ -24,7 +24,7 @@ public class ScriptNodeHolePluggable
 
     public virtual void Serialize( dynamic _writer )
     {
-        _writer.Write( (uint)NodeId );
+        _writer.Write( NodeId );
     }
 
     public virtual ScriptNodeHolePluggable DuplicateRawValue()

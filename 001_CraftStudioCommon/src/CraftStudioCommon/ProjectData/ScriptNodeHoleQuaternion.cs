@@ -22,11 +22,11 @@ public class ScriptNodeHoleQuaternion : ScriptNodeHolePluggable
 
     public override void Serialize( dynamic _writer )
     {
-        _writer.Write( (uint)NodeId );
-        _writer.Write( (float)RawValue.X );
-        _writer.Write( (float)RawValue.Y );
-        _writer.Write( (float)RawValue.Z );
-        _writer.Write( (float)RawValue.W );
+        _writer.Write( NodeId );
+        _writer.Write( RawValue.X );
+        _writer.Write( RawValue.Y );
+        _writer.Write( RawValue.Z );
+        _writer.Write( RawValue.W );
     }
 
     public override ScriptNodeHolePluggable DuplicateRawValue()

@@ -26,7 +26,7 @@ public class ScriptNodeHoleString : ScriptNodeHolePluggable
 
     public override void Serialize( dynamic _writer )
     {
-        _writer.Write( (uint)NodeId );
+        _writer.Write( NodeId );
         _writer.Write( RawValue );
     }
 

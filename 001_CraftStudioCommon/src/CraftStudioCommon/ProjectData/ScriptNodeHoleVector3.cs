@@ -27,10 +27,10 @@ public class ScriptNodeHoleVector3 : ScriptNodeHolePluggable
 
     public override void Serialize( dynamic _writer )
     {
-        _writer.Write( (uint)NodeId );
-        _writer.Write( (float)RawValue.X );
-        _writer.Write( (float)RawValue.Y );
-        _writer.Write( (float)RawValue.Z );
+        _writer.Write( NodeId );
+        _writer.Write( RawValue.X );
+        _writer.Write( RawValue.Y );
+        _writer.Write( RawValue.Z );
     }
 
     public override ScriptNodeHolePluggable DuplicateRawValue()

@@ -39,7 +39,7 @@ namespace CraftStudioCommon.ProjectData.Components
         {
             _writer.Write((byte)GameObjectComponentType.ScriptedBehavior);
             _writer.Write(ScriptId);
-            _writer.Write((ushort)Script.NullEntryId);
+            _writer.Write(Script.NullEntryId);
 
             _writer.Write((ushort)ScriptPropertyValuesById.Count);
             foreach (var keyValuePair in ScriptPropertyValuesById)
