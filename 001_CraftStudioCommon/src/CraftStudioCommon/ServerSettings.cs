@@ -7,7 +7,7 @@ namespace CraftStudioCommon
     {
         public const ushort CurrentFormatVersion = 4;
 
-        public ushort Port = 4232;
+        public ushort Port = Network.Port;
         public string ServerAdministrators = "";
         public bool DisableClientAuthentication = false;
         public ushort StreamingMaxUnackedMessages = 4;

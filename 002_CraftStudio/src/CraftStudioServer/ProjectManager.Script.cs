@@ -203,7 +203,7 @@ namespace CraftStudioServer {
                             uiMessageId = _msg.ReadUInt16();
                             uiAssetId = _msg.ReadUInt16();
                             ptLoc = _msg.ReadPoint();
-                            scriptNodeData.Deserialize(_msg, 12);
+                            scriptNodeData.Deserialize(_msg, Script.CurrentFormatVersion);
                         } catch {
                             throw new ProjectManagerException("Invalid message");
                         }

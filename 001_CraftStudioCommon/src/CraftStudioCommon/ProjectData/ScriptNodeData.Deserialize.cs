@@ -6,7 +6,7 @@ namespace CraftStudioCommon.ProjectData
 {
 	public partial class ScriptNodeData
 	{
-		public void Deserialize(dynamic _reader, ushort _uiFormatVersion = 12)
+		public void Deserialize(dynamic _reader, ushort _uiFormatVersion = Script.CurrentFormatVersion)
 		{
 			this.HoleValues = new List<object>();
 			string tempNodeType = _reader.ReadString();

@@ -6,7 +6,7 @@ namespace CraftStudioCommon.ProjectData
 {
     public partial class ScriptNodeData
     {
-        public static object DeserializeHoleValue(dynamic _reader, ScriptNodeHoleType _holeType, ushort _uiFormatVersion = 12)
+        public static object DeserializeHoleValue(dynamic _reader, ScriptNodeHoleType _holeType, ushort _uiFormatVersion = Script.CurrentFormatVersion)
         {
             object returnValue;
 
