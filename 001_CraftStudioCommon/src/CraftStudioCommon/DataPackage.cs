@@ -28,7 +28,7 @@ namespace CraftStudioCommon
         public static DataPackage Deserialize(BinaryReader _reader)
         {
             byte uiFormatVersion = _reader.ReadByte();
-            if (uiFormatVersion > 9)
+            if (uiFormatVersion > Project.CurrentFormatVersion)
             {
                 throw new NotSupportedException();
             }
@@ -55,7 +55,7 @@ namespace CraftStudioCommon
 
         public void Serialize(BinaryWriter _writer)
         {
-            _writer.Write((byte)9);
+            _writer.Write(Project.CurrentFormatVersion);
             _writer.Write((ushort)EntriesById.Count);
             foreach (List<ProjectEntry> aEntries in RootEntriesByType.Values)
             {

@@ -279,8 +279,6 @@ namespace CraftStudioCommon
 
         public void DeserializeControls(dynamic _reader, ushort _uiProjectFormatVersion)
         {
-            ushort uiVersion = 1;
-
             // Next ID
             muiNextControlId = _reader.ReadUInt16();
 
@@ -288,7 +286,7 @@ namespace CraftStudioCommon
             ushort uiControlCount = _reader.ReadUInt16();
             for (ushort iControl = 0; iControl < uiControlCount; iControl++)
             {
-                GameControl control = GameControl.Deserialize(_reader, uiVersion);
+                GameControl control = GameControl.Deserialize(_reader, GameControl.CurrentFormatVersion);
                 GameControls.Add(control);
                 GameControlsById[control.Id] = control;
             }
