@@ -12,32 +12,32 @@ namespace CraftStudioCommon.ProjectData
 
             if (HoleTypeAcceptsNodePiece(_holeType))
             {
-                UInt32 p_nodeId = _reader.ReadUInt32();
+                UInt32 uiNodeId = _reader.ReadUInt32();
 
                 switch (_holeType)
                 {
                     case ScriptNodeHoleType.String:
                         ScriptNodeHoleString holeValueString = new ScriptNodeHoleString();
-                        holeValueString.NodeId = p_nodeId;
+                        holeValueString.NodeId = uiNodeId;
                         holeValueString.RawValue = _reader.ReadString();
                         returnValue = holeValueString;
                         break;
                     case ScriptNodeHoleType.Number:
                         ScriptNodeHoleNumber holeValueNumber = new ScriptNodeHoleNumber();
-                        holeValueNumber.NodeId = p_nodeId;
+                        holeValueNumber.NodeId = uiNodeId;
                         holeValueNumber.RawValue = _reader.ReadDouble();
                         returnValue = holeValueNumber;
                         break;
                     case ScriptNodeHoleType.Boolean:
                         ScriptNodeHoleBoolean holeValueBoolean = new ScriptNodeHoleBoolean();
-                        holeValueBoolean.NodeId = p_nodeId;
+                        holeValueBoolean.NodeId = uiNodeId;
                         holeValueBoolean.RawValue = _reader.ReadByte() != 0;
                         returnValue = holeValueBoolean;
                         break;
                     case ScriptNodeHoleType.Vector3:
                         Vector3 vector3 = new Vector3(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
                         ScriptNodeHoleVector3 holeValueVector3 = new ScriptNodeHoleVector3();
-                        holeValueVector3.NodeId = p_nodeId;
+                        holeValueVector3.NodeId = uiNodeId;
                         holeValueVector3.RawValue = vector3;
                         returnValue = holeValueVector3;
                         break;
@@ -46,44 +46,44 @@ namespace CraftStudioCommon.ProjectData
                         {
                             Quaternion quaternion = new Quaternion(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
                             ScriptNodeHoleQuaternion holeValueQuaternion = new ScriptNodeHoleQuaternion();
-                            holeValueQuaternion.NodeId = p_nodeId;
+                            holeValueQuaternion.NodeId = uiNodeId;
                             holeValueQuaternion.RawValue = quaternion;
                             returnValue = holeValueQuaternion;
                         }
                         else
                         {
                             ScriptNodeHoleQuaternion holeValueQuaternion = new ScriptNodeHoleQuaternion();
-                            holeValueQuaternion.NodeId = p_nodeId;
+                            holeValueQuaternion.NodeId = uiNodeId;
                             returnValue = holeValueQuaternion;
                         }
                         break;
                     case ScriptNodeHoleType.MapBlockOrientation:
                         ScriptNodeHoleMapBlockOrientation holeValueMapBlockOrientation = new ScriptNodeHoleMapBlockOrientation();
-                        holeValueMapBlockOrientation.NodeId = p_nodeId;
+                        holeValueMapBlockOrientation.NodeId = uiNodeId;
                         holeValueMapBlockOrientation.RawValue = (BlockOrientation)_reader.ReadByte();
                         returnValue = holeValueMapBlockOrientation;
                         break;
                     case ScriptNodeHoleType.TextAlignment:
                         ScriptNodeHoleTextAlignment holeValueTextAlignment = new ScriptNodeHoleTextAlignment();
-                        holeValueTextAlignment.NodeId = p_nodeId;
+                        holeValueTextAlignment.NodeId = uiNodeId;
                         holeValueTextAlignment.RawValue = _reader.ReadString();
                         returnValue = holeValueTextAlignment;
                         break;
                     case ScriptNodeHoleType.CameraProjectionMode:
                         ScriptNodeHoleCameraProjectionMode holeValueCameraProjectionMode = new ScriptNodeHoleCameraProjectionMode();
-                        holeValueCameraProjectionMode.NodeId = p_nodeId;
+                        holeValueCameraProjectionMode.NodeId = uiNodeId;
                         holeValueCameraProjectionMode.RawValue = _reader.ReadString();
                         returnValue = holeValueCameraProjectionMode;
                         break;
                     case ScriptNodeHoleType.PhysicsBodyType:
                         ScriptNodeHolePhysicsBodyType holeValuePhysicsBodyType = new ScriptNodeHolePhysicsBodyType();
-                        holeValuePhysicsBodyType.NodeId = p_nodeId;
+                        holeValuePhysicsBodyType.NodeId = uiNodeId;
                         holeValuePhysicsBodyType.RawValue = _reader.ReadString();
                         returnValue = holeValuePhysicsBodyType;
                         break;
                     default:
                         ScriptNodeHolePluggable holeValuePluggable = new ScriptNodeHolePluggable();
-                        holeValuePluggable.NodeId = p_nodeId;
+                        holeValuePluggable.NodeId = uiNodeId;
                         returnValue = holeValuePluggable;
                         break;
                 }
